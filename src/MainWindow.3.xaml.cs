@@ -594,7 +594,7 @@ namespace RensaTo
                                 // swallow — subscriber callbacks must not throw
                             }
                         },
-                        matcher: null);
+                        filter: null);
 
                     Utils.Logger.LogMedium($"[Conn] Subscribed to broker framed events (port='{portForLog}')");
                 }
@@ -621,7 +621,7 @@ namespace RensaTo
                             }
                             catch { }
                         },
-                        matcher: null);
+                        filter: null);
 
                     Utils.Logger.LogMedium($"[Conn] Subscribed to broker parse events (port='{portForLog}')");
                 }

@@ -1,4 +1,4 @@
-using OpenGL;
+using ATS = RensaTo.Interface.ATS;
 using RensaTo.Interface;
 using RensaTo.Utils;
 using System;

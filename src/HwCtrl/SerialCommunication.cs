@@ -216,8 +216,6 @@ public class SerialCommunication : SerialPort, ICommunication
 
                 try
                 {
-                    // A -1 from ReadByte leaves tempByte at its previous value, so the last byte
-                    // is processed again.
                     next = ReadByte();
                 }
                 catch (System.InvalidOperationException inv)
@@ -261,10 +259,10 @@ public class SerialCommunication : SerialPort, ICommunication
                 // Counts every read attempt, -1 results included; the value is never read here.
                 receivedCount++;
 
-                if (next != -1)
-                {
-                    tempByte = (byte)next;
-                }
+                // A -1 from ReadByte carries no byte, so nothing is processed for it.
+                if (next == -1)
+                    continue;
+                tempByte = (byte)next;
 
                 // Wait for the '>' start marker before the command bytes
                 if ((tempByte == (byte)'>') && !inMessage)
@@ -315,15 +313,15 @@ public class SerialCommunication : SerialPort, ICommunication
                 else
                     readByteCount++;
 
-                // The match restarts at zero on a mismatch without rechecking that byte against
-                // 'E', so the sequence "EENDL" is not detected as an end marker.
+                // On a mismatch the byte is tested again as the start of "ENDL", so a payload
+                // ending in 'E' ("EENDL") still closes the frame.
                 if (tempByte == (byte)"ENDL"[endlIndex])
                 {
                     endlIndex++;
                 }
                 else
                 {
-                    endlIndex = 0;
+                    endlIndex = tempByte == (byte)'E' ? 1 : 0;
                 }
 
                 if (endlIndex == "ENDL".Length)
@@ -392,9 +390,9 @@ public class SerialCommunication : SerialPort, ICommunication
         int memoryIn = 0;
         try
         {
-            // A single Read may return fewer than 4 bytes even when more are on the way, and any
-            // short result rejects the header.
-            memoryIn = Read(sizeMemory, 0, 4);
+            // A single Read may return fewer than 4 bytes, so the header is read until complete.
+            while (memoryIn < 4)
+                memoryIn += Read(sizeMemory, memoryIn, 4 - memoryIn);
         }
         catch (TimeoutException)
         {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using RensaTo.Interface.ATS;
 using RensaTo.Utils;
-using OpenGL.Net;
 
 namespace RensaTo.HwCtrl;
 

@@ -63,11 +63,13 @@ namespace RensaTo.Utils
         public void Clear()
         {
             // Clear replaces the builder instead of emptying it, so a string already handed out by
-            // ToString is unaffected. It does not reset _standardLogEntrySize, _writeFlightMode or
-            // _primaryAxis. Those keep the values from the last parse until new "LZ" or "CC"
-            // records overwrite them.
+            // ToString is unaffected. The entry size, flight-mode flag and primary axis go back to
+            // their defaults, so a new file does not inherit them from the last parse.
             _logBuilder = new StringBuilder();
             _logBuffer = null;
+            _standardLogEntrySize = Constants.DefaultStandardLogEntrySize;
+            _writeFlightMode = false;
+            _primaryAxis = new Quaternion(1, 0, 0, 0);
         }
 
         /// <summary>
@@ -138,7 +140,7 @@ namespace RensaTo.Utils
                 }
 
                 // Write configuration for all PWM lines:
-                if (config.IOChannels[currentExpansion].TriggerType == (short)TriggerType.PWMPulse)
+                if (config.IOChannels[currentExpansion].TriggerType == (short)TriggerType.PWM)
                 {
                     // For PWM, output channels report hold and trigger values in degrees and
                     // inputs in microseconds. The unit follows only from the channel type.
@@ -543,8 +545,9 @@ namespace RensaTo.Utils
                                     // "LE" is a tag plus _standardLogEntrySize payload bytes, so
                                     // its last byte is at offset size + 1. With the default 73
                                     // this is 75 bytes: a uint32 time at +2, a state byte at +6,
-                                    // the quaternion W,X,Y,Z at +7 to +22, and 14 floats from +23
-                                    // to +78.
+                                    // the quaternion W,X,Y,Z at +7 to +22, and 13 floats from +23
+                                    // to +74. The external voltage at +75 is only in entries of
+                                    // 77 bytes or more.
                                     int totalSize = _standardLogEntrySize + 1;
                                     if (!HasBytes(totalSize))
                                     {
@@ -602,10 +605,9 @@ namespace RensaTo.Utils
                                         $",Total Z Rotation,{BitConverter.ToSingle(buffer, logPosition + 63).ToString("F2")},degrees" +
                                         $",Battery Voltage,{BitConverter.ToSingle(buffer, logPosition + 67).ToString("F2")},V" +
                                         $",Supply Voltage,{BitConverter.ToSingle(buffer, logPosition + 71).ToString("F2")},V" +
-                                        $",Ext. Voltage,{BitConverter.ToSingle(buffer, logPosition + 75).ToString("F2")},V");
+                                        (_standardLogEntrySize >= 77 ? $",Ext. Voltage,{BitConverter.ToSingle(buffer, logPosition + 75).ToString("F2")},V" : string.Empty));
                                     // The position moves by the declared size rather than by the
-                                    // fields read. A smaller "LZ" size would still read the fixed
-                                    // offsets up to +78, past the end of the record.
+                                    // fields read.
                                     logPosition += _standardLogEntrySize + 2;
                                     break;
                                 }
@@ -707,10 +709,10 @@ namespace RensaTo.Utils
                                     flightMode = (FlightMode)(buffer[logPosition + 2]);
 
                                     if (_writeFlightMode)
-                                        addLine(string.Format("Log#,{0},{1},Flight Mode,{2}",currentLogNumber,formattedTime,Enum<FlightMode>.GetEnumDescription(flightMode)));
+                                        addLine(string.Format("Log #,{0},{1},Flight Mode,{2}",currentLogNumber,formattedTime,Enum<FlightMode>.GetEnumDescription(flightMode)));
 
                                     // Write the current algorithm being used for motion detection
-                                    addLine(string.Format("Log#,{0},{1},Enabled Motion Algorithm,{2}", currentLogNumber, formattedTime, GetEnabledMotionAlgorithm(flightMode)));
+                                    addLine(string.Format("Log #,{0},{1},Enabled Motion Algorithm,{2}", currentLogNumber, formattedTime, GetEnabledMotionAlgorithm(flightMode)));
 
                                     logPosition += 3;
                                     break;

@@ -161,7 +161,7 @@ namespace RensaTo.Utils
                     // example "05-41-42".
                     var hex = e.Buffer != null ? BitConverter.ToString(e.Buffer) : string.Empty;
                     var evt = new RensaTo.Utils.SystemEvent(
-                        RensaTo.Utils.SystemEventType.ParsedFrame,
+                        RensaTo.Utils.SystemEventType.InBand_Framed,
                         "SerialLogMediator",
                         hex,
                         new System.Collections.Generic.Dictionary<string, object>

@@ -84,11 +84,11 @@ namespace RensaTo.Utils
                     // Direction comes only from the count. When the count is unchanged, the event
                     // is treated as a removal, and a same-count swap reports only the ports that
                     // vanished.
-                    var eventType = ports.Count > _serialPorts.Length ? EventType.Inserted : EventType.Removed;
+                    var eventType = ports.Count > _serialPorts.Length ? EventType.Insertion : EventType.Removal;
 
                     // Set difference between the old and new snapshots. An event from an unrelated
                     // device gives an empty result, and no event is raised.
-                    var devices = eventType == EventType.Inserted ? portList.Except(_serialPorts) : _serialPorts.Except(portList);
+                    var devices = eventType == EventType.Insertion ? portList.Except(_serialPorts) : _serialPorts.Except(portList);
                     // The snapshot is updated even when nothing is raised, so the next event is
                     // compared with the current state.
                     _serialPorts = portList;

@@ -208,6 +208,40 @@ namespace RensaTo.Interface.ATS
         /// </summary>
         [Description("Set Zero Time")]
         UISetZeroTime = 0x92,
+        /// <summary>
+        /// First byte of every command frame sent to the device (Constants.OutCommandChar)
+        /// </summary>
+        [Description("Route")]
+        Route = Constants.OutCommandChar,
+        /// <summary>
+        /// Error reply from the device (Constants.ErrorChar): failed command, then error code
+        /// </summary>
+        [Description("Error")]
+        Error = Constants.ErrorChar,
+        /// <summary>
+        /// Binary blob frame, never published to the broker
+        /// </summary>
+        [Description("Blob")]
+        Blob = 'z',
+    }
+
+    /// <summary>
+    /// Bytes that modify or end a command frame sent to the device.
+    /// </summary>
+    public enum CommandModifierByte
+    {
+        /// <summary>
+        /// Marks the command as a query for the current value
+        /// </summary>
+        Query = Constants.QueryChar,
+        /// <summary>
+        /// First of the two frame terminators ("&gt;&gt;")
+        /// </summary>
+        TerminatorFirst = Constants.OutputEndCommandChar,
+        /// <summary>
+        /// Second frame terminator
+        /// </summary>
+        Terminator = Constants.OutputEndCommandChar
     }
     #endregion
 
@@ -360,6 +394,11 @@ namespace RensaTo.Interface.ATS
     [Flags]
     public enum ErrorTypeFlags
     {
+        /// <summary>
+        /// No Errors
+        /// </summary>
+        [Description("No Errors")]
+        None = 0,
         /// <summary>
         /// Device Configuration Checksum Error
         /// </summary>

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using RensaTo.resources;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 
-using static RensaTo.Interface.ATS.ATSSockets;
 
 namespace RensaTo.Interface.ATS {
     #region Structures
