@@ -217,6 +217,9 @@ public class SerialCommunication : SerialPort, ICommunication
                 try
                 {
                     next = ReadByte();
+                    // -1 is the end of the stream: the port is gone, as with an I/O error.
+                    if (next == -1)
+                        throw new System.IO.IOException("End of stream");
                 }
                 catch (System.InvalidOperationException inv)
                 {
@@ -256,12 +259,9 @@ public class SerialCommunication : SerialPort, ICommunication
                     try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { }
                     break;
                 }
-                // Counts every read attempt, -1 results included; the value is never read here.
+                // Counts every byte read; the value is never read here.
                 receivedCount++;
 
-                // A -1 from ReadByte carries no byte, so nothing is processed for it.
-                if (next == -1)
-                    continue;
                 tempByte = (byte)next;
 
                 // Wait for the '>' start marker before the command bytes

@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using RensaTo.Interface;
+using RensaTo.Interface.ATS;
+using RensaTo.Utils;
+using Xunit;
+
+namespace RensaTo.Tests
+{
+    /// <summary>
+    /// The device jobs, run through SerialController against the device stand-in as the main
+    /// window runs them.
+    /// </summary>
+    [Collection("Device")]
+    public class DeviceTests
+    {
+        private static byte[] Ask(DeviceLink link, SerialCommand command, bool query = true, byte[] args = null)
+        {
+            byte[] response = new byte[512];
+            Assert.True(link.Controller.SendCommandAndWaitForResponse(command, query, ref response, args), $"no reply to {command}");
+            return response;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void ConnectHandshakesAndUnplugDisconnects()
+        {
+            using (var link = new DeviceLink())
+            {
+                var disconnected = new ManualResetEventSlim();
+                link.Controller.DeviceDisconnected += (s, e) => disconnected.Set();
+
+                Assert.True(link.Connect());
+                Assert.True(link.Controller.Connected);
+                Assert.True(link.Device.Connected);
+
+                link.Unplug();
+                Assert.True(disconnected.Wait(5000));
+                Assert.False(link.Controller.Connected);
+            }
+        }
+
+        [Fact]
+        public void IdentityAndPropertiesAreReadAsOnConnect()
+        {
+            using (var link = new DeviceLink())
+            {
+                VitalConfiguration vital = ATSUtils.GetDefaultVitalConfiguration();
+                vital.SerialNumber = "ATS0001234".ToCharArray();
+                vital.HwVersionMajor = 2;
+                vital.HwVersionMinor = 3;
+                link.Device.VitalConfig = ATSUtils.VitalConfigurationAsByteArray(vital);
+                link.Device.Errors = (int)ErrorTypeFlags.IMUCalibFailed;
+                link.Device.AltitudeOffset = 3000f; // its last byte is 'E', just before "ENDL"
+                link.Device.Log.AddRange(new LogRecords().LogStart(1).Entry(10, 1f).LogStart(2).ToArray());
+                Assert.True(link.Connect());
+
+                byte[] reply = Ask(link, SerialCommand.VitalConfig);
+                byte[] record = reply.Skip(5).Take(Marshal.SizeOf(typeof(VitalConfiguration))).ToArray();
+                Assert.Equal(BitConverter.ToUInt32(reply, 1), ATSUtils.CRC32(record, record.Length));
+                var wrapper = new VitalConfigWrapper();
+                wrapper.MergeConfiguration(ATSUtils.ByteArrayAsVitalConfiguration(record));
+                Assert.Equal("ATS0001234", GuiUtils.GetSanitizedCharArrayValue(wrapper.SerialNumber));
+                Assert.Equal(2, wrapper.HwVersionMajor);
+
+                reply = Ask(link, SerialCommand.HardwareVersion);
+                Assert.Equal(new byte[] { 3, 0 }, reply.Skip(1).Take(2));
+                Assert.Equal(ErrorTypeFlags.IMUCalibFailed, (ErrorTypeFlags)BitConverter.ToInt32(Ask(link, SerialCommand.GetErrors), 1));
+                Assert.Equal(2, BitConverter.ToUInt16(Ask(link, SerialCommand.NumberOfLogs), 1));
+                Assert.Equal((uint)(Constants.FlashTotalSize - link.Device.Log.Count), BitConverter.ToUInt32(Ask(link, SerialCommand.RemainingLogSpace), 1));
+                Assert.Equal(3000f, BitConverter.ToSingle(Ask(link, SerialCommand.AltitudeOffset), 1));
+            }
+        }
+
+        [Fact]
+        public void CurrentTimeIsSetAndReadBack()
+        {
+            using (var link = new DeviceLink())
+            {
+                Assert.True(link.Connect());
+                var time = new DateTime(2030, 5, 6, 7, 8, 9);
+
+                Ask(link, SerialCommand.CurrentTime, false, ATSUtils.GetDateTimeAsTimeBuffer(time));
+                byte[] reply = Ask(link, SerialCommand.CurrentTime);
+
+                DateTime read = ATSUtils.GetTimeBufferAsDateTime(reply.Skip(1).Take(8).ToArray(), false);
+                Assert.InRange((read - time).TotalSeconds, 0, 2);
+            }
+        }
+
+        [Fact]
+        public void ConfigurationIsWrittenAndABadChecksumIsRefused()
+        {
+            using (var link = new DeviceLink())
+            {
+                Assert.True(link.Connect());
+                SystemConfiguration config = ATSUtils.GetDefaultSystemConfiguration();
+                config.SafetyAltitude = 42;
+                byte[] bytes = ATSUtils.ConfigurationAsByteArray(config);
+
+                byte[] response = new byte[512];
+                Assert.True(link.Controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.Config, Args = bytes, Query = false, Timeout = 1000 }, ref response));
+                Assert.Equal((byte)SerialCommand.Config, response[0]);
+                Assert.Equal(bytes, link.Device.Config);
+
+                byte[] reply = Ask(link, SerialCommand.Config);
+                Assert.Equal(42, ATSUtils.ByteArrayAsConfiguration(reply.Skip(5).ToArray()).SafetyAltitude);
+
+                var errors = new List<byte[]>();
+                link.Controller.Comm.MessageReceived += (s, e) => { if (e.Buffer[0] == Constants.ErrorChar) lock (errors) errors.Add(e.Buffer); };
+                var frame = new List<byte> { (byte)SerialCommand.Config, 1, 2, 3, 4 };
+                frame.AddRange(ATSUtils.ConfigurationAsByteArray(ATSUtils.GetDefaultSystemConfiguration()));
+                link.Controller.Send(frame);
+
+                WaitFor(() => { lock (errors) return errors.Count == 1; });
+                Assert.Equal(new[] { (byte)SerialCommand.Config, (byte)ErrorCode.BadConfigurationFormat }, errors[0].Skip(1));
+                Assert.Equal(bytes, link.Device.Config);
+            }
+        }
+
+        [Fact]
+        public void StateIsChangedAndAnIllegalOneRefused()
+        {
+            using (var link = new DeviceLink())
+            {
+                Assert.True(link.Connect());
+
+                byte[] reply = Ask(link, SerialCommand.State, false, new[] { (byte)SystemState.Armed });
+                Assert.Equal((byte)SystemState.Armed, reply[1]);
+                Assert.Equal((byte)SystemState.Armed, Ask(link, SerialCommand.State)[1]);
+
+                reply = Ask(link, SerialCommand.State, false, new byte[] { 3 });
+                Assert.Equal(Constants.ErrorChar, (char)reply[0]);
+                Assert.Equal(ErrorCode.IllegalStateChange, (ErrorCode)reply[2]);
+            }
+        }
+
+        [Fact]
+        public void EraseLogCompletesWithEraseComplete()
+        {
+            using (var link = new DeviceLink())
+            {
+                link.Device.Log.AddRange(new LogRecords().LogStart(1).ToArray());
+                Assert.True(link.Connect());
+
+                byte[] reply = Ask(link, SerialCommand.EraseLog, false);
+
+                Assert.Equal((byte)SerialCommand.EraseComplete, reply[0]);
+                Assert.Empty(link.Device.Log);
+            }
+        }
+
+        [Fact]
+        public void DumpedLogIsSavedAndParsedToCsv()
+        {
+            using (var link = new DeviceLink())
+            {
+                byte[] log = new LogRecords().LogStart(7).StartTime(new DateTime(2026, 1, 2, 3, 4, 5)).Entry(100, 5f).Entry(200, 6f).ToArray();
+                link.Device.Log.AddRange(log);
+                Assert.True(link.Connect());
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+                var progress = new List<int>();
+                link.Controller.Comm.LogDumpProgress += (s, e) => progress.Add(e.ProgressPercent);
+
+                link.Controller.SetLogFileName(path);
+                link.Controller.SendCommand(SerialCommand.LogData, false);
+                WaitFor(() => !link.Controller.IsWritingToFile);
+
+                byte[] dumped = File.ReadAllBytes(path);
+                Assert.Equal(log, dumped);
+                Assert.Equal(100, progress.Last());
+                var parser = new LogParser();
+                parser.ParseLogBuffer(dumped.Length, ref dumped);
+                string[] csv = File.ReadAllLines(parser.SaveToFile(Path.ChangeExtension(path, ".csv")));
+                Assert.Equal("Log Start,Log #,7", csv[0]);
+                Assert.Equal(2, csv.Count(l => l.Contains(",State,")));
+            }
+        }
+
+        [Fact]
+        public void OrientationFramesReachTheController()
+        {
+            using (var link = new DeviceLink())
+            {
+                link.Device.Orientation = new[] { 0.5f, 0.5f, -0.5f, 0.5f };
+                Assert.True(link.Connect());
+
+                Ask(link, SerialCommand.SendUpdates, false, new byte[] { 1 });
+                WaitFor(() => Math.Abs(link.Controller.Orientation.Y + 0.5f) < 1e-4);
+                Ask(link, SerialCommand.SendUpdates, false, new byte[] { 0 });
+
+                Assert.Equal(0.5f, link.Controller.Orientation.W, 4);
+                Assert.Equal(0.5f, link.Controller.Orientation.Z, 4);
+            }
+        }
+
+        [Fact]
+        public void TerminalLineIsAnsweredWithText()
+        {
+            using (var link = new DeviceLink())
+            {
+                Assert.True(link.Connect());
+                var text = new StringBuilder();
+                link.Controller.Comm.RawDataReceived += (s, e) => { lock (text) text.Append(Encoding.ASCII.GetString(e.Bytes)); };
+
+                link.Controller.Send("log\r\n");
+
+                WaitFor(() => { lock (text) return text.ToString().Contains("\n"); });
+                Assert.Equal("log: 0 bytes, 0 logs", text.ToString().Trim());
+            }
+        }
+    }
+}
