@@ -22,6 +22,12 @@ namespace RensaTo.Renderer {
         Fragment,
 
         /// <summary>
+        /// Geometry shader
+        /// </summary>
+        [Description("Geometry")]
+        Geometry,
+
+        /// <summary>
         /// Shader program linking
         /// </summary>
         Program

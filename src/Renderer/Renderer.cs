@@ -271,7 +271,7 @@ namespace RensaTo.Renderer
         /// </summary>
         private void DrawModel(GlControl context, Model model, float opacity, Shader shader)
         {
-            var dist = new SortedDictionary<float, int>();
+            var dist = new List<KeyValuePair<float, int>>();
 
             for (int i = 0; i < model.Components.Count; i++)
             {
@@ -279,14 +279,14 @@ namespace RensaTo.Renderer
                 // sort key.
                 vec3 distVec = Camera.Position * -1 - model.Components[i].Position;
                 var len = (float)Math.Sqrt(distVec.x * distVec.x + distVec.y * distVec.y + distVec.z * distVec.z);
-                // Components at exactly the same distance share a key, so only the last such index
-                // is kept and the others are not drawn that frame.
-                dist[len] = i;
+                // Components at the same distance each keep their own entry, so all are drawn.
+                dist.Add(new KeyValuePair<float, int>(len, i));
             }
+            dist = dist.OrderBy(d => d.Key).ToList();
 
-            for (int i = dist.Keys.Count - 1; i >= 0; i--)
+            for (int i = dist.Count - 1; i >= 0; i--)
             {
-                var component = model.Components[dist[dist.Keys.ElementAt(i)]];
+                var component = model.Components[dist[i].Value];
 
                 Gl.ActiveTexture(TextureUnit.Texture0);
                 if (component.NormalMap != null)

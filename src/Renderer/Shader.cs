@@ -97,9 +97,7 @@ namespace RensaTo.Renderer
                 geoID = Gl.CreateShader(ShaderType.GeometryShader);
                 Gl.ShaderSource(geoID, sLinesGeo.ToArray());
                 Gl.CompileShader(geoID);
-                // Geometry shader status is checked under the Fragment type, so its log message
-                // names it as a Fragment shader.
-                CheckShaderCompileStatus(geoID, CompileType.Fragment);
+                CheckShaderCompileStatus(geoID, CompileType.Geometry);
             }
 
             // Shaders must be compiled before attaching, and all of them must be attached before

@@ -14,11 +14,10 @@ namespace RensaTo.Utils
     public class ObjLoader 
     {
         /// <summary>
-        /// Matches the first three comma-separated digit runs in an "Opaque" material name. The
-        /// last group takes one digit, so "Opaque_12,200,255" yields "12,200,2" and the blue
-        /// channel reads 2.
+        /// Matches the first three comma-separated digit runs in an "Opaque" material name, so
+        /// "Opaque_12,200,255" yields "12,200,255".
         /// </summary>
-        private static string OpaqueMatPattern = @"\d+,\d+,\d";
+        private static string OpaqueMatPattern = @"\d+,\d+,\d+";
 
         /// <summary>
         /// Reads a Wavefront-style .obj file into an ObjModel. Any parse or format failure comes

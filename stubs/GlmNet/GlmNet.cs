@@ -99,25 +99,41 @@ namespace GlmNet
             set => _cols[column * 4 + row] = value;
         }
 
-        public static mat4 operator *(mat4 lhs, mat4 rhs)
-        {
-            var result = new mat4(0f);
-            for (int c = 0; c < 4; c++)
-                for (int r = 0; r < 4; r++)
-                {
-                    float sum = 0;
-                    for (int k = 0; k < 4; k++)
-                        sum += lhs[k, r] * rhs[c, k];
-                    result[c, r] = sum;
-                }
-            return result;
-        }
-
         public float[] to_array() => (float[])_cols.Clone();
     }
 
     public static class glm
     {
+        /// <summary>
+        /// Right-handed view matrix looking from eye at center, with up giving the vertical.
+        /// </summary>
+        public static mat4 lookAt(vec3 eye, vec3 center, vec3 up)
+        {
+            vec3 f = normalize(center - eye);
+            vec3 s = normalize(cross(f, up));
+            vec3 u = cross(s, f);
+            var result = mat4.identity();
+            result[0, 0] = s.x;
+            result[1, 0] = s.y;
+            result[2, 0] = s.z;
+            result[0, 1] = u.x;
+            result[1, 1] = u.y;
+            result[2, 1] = u.z;
+            result[0, 2] = -f.x;
+            result[1, 2] = -f.y;
+            result[2, 2] = -f.z;
+            result[3, 0] = -dot(s, eye);
+            result[3, 1] = -dot(u, eye);
+            result[3, 2] = dot(f, eye);
+            return result;
+        }
+
+        public static float dot(vec3 a, vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+
+        public static vec3 cross(vec3 a, vec3 b) => new vec3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+
+        public static vec3 normalize(vec3 v) => v * (1f / (float)Math.Sqrt(dot(v, v)));
+
         public static float radians(float degrees) => degrees * (float)Math.PI / 180f;
 
         /// <summary>
