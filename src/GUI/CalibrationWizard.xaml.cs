@@ -94,7 +94,7 @@ namespace RensaTo.GUI
                 // existing values.
                 if (BitConverter.ToUInt32(crcBytes, 0) == calculatedCrc)
                 {
-                    ATSUtils.ByteArrayAsConfiguration(structBytes);
+                    _sysConfig.MergeConfiguration(ATSUtils.ByteArrayAsConfiguration(structBytes));
                 }
             }
         }
@@ -137,6 +137,7 @@ namespace RensaTo.GUI
                     _sysConfig.IOChannels[i].TriggerLevelHigh = channel.TriggerLevelHigh;
                     _sysConfig.IOChannels[i].TriggerType = (byte)channel.ChannelMode;
                     _sysConfig.IOChannels[i].TriggerState = (byte)channel.TriggerState;
+                    _sysConfig.IOChannels[i].TriggerMode = (byte)channel.TriggerMode;
                 }
             }
             // Page values are copied into the config before validation is checked, so invalid

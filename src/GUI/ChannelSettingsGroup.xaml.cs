@@ -185,7 +185,7 @@ namespace RensaTo.GUI
                     case (byte) FlightMode.Multirotor:
                         ComboBoxTriggerMode.SelectedIndex = 0;
                         break;
-                    case (byte) FlightMode.Winged:
+                    case (byte) FlightMode.ForwardFlight:
                         ComboBoxTriggerMode.SelectedIndex = 1;
                         break;
                 }
@@ -298,7 +298,7 @@ namespace RensaTo.GUI
 
         public ushort TriggerDelay { get; set; }
 
-        public string FriendlyName { get; set; }
+        public string FriendlyName { get; set; } = "";
 
         public IoChannel IoChannel => new IoChannel
         {
@@ -764,7 +764,7 @@ namespace RensaTo.GUI
         {
             var level = ((ComboBoxItem)ComboBoxTriggerLevel.SelectedItem).Content as string;
 
-            TriggerLevelHigh = level == "High";
+            TriggerLevelHigh = level == "High" || level == "Rising";
         }
 
         private void TextBoxTriggerDelay_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -901,7 +901,7 @@ namespace RensaTo.GUI
             // Any item other than "Multirotor" selects Winged.
             TriggerMode = ((ComboBoxItem)comboBox.SelectedItem).Content.Equals("Multirotor") ? 
                 FlightMode.Multirotor : 
-                FlightMode.Winged;
+                FlightMode.ForwardFlight;
         }
         #endregion UI Callbacks
     }

@@ -14,13 +14,15 @@ namespace RensaTo.GUI {
         public ChannelSettingsPage(ref SystemConfigWrapper config, IController controller) {
             InitializeComponent();
             this._sysConfig = config;
+            // Every group needs the controller for Acquire and the servo-position writes.
+            foreach (ChannelSettingsGroup settings in ChannelSettings)
+                settings.Controller = controller;
             if (_sysConfig.HasInitialValues) { //Populate fields from the initial values of the settings
                 //Initialize each setting page
-                for (int i = 0; i < _sysConfig.IOChannels.Length; i++) {
-                    // IOChannels must hold no more than four entries, since each index selects one
-                    // of the four groups.
+                for (int i = 0; i < ChannelSettings.Length; i++) {
+                    // One group per channel for the first four channels; the others keep their
+                    // values.
                     ChannelSettings[i].InitUI(_sysConfig.IOChannels[i]);
-                    ChannelSettings[i].Controller = controller;
                 }
             } else {
                 //Force an update to the next button, so that the first load applies the correct states to the next button

@@ -55,6 +55,8 @@ namespace RensaTo.GUI
             {
                 foreach (var control in _controls)
                     control.Tag = false;
+                // A blank unit has no serial number yet; the box writes into this buffer.
+                _config.SerialNumber = new char[Constants.ConfigSerialNumberLength];
             }
         }
 
@@ -77,6 +79,8 @@ namespace RensaTo.GUI
             {
                 var value = textbox.Text;
                 byte parsedValue;
+                // A committed box counts as filled in once it holds text.
+                textbox.Tag = !string.IsNullOrEmpty(value);
 
                 switch (textbox.Name)
                 {
@@ -147,7 +151,7 @@ namespace RensaTo.GUI
                             _config.SerialNumber[i] = textbox.Text[i];
                         else
                             _config.SerialNumber[i] = '\0';
-                   
+                    textbox.Tag = textbox.Text.Length > 0;
 
                     // Format Committed Changes to Black
                     textbox.Foreground = Brushes.Black;
@@ -168,7 +172,7 @@ namespace RensaTo.GUI
             }
 
             // Tag holds each field's validity. Any field with Tag false blocks the send; a null
-            // Tag is not counted. Tags are set only in the constructor.
+            // Tag is not counted. Tags are set in the constructor and when a box is committed.
             if (_controls.Any(p => p.Tag != null && p.Tag.Equals(false)))
             {
                 MessageBox.Show("Fix errors before Sending.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -177,7 +181,7 @@ namespace RensaTo.GUI
 
             // The device is put into the factory state before the configuration is written. The
             // restart further down follows only a reply that is not an error.
-            _controller.SendCommand(SerialCommand.State, false, new byte[] { (byte)StartupState.FactoryModeNoFast });
+            _controller.SendCommand(SerialCommand.State, false, new byte[] { (byte)SystemState.Configuration });
 
             var args = ATSUtils.VitalConfigurationAsByteArray(_config.ToStruct());
 
@@ -191,7 +195,7 @@ namespace RensaTo.GUI
                 Timeout = 500
             }, ref _responseBuffer))
             {
-                if (_responseBuffer[0] == (byte)ResponseType.Error)
+                if (_responseBuffer[0] == (byte)SerialCommand.Error)
                 {
                     MessageBox.Show("Failed to Send Configuration. Error Received", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;

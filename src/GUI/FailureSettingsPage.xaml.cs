@@ -46,17 +46,17 @@ namespace RensaTo.GUI
             // Load initial values from system configuration, if provided
             if (_sysConfig.HasInitialValues)
             {
-                TextBoxPitchRollRate.Text = _sysConfig.TriggerConfig.tumbleMaximumRate.ToString("F1");
-                TextBoxPitchRollRotation.Text = _sysConfig.TriggerConfig.tumbleMaxRotation.ToString("F1");
-                TextBoxYawRate.Text = _sysConfig.TriggerConfig.yawMaximumRate.ToString("F1");
-                TextBoxYawRotation.Text = _sysConfig.TriggerConfig.yawMaxRotation.ToString("F1");
+                TextBoxPitchRollRate.Text = _sysConfig.TriggerConfig[0].tumbleMaximumRate.ToString("F1");
+                TextBoxPitchRollRotation.Text = _sysConfig.TriggerConfig[0].tumbleMaxRotation.ToString("F1");
+                TextBoxYawRate.Text = _sysConfig.TriggerConfig[0].yawMaximumRate.ToString("F1");
+                TextBoxYawRotation.Text = _sysConfig.TriggerConfig[0].yawMaxRotation.ToString("F1");
                 // Stored as a fraction and shown as a whole percent, e.g. 0.2 becomes "20"; the
                 // cast drops any fraction, so 0.255 shows "25".
-                TextBoxEstimationTolerance.Text = ((int)(_sysConfig.TriggerConfig.travelTolerance * 100)).ToString();
-                TextBoxFreeFallThreshold.Text = _sysConfig.TriggerConfig.freeFallThreshold.ToString("F2");
-                TextBoxFreeFallTime.Text = _sysConfig.TriggerConfig.freeFallTime.ToString("F1");
-                TextBoxFreeFallReset.Text = _sysConfig.TriggerConfig.freeFallResetCount.ToString();
-                TextBoxYawTolerance.Text = _sysConfig.TriggerConfig.yawAxisTolerance.ToString("F1");
+                TextBoxEstimationTolerance.Text = ((int)(_sysConfig.TriggerConfig[0].travelTolerance * 100)).ToString();
+                TextBoxFreeFallThreshold.Text = _sysConfig.TriggerConfig[0].freeFallThreshold.ToString("F2");
+                TextBoxFreeFallTime.Text = _sysConfig.TriggerConfig[0].freeFallTime.ToString("F1");
+                TextBoxFreeFallReset.Text = _sysConfig.TriggerConfig[0].freeFallResetCount.ToString();
+                TextBoxYawTolerance.Text = _sysConfig.TriggerConfig[0].yawAxisTolerance.ToString("F1");
             }
 
             _controls = new List<Control>()
@@ -108,41 +108,41 @@ namespace RensaTo.GUI
                         // The config field changes only when ValidateInput accepts the text;
                         // otherwise the old value stays.
                         if (GuiUtils.ValidateInput(RotationMinRate, RotationMaxRate, ref textBox))
-                            _sysConfig.TriggerConfig.tumbleMaximumRate = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].tumbleMaximumRate = float.Parse(textBox.Text);
                         break;
                     case "TextBoxPitchRollRotation":
                         if (GuiUtils.ValidateInput(RotationMinDegrees, RotationMaxDegrees, ref textBox))
-                            _sysConfig.TriggerConfig.tumbleMaxRotation = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].tumbleMaxRotation = float.Parse(textBox.Text);
                         break;
                     case "TextBoxYawRate":
                         if (GuiUtils.ValidateInput(RotationMinRate, RotationMaxRate, ref textBox))
-                            _sysConfig.TriggerConfig.yawMaximumRate = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].yawMaximumRate = float.Parse(textBox.Text);
                         break;
                     case "TextBoxYawRotation":
                         if (GuiUtils.ValidateInput(RotationMinDegrees, RotationMaxDegrees, ref textBox))
-                            _sysConfig.TriggerConfig.yawMaxRotation = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].yawMaxRotation = float.Parse(textBox.Text);
                         break;
                     case "TextBoxEstimationTolerance":
                         // Entered as a percent and stored divided by 100, e.g. "20" becomes 0.20.
                         if (GuiUtils.ValidateInput(RotationToleranceMin, RotationToleranceMax, ref textBox))
-                    _sysConfig.TriggerConfig.travelTolerance = float.Parse(textBox.Text) / 100.0f;
+                    _sysConfig.TriggerConfig[0].travelTolerance = float.Parse(textBox.Text) / 100.0f;
                         break;
                     case "TextBoxFreeFallThreshold":
                         if (GuiUtils.ValidateInput(FreeFallMinThreshold, FreeFallMaxThreshold, ref textBox))
-                            _sysConfig.TriggerConfig.freeFallThreshold = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].freeFallThreshold = float.Parse(textBox.Text);
                         break;
                     case "TextBoxFreeFallTime":
                         if (GuiUtils.ValidateInput(FreeFallMinTime, FreeFallMaxTime, ref textBox))
-                            _sysConfig.TriggerConfig.freeFallTime = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].freeFallTime = float.Parse(textBox.Text);
                         break;
                     case "TextBoxFreeFallReset":
                         // Integer bounds 1 to 5, parsed as a byte to match the reset-count field.
                         if (GuiUtils.ValidateInput(FreeFallResetMin, FreeFallResetMax, ref textBox))
-                            _sysConfig.TriggerConfig.freeFallResetCount = byte.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].freeFallResetCount = byte.Parse(textBox.Text);
                         break;
                     case "TextBoxYawTolerance":
                         if (GuiUtils.ValidateInput(YawDeviationMin, YawDeviationMax, ref textBox))
-                            _sysConfig.TriggerConfig.yawAxisTolerance = float.Parse(textBox.Text);
+                            _sysConfig.TriggerConfig[0].yawAxisTolerance = float.Parse(textBox.Text);
                         break;
                 }
                 // Regardless of valid input or not, reset the font to black
@@ -154,15 +154,15 @@ namespace RensaTo.GUI
         private void ButtonSetDefault_Click(object sender, RoutedEventArgs e)
         {
             // Reset controls
-            TextBoxPitchRollRate.Text = "2.0";  _sysConfig.TriggerConfig.tumbleMaximumRate      = 1.0f;
-            TextBoxPitchRollRotation.Text = "360";   _sysConfig.TriggerConfig.tumbleMaxRotation       = 360.0f;
-            TextBoxYawRate.Text = "1.5"; _sysConfig.TriggerConfig.yawMaximumRate         = 1.5f;
-            TextBoxYawRotation.Text = "540.0"; _sysConfig.TriggerConfig.yawMaxRotation          = 540.0f;
-            TextBoxEstimationTolerance.Text = "20";   _sysConfig.TriggerConfig.travelTolerance       = 0.20f;
-            TextBoxFreeFallThreshold.Text = "0.15";    _sysConfig.TriggerConfig.freeFallThreshold      = 0.15f;
-            TextBoxFreeFallTime.Text = "0.5";  _sysConfig.TriggerConfig.freeFallTime           = 0.5f;
-            TextBoxFreeFallReset.Text = "1";    _sysConfig.TriggerConfig.freeFallResetCount     = 1;
-            TextBoxYawTolerance.Text = "30"; _sysConfig.TriggerConfig.yawAxisTolerance      = 30.0f;
+            TextBoxPitchRollRate.Text = "2.0";  _sysConfig.TriggerConfig[0].tumbleMaximumRate      = 2.0f;
+            TextBoxPitchRollRotation.Text = "360";   _sysConfig.TriggerConfig[0].tumbleMaxRotation       = 360.0f;
+            TextBoxYawRate.Text = "1.5"; _sysConfig.TriggerConfig[0].yawMaximumRate         = 1.5f;
+            TextBoxYawRotation.Text = "540.0"; _sysConfig.TriggerConfig[0].yawMaxRotation          = 540.0f;
+            TextBoxEstimationTolerance.Text = "20";   _sysConfig.TriggerConfig[0].travelTolerance       = 0.20f;
+            TextBoxFreeFallThreshold.Text = "0.15";    _sysConfig.TriggerConfig[0].freeFallThreshold      = 0.15f;
+            TextBoxFreeFallTime.Text = "0.5";  _sysConfig.TriggerConfig[0].freeFallTime           = 0.5f;
+            TextBoxFreeFallReset.Text = "1";    _sysConfig.TriggerConfig[0].freeFallResetCount     = 1;
+            TextBoxYawTolerance.Text = "30"; _sysConfig.TriggerConfig[0].yawAxisTolerance      = 30.0f;
             
             foreach (var control in _controls)
                 control.Tag = true;

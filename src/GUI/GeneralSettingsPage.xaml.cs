@@ -27,6 +27,7 @@ namespace RensaTo.GUI
 
             _sysConfig  = config;
             _controller = controller;
+            _vitalConfig = ReadVitalConfiguration(controller);
 
             // Order matters only to readers of Controls. Every entry must be a TextBox, because
             // the else branch below casts each one to TextBox.
@@ -59,7 +60,7 @@ namespace RensaTo.GUI
                 TextBoxConfigVersion.Text    = _vitalConfig.ConfigVersion.ToString();
                 TextBoxSoftwareVersion.Text  = $"{_vitalConfig.SwVersionMajor}.{_vitalConfig.SwVersionMinor}";
                 TextBoxHardwareVersion.Text  = $"{_vitalConfig.HwVersionMajor}.{_vitalConfig.HwVersionMinor}";
-                TextBoxSerialNumber.Text     = _vitalConfig.SerialNumber.ToString();
+                TextBoxSerialNumber.Text     = GuiUtils.GetSanitizedCharArrayValue(_vitalConfig.SerialNumber);
                 TextBoxAccelX.Text           = _vitalConfig.IMUConfig.accel_offset_x.ToString();
                 TextBoxAccelY.Text           = _vitalConfig.IMUConfig.accel_offset_y.ToString();
                 TextBoxAccelZ.Text           = _vitalConfig.IMUConfig.accel_offset_z.ToString();
@@ -101,6 +102,25 @@ namespace RensaTo.GUI
             }
         }
 
+        /// <summary>
+        /// The device's vital configuration, read as the main window reads it (CRC checked); a
+        /// blank wrapper when the device does not answer with a valid one.
+        /// </summary>
+        private static VitalConfigWrapper ReadVitalConfiguration(IController controller)
+        {
+            var vitalConfig = new VitalConfigWrapper();
+            byte[] reply = new byte[512];
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(VitalConfiguration));
+            if (controller != null && controller.SendCommandAndWaitForResponse(SerialCommand.VitalConfig, true, ref reply) && reply[0] != (byte)SerialCommand.Error)
+            {
+                byte[] record = new byte[size];
+                Buffer.BlockCopy(reply, 5, record, 0, size);
+                if (BitConverter.ToUInt32(reply, 1) == ATSUtils.CRC32(record, size))
+                    vitalConfig.MergeConfiguration(ATSUtils.ByteArrayAsVitalConfiguration(record));
+            }
+            return vitalConfig;
+        }
+
         // Page Interface Implementation
 
         public string                Title          { get; set; }
@@ -136,6 +156,9 @@ namespace RensaTo.GUI
             {
                 var val     = textbox.Text;
                 var source  = textbox.Name;
+                // The box counts as set once it holds a value; the altitude box is range-checked
+                // below instead.
+                textbox.Tag = !string.IsNullOrEmpty(val);
 
                 // Dispatch on the control name, so a renamed TextBox in XAML silently stops
                 // updating its field.
