@@ -53,9 +53,7 @@ namespace RensaTo
             // Bind system states for UI
             ComboBoxState.ItemsSource = _systemStates;
 
-            // Null when no element with this name exists in the XAML, in which case the setting is
-            // not reflected.
-            var autoConnectTopCheckbox = this.FindName("CheckBoxAutoConnect") as CheckBox;
+            var autoConnectTopCheckbox = CheckBoxAutoConnect;
             if (autoConnectTopCheckbox != null)
             {
                 autoConnectTopCheckbox.IsChecked = AutoConnect;
@@ -118,9 +116,9 @@ namespace RensaTo
                 }
                 catch { }
 
-                // Reuses a Diagnostics menu declared in XAML. Otherwise one is created and
-                // appended to Tools.
-                MenuItem diagFolder = this.FindName("DiagnosticsMenu") as MenuItem;
+                // Reuses the top-level Diagnostics menu. Otherwise one is created and appended to
+                // Tools.
+                MenuItem diagFolder = DiagnosticsMenu;
                 if (diagFolder == null)
                 {
                     diagFolder = new MenuItem() { Header = "Diagnostics" };
@@ -695,7 +693,7 @@ namespace RensaTo
         {
             // Returns true only if the command was answered and not rejected. Every type other
             // than General is written as the vital configuration.
-            return _controller.SendCommandAndWaitForResponse((configType == ConfigurationType.General ? SerialCommand.SetConfig : SerialCommand.SetVitalConfig), false, ref _responseBuffer, config)
+            return _controller.SendCommandAndWaitForResponse((configType == ConfigurationType.General ? SerialCommand.Config : SerialCommand.VitalConfig), false, ref _responseBuffer, config)
                 && !(_responseBuffer[0] == ResponseErrorCode);
         }
 
@@ -717,12 +715,8 @@ namespace RensaTo
                 {
                     // The error flags are a 4-byte value at offset 1.
                     _currentErrors = (ErrorTypeFlags)BitConverter.ToInt32(_responseBuffer, 1);
-                    // When no errors are reported, the label is not rewritten and keeps its
-                    // previous text.
-                    if (_currentErrors != ErrorTypeFlags.None)
-                    {
-                        LabelCurrentErrors.Content = ATSUtils.BuildErrorString(_currentErrors);
-                    }
+                    // Rewritten on every answer, so errors the device has cleared leave the label.
+                    LabelCurrentErrors.Content = ATSUtils.BuildErrorString(_currentErrors);
                 }
             }
             // Uses the last known flags, so this still applies if the query above failed.
@@ -850,6 +844,13 @@ namespace RensaTo
             // Draws with the orientation set most recently by the render timer.
             _renderer.Render(_glControl);
         }
+
+        private void OnGlControl_MouseWheel(object sender, System.Windows.Forms.MouseEventArgs e)
+        {
+            // The wheel zooms the camera toward or away from the model.
+            _renderer.Camera.Zoom(e.Delta);
+            _glControl?.Invalidate();
+        }
         private void OnToggleSuppressFramed_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -883,7 +884,7 @@ namespace RensaTo
                 try
                 {
                     // Fire-and-forget: device will drop connection during restart.
-                    _controller.SendCommand(SerialCommand.Restart);
+                    _controller.SendCommand(SerialCommand.Restart, false);
                     // No response is awaited, because the device drops the link while restarting.
                     Logger.LogMedium("Sent Restart command to device.");
                 }
@@ -892,6 +893,207 @@ namespace RensaTo
                     Logger.LogError($"Failed to send Restart command: {ex.Message}");
                     _ = MessageBox.Show(this, "Failed to send Restart command.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
+            }
+        }
+
+        private void OnMenuItemShutdownSATS_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", "Shutdown SATS", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var result = MessageBox.Show(this, "This will shut the SATS device down. Be sure to save your configuration before continuing. Continue?", "Shutdown SATS", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            if (result == MessageBoxResult.Yes)
+            {
+                try
+                {
+                    // Fire-and-forget: the device drops the link while shutting down.
+                    _controller.SendCommand(SerialCommand.Shutdown, false);
+                    Logger.LogMedium("Sent Shutdown command to device.");
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError($"Failed to send Shutdown command: {ex.Message}");
+                    _ = MessageBox.Show(this, "Failed to send Shutdown command.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+        }
+
+        private void OnMenuItemExit_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void OnMenuItemAbout_Click(object sender, RoutedEventArgs e)
+        {
+            string text = "RensaTo " + GuiUtils.GetApplicationVersion();
+            if (_controller != null && _controller.Connected && _vitalConfig != null)
+            {
+                text += $"\nDevice firmware {_vitalConfig.SwVersionMajor}.{_vitalConfig.SwVersionMinor}.{_vitalConfig.SwVersionBuildNumber}, hardware {_vitalConfig.HwVersionMajor}.{_vitalConfig.HwVersionMinor}";
+            }
+            _ = MessageBox.Show(this, text, "About", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        private void OnButtonConnect_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller.Connected)
+            {
+                _controller.Disconnect();
+                return;
+            }
+
+            var port = ListBoxAvailableSerialPorts.SelectedItem as string;
+            if (string.IsNullOrEmpty(port))
+            {
+                _ = MessageBox.Show(this, "Select a serial port first.", "Connect", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            _ = StartConnectAsync(port);
+        }
+
+        private void CheckBoxAutoConnect_Checked(object sender, RoutedEventArgs e)
+        {
+            AutoConnect = CheckBoxAutoConnect.IsChecked == true;
+            try { _config.WriteElement<bool>("AutoConnect", AutoConnect, true, GetType()); } catch { }
+
+            // Turned on while disconnected: scan the present ports as at start-up.
+            if (AutoConnect && _controller != null && !_controller.Connected)
+            {
+                OnSerialPortService_PortsChanged(null, new PortsChangedArgs(EventType.Insertion, SerialPortService.GetAvailableSerialPorts()));
+            }
+        }
+
+        private void OnComboBoxState_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_ignoreUI || !(ComboBoxState.SelectedItem is string description))
+            {
+                return;
+            }
+
+            var state = Utils.Enum<SystemState>.GetValueFromDescription(description);
+            _controller?.SendCommand(SerialCommand.State, false, new[] { (byte)state });
+        }
+
+        private void OnMenuItemDeviceSetup_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", "Device Setup", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            new GUI.CalibrationWizard { Controller = _controller, Owner = this }.ShowDialog();
+            // The wizard may have written a new configuration.
+            UpdateConfigurationWrappers();
+        }
+
+        private void OnMenuItemSetCurrentTime_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", SetDeviceTimeString, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            // The device clock is set to this computer's time, then read back into the label.
+            var timeBuffer = ATSUtils.GetDateTimeAsTimeBuffer(DateTime.Now);
+            if (!_controller.SendCommandAndWaitForResponse(SerialCommand.CurrentTime, false, ref _responseBuffer, timeBuffer) || _responseBuffer[0] == ResponseErrorCode)
+            {
+                Logger.LogError("Failed to set the device time");
+                _ = MessageBox.Show(this, "Failed to set the device time.", SetDeviceTimeString, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (_controller.SendCommandAndWaitForResponse(SerialCommand.CurrentTime, true, ref _responseBuffer) && _responseBuffer[0] != ResponseErrorCode)
+            {
+                byte[] byteArray = new byte[8];
+                Buffer.BlockCopy(_responseBuffer, 1, byteArray, 0, byteArray.Length);
+                LabelCurrentTime.Content = ATSUtils.GetTimeBufferAsDateTime(byteArray).ToString("yyyy-MM-dd HH:mm:ss");
+            }
+        }
+
+        private void OnMenuItemSendConfig_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", "Reset Config", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (MessageBox.Show(this, "This replaces the device configuration with the default configuration. Continue?", "Reset Config", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            var config = ATSUtils.ConfigurationAsByteArray(ATSUtils.GetDefaultSystemConfiguration());
+            if (!_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.Config, Args = config, Query = false, Timeout = 500 }, ref _responseBuffer)
+                || _responseBuffer[0] == ResponseErrorCode)
+            {
+                Logger.LogError("Failed to reset the device configuration");
+                _ = MessageBox.Show(this, "Failed to reset the device configuration.", "Reset Config", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            UpdateConfigurationWrappers();
+        }
+
+        private void OnMenuItemFactorySetup_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", "Factory Setup", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            new GUI.FactorySetupWindow(ref _vitalConfig, _controller) { Owner = this }.ShowDialog();
+        }
+
+        private void OnMenuItemResetVital_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                _ = MessageBox.Show(this, "Device not connected.", "Reset Vital Configuration", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (MessageBox.Show(this, "This resets the sensor calibration and the vital configuration, then restarts the device. Continue?", "Reset Vital Configuration", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            VitalConfiguration vitalConfig = ATSUtils.GetDefaultVitalConfiguration();
+            DetermineHardwareVersion(ref vitalConfig);
+            var args = ATSUtils.VitalConfigurationAsByteArray(vitalConfig);
+            if (!_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.VitalConfig, Args = args, Query = false, Timeout = 500 }, ref _responseBuffer)
+                || _responseBuffer[0] == ResponseErrorCode)
+            {
+                Logger.LogError("Failed to reset the vital configuration");
+                _ = MessageBox.Show(this, "Failed to reset the vital configuration.", "Reset Vital Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            _controller.SendCommand(SerialCommand.Restart, false);
+        }
+
+        private void OnMenuItemSaveDiagnostics_Click(object sender, RoutedEventArgs e)
+        {
+            DrainUiDiagnosticQueue();
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Text Files (*.txt)|*.txt|All Files (*.*)|*.*", FileName = "diagnostics.txt" };
+            if (dialog.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            try
+            {
+                File.WriteAllText(dialog.FileName, SysMessagesTextBox.Text);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError($"Failed to save diagnostics: {ex.Message}");
+                _ = MessageBox.Show(this, "Failed to save diagnostics:\n" + ex.Message, "Save Diagnostics", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using RensaTo.GUI;
 using RensaTo.Interface;
 using RensaTo.Interface.ATS;
-using RensaTo.Interface.ATS.SlotCar;
 using RensaTo.Renderer;
 using RensaTo.Utils;
 using System.Windows.Interop;
@@ -148,7 +147,7 @@ namespace RensaTo
                         _postDumpParseInProgress = false; // reset guard if somehow set
                         try
                         {
-                            ParseLogFileAndShowDiagnostics(sibling, earlyTerminate: false);
+                            ParseLogFileAndShowDiagnostics(sibling, sendUISetZero: false);
                         }
                         catch (Exception ex)
                         {
@@ -170,12 +169,11 @@ namespace RensaTo
                         }
                         else if (ext == ".log")
                         {
-                            // The guard is raised for the length of the parse and lowered in
-                            // finally, so an exception still frees it for the next dump.
-                            _postDumpParseInProgress = true;
+                            // The parse raises the guard itself and lowers it when done; finally
+                            // frees it too, so an exception still frees it for the next dump.
                             try
                             {
-                                ParseLogFileAndShowDiagnostics(pending, earlyTerminate: false);
+                                ParseLogFileAndShowDiagnostics(pending, sendUISetZero: false);
                             }
                             catch (Exception ex)
                             {
@@ -482,6 +480,180 @@ namespace RensaTo
         }
 
         /// <summary>
+        /// The window's handler for broker framed events, on the UI thread: erase completions
+        /// release the erase waits, DumpFlash frames go to the dump, and a summary is shown at most
+        /// once per FramedEventLogIntervalMs unless framed summaries are suppressed.
+        /// </summary>
+        private void ProcessBrokerFramedEvent(RensaTo.Utils.SystemEvent evt)
+        {
+            if (evt == null || evt.Type != RensaTo.Utils.SystemEventType.InBand_Framed || evt.Data == null || !evt.Data.TryGetValue("Command", out var commandValue))
+                return;
+
+            var command = (SerialCommand)Convert.ToInt32(commandValue);
+            if (command == SerialCommand.EraseEEPROMComplete)
+                _eepromEraseEvent.Set();
+            else if (command == SerialCommand.EraseComplete)
+                _logEraseEvent.Set();
+
+            // Only the controller's framed event carries the payload bytes.
+            if (command == SerialCommand.DumpFlash && _dumpFlashInProgress && evt.Data.TryGetValue("PayloadBytes", out var payload) && payload is byte[] bytes)
+                WriteDumpFlashBytes(bytes);
+
+            var now = DateTime.UtcNow;
+            if (!Utils.BrokerDiagnosticsRecorder.SuppressFramedSummaries && (now - _lastFramedEventLogTime).TotalMilliseconds >= FramedEventLogIntervalMs)
+            {
+                _lastFramedEventLogTime = now;
+                evt.Data.TryGetValue("Length", out var length);
+                EnqueueUiDiagnostic($"[Framed] {Utils.Enum<SerialCommand>.GetEnumDescription(command)} len={length}", null);
+            }
+        }
+
+        private void OnMenuItemDumpFlash_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                MessageBox.Show(this, "Device not connected.", "Dump Flash", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (_dumpFlashInProgress)
+                return;
+
+            var dialog = new SaveFileDialog { Filter = "Text Files (*.txt)|*.txt|All Files (*.*)|*.*", FileName = "flash_dump.txt" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            try
+            {
+                _dumpFlashFileStream = new FileStream(dialog.FileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Failed to create the dump file:\n" + ex.Message, "Dump Flash", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            _dumpFlashTargetFile = dialog.FileName;
+            _dumpFlashToFile = true;
+            _dumpFlashBytesReceived = 0;
+            _dumpFlashLinesWritten = 0;
+            _dumpFlashStatusEmittedCount = 0;
+            lock (_dumpFlashFileLock)
+                _dumpFlashRawAccumulator.Clear();
+            _dumpFlashInProgress = true;
+
+            // The controller publishes framed events while the dump runs; the setting is put back
+            // afterwards.
+            _prevPublishFramedEvents = SerialController.PublishFramedEvents;
+            SerialController.PublishFramedEvents = true;
+            _dumpToggledPublishFramedEvents = true;
+
+            Utils.Logger.LogMedium($"DumpFlash started -> '{_dumpFlashTargetFile}'");
+            RestartDumpInactivityTimer();
+            _controller.SendCommand(SerialCommand.DumpFlash, true);
+        }
+
+        /// <summary>
+        /// Appends dump bytes to the file as DumpFlashLineBytes-byte hex lines, with a status line
+        /// every DumpFlashStatusBytesThreshold bytes.
+        /// </summary>
+        private void WriteDumpFlashBytes(byte[] bytes)
+        {
+            lock (_dumpFlashFileLock)
+            {
+                _dumpFlashRawAccumulator.AddRange(bytes);
+                while (_dumpFlashRawAccumulator.Count >= DumpFlashLineBytes)
+                {
+                    WriteDumpFlashLine(_dumpFlashRawAccumulator.GetRange(0, DumpFlashLineBytes).ToArray());
+                    _dumpFlashRawAccumulator.RemoveRange(0, DumpFlashLineBytes);
+                }
+            }
+
+            long before = _dumpFlashBytesReceived;
+            _dumpFlashBytesReceived += bytes.Length;
+            if (_dumpFlashBytesReceived / DumpFlashStatusBytesThreshold > before / DumpFlashStatusBytesThreshold)
+            {
+                _dumpFlashStatusEmittedCount++;
+                Utils.Logger.LogMedium($"DumpFlash: {_dumpFlashBytesReceived} bytes received");
+            }
+            RestartDumpInactivityTimer();
+        }
+
+        private void WriteDumpFlashLine(byte[] line)
+        {
+            if (_dumpFlashFileStream == null)
+                return;
+            var text = System.Text.Encoding.ASCII.GetBytes($"{_dumpFlashLinesWritten * DumpFlashLineBytes:X8}: {BitConverter.ToString(line).Replace('-', ' ')}{Environment.NewLine}");
+            _dumpFlashFileStream.Write(text, 0, text.Length);
+            _dumpFlashLinesWritten++;
+        }
+
+        private void RestartDumpInactivityTimer()
+        {
+            lock (_dumpFlashInactivityLock)
+            {
+                if (_dumpFlashInactivityTimer == null)
+                {
+                    _dumpFlashInactivityTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DumpFlashInactivityMs) };
+                    // Silence for DumpFlashInactivityMs ends the dump.
+                    _dumpFlashInactivityTimer.Tick += (s, e) =>
+                    {
+                        StopDumpInactivityTimer();
+                        RestorePublishFramedEventsIfNeeded();
+                        CleanupDumpFlash(false);
+                    };
+                }
+                _dumpFlashInactivityTimer.Stop();
+                _dumpFlashInactivityTimer.Start();
+            }
+        }
+
+        private void StopDumpInactivityTimer()
+        {
+            lock (_dumpFlashInactivityLock)
+                _dumpFlashInactivityTimer?.Stop();
+        }
+
+        private void RestorePublishFramedEventsIfNeeded()
+        {
+            if (!_dumpToggledPublishFramedEvents)
+                return;
+            SerialController.PublishFramedEvents = _prevPublishFramedEvents;
+            _dumpToggledPublishFramedEvents = false;
+        }
+
+        /// <summary>
+        /// Ends the dump: the last partial line is written, the file closed and the outcome
+        /// logged.
+        /// </summary>
+        private void CleanupDumpFlash(bool aborted)
+        {
+            if (!_dumpFlashInProgress)
+                return;
+            _dumpFlashInProgress = false;
+            lock (_dumpFlashFileLock)
+            {
+                try
+                {
+                    if (_dumpFlashRawAccumulator.Count > 0)
+                        WriteDumpFlashLine(_dumpFlashRawAccumulator.ToArray());
+                    _dumpFlashRawAccumulator.Clear();
+                    _dumpFlashFileStream?.Close();
+                }
+                catch (Exception ex)
+                {
+                    Utils.Logger.LogError($"DumpFlash: failed to finish '{_dumpFlashTargetFile}': {ex.Message}");
+                }
+                _dumpFlashFileStream = null;
+                _dumpFlashToFile = false;
+            }
+
+            string summary = $"DumpFlash {(aborted ? "aborted" : "complete")}: {_dumpFlashBytesReceived} bytes, {_dumpFlashLinesWritten} lines -> '{_dumpFlashTargetFile}'";
+            Utils.Logger.LogHigh(summary);
+            _lastDumpFlashSummaryText = summary;
+            _lastDumpFlashSummaryTime = DateTime.UtcNow;
+        }
+
+        /// <summary>
         /// Connection setup on the UI thread: subscribes to the comm and broker, restores
         /// verbosity, reads axis and state synchronously, then moves heavier queries to a
         /// background task and schedules post-connect initialization.
@@ -677,7 +849,7 @@ namespace RensaTo
                         UpdateDeviceErrors();
 
                         // Refresh SystemConfig / VitalsConfig UI on the UI thread
-                        Dispatcher.BeginInvoke(new Action(UpdateConfigurationWrappers));
+                        Dispatcher.BeginInvoke(new Action(() => UpdateConfigurationWrappers()));
 
                         // Perform full device queries on background thread (populates buffers used by UpdateConfigurationWrappers)
                         QueryDevicePropertiesInBackground();
@@ -789,10 +961,9 @@ namespace RensaTo
                 return;
             }
 
-            // The list is rebuilt on every change. An empty result leaves the old list and
-            // selection in place.
+            // The list is rebuilt on every change, emptied when the last port goes.
             _serialPorts = SerialPortService.GetAvailableSerialPorts();
-            if (_serialPorts?.Length > 0)
+            if (_serialPorts != null)
             {
                 this.ListBoxAvailableSerialPorts.ItemsSource = null;
                 this.ListBoxAvailableSerialPorts.ItemsSource = _serialPorts;
@@ -851,7 +1022,7 @@ namespace RensaTo
                                     return;
                                 }
 
-                                var success = await StartConnectAsync(_lastConnectedPortName, initialAttempt: true).ConfigureAwait(false);
+                                var success = await StartConnectAsync(_lastConnectedPortName, quickReconnect: true).ConfigureAwait(false);
                                 if (success)
                                 {
                                     // Ensure SendUpdates is active on UI thread (if still available)
@@ -859,7 +1030,7 @@ namespace RensaTo
                                     {
                                         try
                                         {
-                                            _controller?.SendCommand(SerialCommand.SendUpdates, false, (byte)1);
+                                            _controller?.SendCommand(SerialCommand.SendUpdates, false, new byte[] { 1 });
                                         }
                                         catch { }
                                         // Cleared only after a successful reattach, so a failed

@@ -52,7 +52,7 @@ namespace RensaTo
             if (_factoryResetProgress.Visibility == Visibility.Visible)
             {
                 // 100 means finished and closes the window instead of setting a value. Failure
-                // paths never send 100, so the window stays open.
+                // paths never send 100; the worker closes the window and reports the failure.
                 if (progress == 100)
                 {
                     // Close the form
@@ -110,10 +110,9 @@ namespace RensaTo
 
                             if (_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.VitalConfig, Args = cfgBuffer, Query = false, Timeout = DumpFlashInactivityMs }, ref response))
                             {
-                                // This check reads _responseBuffer, while the later one reads the
-                                // local response filled by the call. A 69 in the first byte means
-                                // the device rejected the configuration.
-                                if (_responseBuffer[0] == 69)
+                                // A 69 in the first byte of the reply means the device rejected
+                                // the configuration.
+                                if (response[0] == 69)
                                 {
                                     Logger.LogError("FAILED TO UPDATE CONFIGURATION...", "FactoryResetWorker", null, 0);
                                     return;
@@ -157,6 +156,15 @@ namespace RensaTo
             }
             finally
             {
+                // A run that never reached 100 failed: its window is closed and the user told.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (_factoryResetProgress.Visibility != Visibility.Visible)
+                        return;
+                    _factoryResetProgress.Close();
+                    MessageBox.Show(this, "Factory reset failed. See the diagnostics log for details.", "Factory Reset", MessageBoxButton.OK, MessageBoxImage.Error);
+                }));
+
                 // Re-enable all inputs in UI
                 _factoryResetInProgress = false;
                 if (_factoryResetAddedBrokerSubscription)
@@ -181,6 +189,120 @@ namespace RensaTo
             }
         }
         #endregion
+
+        private void OnMenuItemFactoryReset_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                MessageBox.Show(this, "Device not connected.", "Factory Reset", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (_factoryResetInProgress)
+                return;
+            if (MessageBox.Show(this, "Factory reset erases the device configuration and its log, writes the default configuration and restarts the device. Continue?", "Factory Reset", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+                return;
+
+            _factoryResetInProgress = true;
+            _factoryResetProgress.Show("Factory Reset", "Erasing EEPROM...", new System.Windows.Point(Left + Width / 2, Top + Height / 2), this);
+
+            // The erase completions reach the window as framed events.
+            if (_brokerFramedSub == null)
+            {
+                _brokerFramedSub = MessageBroker.Instance.Subscribe(evt => Dispatcher.BeginInvoke(new Action(() => ProcessBrokerFramedEvent(evt))), filter: null);
+                _factoryResetAddedBrokerSubscription = true;
+            }
+
+            _factoryResetThread = new Thread(FactoryResetWorker) { IsBackground = true, Name = "FactoryResetWorker" };
+            _factoryResetThread.Start();
+        }
+
+        private void OnMenuItemEraseLog_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                MessageBox.Show(this, "Device not connected.", "Erase Log", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (MessageBox.Show(this, "This erases every log on the device. Continue?", "Erase Log", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+                return;
+
+            _logEraseProgress.Show("Erase Log", "Erasing log data...", new System.Windows.Point(Left + Width / 2, Top + Height / 2), this);
+            _logEraseEvent.Reset();
+            _controller.SendCommand(SerialCommand.EraseLog, false, null);
+
+            // The erase completion is awaited off the UI thread.
+            Task.Run(() =>
+            {
+                bool erased = _logEraseEvent.WaitOne(FlashEraseTimeout);
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    _logEraseProgress.Close();
+                    if (!erased)
+                    {
+                        Logger.LogError("TIMEOUT ERASING LOG...", "OnMenuItemEraseLog_Click", null, 0);
+                        MessageBox.Show(this, "Timed out waiting for the log to be erased.", "Erase Log", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                    _logErasePerformed = true;
+                    QueryDeviceProperties();
+                }));
+            });
+        }
+
+        private void OnMenuItemDumpLog_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                MessageBox.Show(this, "Device not connected.", "Dump Log", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var dialog = new SaveFileDialog { Filter = "Log Files (*.log)|*.log", DefaultExt = ".log", FileName = "ats.log" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            // The raw dump goes to the chosen .log; the progress handler parses it at 100%.
+            _controller.SetLogFileName(dialog.FileName);
+            _pendingDumpLogFile = dialog.FileName;
+            _controller.SendCommand(SerialCommand.LogData, false, null);
+        }
+
+        private void OnMenuItemParseLogFile_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "Log Files (*.log)|*.log|All Files (*.*)|*.*" };
+            if (dialog.ShowDialog(this) == true)
+                ParseLogFileAndShowDiagnostics(dialog.FileName);
+        }
+
+        private void OnMenuItemShowDebug_Click(object sender, RoutedEventArgs e)
+        {
+            ShowDebug = !ShowDebug;
+            ToolMenu_ShowTextBoxTerminal.IsChecked = ShowDebug;
+            TextBoxTerminalGroup.Visibility = ShowDebug ? Visibility.Visible : Visibility.Collapsed;
+            if (_controller != null)
+                _controller.DebugMode = ShowDebug;
+        }
+
+        private void OnButtonSend_Click(object sender, RoutedEventArgs e)
+        {
+            string text = TextBoxTerminal.Text;
+            if (string.IsNullOrEmpty(text))
+                return;
+
+            _controller?.Send(text + "\r\n");
+
+            // Newest last; the oldest entry goes once DebugConsoleHistoryDepth is reached.
+            _previousSentData.Remove(text);
+            _previousSentData.Add(text);
+            while (_previousSentData.Count > DebugConsoleHistoryDepth)
+                _previousSentData.RemoveAt(0);
+            TextBoxTerminal.Clear();
+        }
+
+        private void OnHistoryButton_Click(object sender, RoutedEventArgs e)
+        {
+            ShowDebugTerminalHistory(ButtonHistory);
+        }
 
         private void OnTextBoxTerminal_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -310,6 +432,7 @@ namespace RensaTo
                     Utils.Logger.LogError($"Fallback timer handler threw: {ex.Message}", "OnMenuItemRunFlashDiagnostics_Click", null, 0);
                 }
             };
+            _flashDiagnosticsCleanupFallbackTimer.Start();
 
             // Show modal background progress window (indeterminate)
             // If the ATS disconnects we'll stop the timer and hide this window in OnConnectionLost
@@ -394,14 +517,12 @@ namespace RensaTo
                     if (string.IsNullOrEmpty(_flashDiagnosticsDeviceMessage) && _logDumpProgress != null)
                         _logDumpProgress.ProgressMessage = $"Elapsed: {TimeSpan.FromMilliseconds(elapsedMs):mm\\:ss}";
 
-                    // At 280 s the tick ends the run itself: it clears the in-progress flag and
-                    // sets the event, so the wait thread wakes and goes through
-                    // CompleteFlashDiagnostics.
+                    // At 280 s the tick ends the run itself: it sets the event, so the wait
+                    // thread wakes and goes through CompleteFlashDiagnostics, which clears the
+                    // in-progress flag, restores verbose logging and shows the result.
                     if (elapsedMs >= 280000.0 && !_flashDiagnosticsClosingScheduled)
                     {
                         // Timed out while device didn't complete
-                        if (_logDumpProgress != null) _logDumpProgress.Progress = 100;
-                        _flashDiagnosticsInProgress = false;
                         _flashDiagnosticsEvent.Set();
                         ScheduleCloseFlashDiagnostics(FlashDiagnosticsFinalizeMs);
                     }

@@ -15,17 +15,11 @@ using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Threading;
-using RensaTo.DfuDialogs;
-using RensaTo.Helpers;
 using RensaTo.HwCtrl;
 using RensaTo.Interface;
 using RensaTo.Interface.ATS;
-using RensaTo.Models;
 using RensaTo.Properties;
-using RensaTo.Scripts.GUI;
 using RensaTo.Utils;
-using RensaTo.CfgUI;
-using RensaTo.Extensions;
 using System.Net.NetworkInformation;
 using Control = System.Windows.Controls.Control;
 using Path = System.IO.Path;
@@ -164,6 +158,76 @@ namespace RensaTo
             }
         }
 
+        /// <summary>
+        /// Asks the device for its state; true while it is logging (Armed or Triggered), when
+        /// entering the bootloader is not allowed. Callable from any thread.
+        /// </summary>
+        private bool IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState state)
+        {
+            state = RensaTo.Interface.ATS.SystemState.Unknown;
+            byte[] reply = new byte[512];
+            if (_controller == null || !_controller.SendCommandAndWaitForResponse(RensaTo.Interface.ATS.SerialCommand.State, true, ref reply) || reply[0] == (byte)RensaTo.Interface.ATS.SerialCommand.Error)
+                return false;
+            state = (RensaTo.Interface.ATS.SystemState)reply[1];
+            return (state & (RensaTo.Interface.ATS.SystemState.Armed | RensaTo.Interface.ATS.SystemState.Triggered)) != 0;
+        }
+
+        private void OnMenuItemEnterBootloader_Click(object sender, RoutedEventArgs e)
+        {
+            if (_controller == null || !_controller.Connected)
+            {
+                System.Windows.MessageBox.Show(this, "Device not connected.", "Enter Bootloader", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState cur))
+            {
+                System.Windows.MessageBox.Show(this, $"Entering the bootloader is not allowed while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(cur)}' state. Please set the device to Disarmed (or another allowed state) and try again.", "Enter Bootloader - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (System.Windows.MessageBox.Show(this, "The device will restart into its bootloader and disconnect. Continue?", "Enter Bootloader", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+                return;
+
+            _controller.SendCommand(RensaTo.Interface.ATS.SerialCommand.Bootloader, false, Encoding.ASCII.GetBytes("BOOT"));
+        }
+
+        /// <summary>
+        /// Reads one line of the device's flash-diagnostics output into the run's state: the
+        /// cleanup, erase and write steps seen, the device's latest message, and the result line,
+        /// which completes the run.
+        /// </summary>
+        private void ProcessFlashDiagnosticText(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+                return;
+
+            var low = text.ToLowerInvariant();
+            _flashDiagnosticsDeviceMessage = text;
+            if (_logDumpProgress != null) _logDumpProgress.ProgressMessage = text;
+
+            if (low.Contains("cleanup"))
+                _flashDiagnosticsSeenCleanup = true;
+            if (low.Contains("erase") && (low.Contains("start") || low.Contains("begin")))
+                _flashDiagnosticsSawEraseStart = true;
+            if (low.Contains("erase") && (low.Contains("complete") || low.Contains("done")))
+            {
+                // The log is erased by the test; the cleanup-to-erase sequence has been seen, so
+                // the fallback is no longer needed.
+                _flashDiagnosticsEraseCompleteSeen = true;
+                _logErasePerformed = true;
+                try { _flashDiagnosticsCleanupFallbackTimer?.Stop(); } catch { }
+            }
+            if (low.Contains("write"))
+                _flashDiagnosticsSawWrite = true;
+
+            if (low.Contains("result") || low.Contains("pass") || low.Contains("fail"))
+            {
+                _flashDiagnosticsResult = text;
+                CompleteFlashDiagnostics();
+            }
+        }
+
         private void StartFirmwareUpdateWorkflow()
         {
             // Called on UI thread after user confirms starting a firmware update.
@@ -190,7 +254,7 @@ namespace RensaTo
                 try
                 {
                     // Defensive: tell device to stop automatic SendUpdates messages before entering bootloader
-                    try { _controller?.SendCommand(RensaTo.Interface.ATS.SerialCommand.SendUpdates, false, (byte)0); }
+                    try { _controller?.SendCommand(RensaTo.Interface.ATS.SerialCommand.SendUpdates, false, new byte[] { 0 }); }
                     catch (Exception ex) { Logger.LogHigh($"Failed to send SendUpdates,0 before firmware update: {ex.Message}"); }
                     // Record the port we're currently connected to so the device can return to it after reset
                     try { originalPort = _controller?.Comm != null ? ((_controller.Comm as RensaTo.HwCtrl.SerialCommunication)?.PortName ?? _connectedPortName) : null; } catch { originalPort = _connectedPortName; }

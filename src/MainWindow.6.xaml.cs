@@ -165,7 +165,7 @@ namespace RensaTo
                                 // offset 5. The structure is applied only when the CRC32 of those
                                 // bytes matches the sent checksum, so a corrupted or short frame
                                 // leaves the current configuration alone.
-                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.VitalConfig, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.VitalConfig, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                 {
                                     byte[] clc = new byte[4];
                                     byte[] tmpBuffer = new byte[Marshal.SizeOf(typeof(VitalConfiguration))];
@@ -190,10 +190,7 @@ namespace RensaTo
                                             // string rather than as a number.
                                             LabelSWVersion.Content = (_vitalConfig.SwVersionMajor == 0 && _vitalConfig.SwVersionMinor == 0 && _vitalConfig.SwVersionBuildNumber == 0) ? DevelopmentSoftwareString : $"{_vitalConfig.SwVersionMajor}.{_vitalConfig.SwVersionMinor}.{_vitalConfig.SwVersionBuildNumber}";
                                             LabelSWVersion.Foreground = _deviceVersionMismatch ? Brushes.Red : Brushes.Black;
-                                            // Both branches give the same string, so the label
-                                            // reads the same whether or not the device is
-                                            // calibrated.
-                                            LabelCalibrationStatus.Content = (_vitalConfig.IsCalibrated) ? CalibratedString : CalibratedString;
+                                            LabelCalibrationStatus.Content = (_vitalConfig.IsCalibrated) ? CalibratedString : NotCalibratedString;
                                             if (_vitalConfig.IsCalibrated)
                                             {
                                                 LabelCalibrationLevels.Content = "3,3,3,3";
@@ -211,7 +208,7 @@ namespace RensaTo
                             // Config
                             try
                             {
-                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.Config, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.Config, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                 {
                                     byte[] clc = new byte[4];
                                     byte[] tmpBuffer = new byte[Marshal.SizeOf(typeof(SystemConfiguration))];
@@ -243,7 +240,7 @@ namespace RensaTo
                             // PrimaryAxis
                             try
                             {
-                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.PrimaryAxis, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                                if (_controller.SendCommandAndWaitForResponse(SerialCommand.PrimaryAxis, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                 {
                                     // The response holds four 32-bit floats at offsets 1, 5, 9 and
                                     // 13, read with the machine's byte order. They are passed to
@@ -280,7 +277,7 @@ namespace RensaTo
                                 // a non-error record.
                                 if (_controller.SendCommandAndWaitForResponse(SerialCommand.State, true, ref buff, null))
                                 {
-                                    if (buff[0] != (byte)RecordType.ERROR)
+                                    if (buff[0] != (byte)SerialCommand.Error)
                                     {
                                         byte stateValue = buff[1];
                                         Dispatcher.BeginInvoke(new Action(() =>
@@ -305,7 +302,7 @@ namespace RensaTo
                                 // has run.
                                 if (configurationValid)
                                 {
-                                    if (_controller.SendCommandAndWaitForResponse(SerialCommand.RemainingLogSpace, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                                    if (_controller.SendCommandAndWaitForResponse(SerialCommand.RemainingLogSpace, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                     {
                                         uint remaining = BitConverter.ToUInt32(buff, 1);
                                         // Ensure LogRateMs has a sensible value before using it
@@ -363,7 +360,7 @@ namespace RensaTo
                             {
                                 if (configurationValid)
                                 {
-                                    if (_controller.SendCommandAndWaitForResponse(SerialCommand.NumberOfLogs, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                                    if (_controller.SendCommandAndWaitForResponse(SerialCommand.NumberOfLogs, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                     {
                                         ushort numLogs = BitConverter.ToUInt16(buff, 1);
                                         Dispatcher.BeginInvoke(new Action(() =>
@@ -387,7 +384,7 @@ namespace RensaTo
                                 {
                                     if (_controller.SendCommandAndWaitForResponse(SerialCommand.CurrentTime, true, ref buff, null))
                                     {
-                                        if (buff[0] != (byte)RecordType.ERROR)
+                                        if (buff[0] != (byte)SerialCommand.Error)
                                         {
                                             byte[] timebuf = new byte[8];
                                             // The first eight bytes after the record type are
@@ -422,7 +419,7 @@ namespace RensaTo
                                 byte[] altBuf = new byte[512];
                                 if (_controller.SendCommandAndWaitForResponse(SerialCommand.AltitudeOffset, true, ref altBuf, null))
                                 {
-                                    if (altBuf[0] != (byte)RecordType.ERROR)
+                                    if (altBuf[0] != (byte)SerialCommand.Error)
                                     {
                                         float offset = BitConverter.ToSingle(altBuf, 1);
                                         Dispatcher.BeginInvoke(new Action(() =>
@@ -537,7 +534,7 @@ namespace RensaTo
                 {
                     // configurationValid is checked first, so nothing is sent to the device when
                     // the configuration has not been validated.
-                    if (configurationValid && _controller.SendCommandAndWaitForResponse(SerialCommand.RemainingLogSpace, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                    if (configurationValid && _controller.SendCommandAndWaitForResponse(SerialCommand.RemainingLogSpace, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                     {
                         uint remaining = BitConverter.ToUInt32(buff, 1);
                         // Ensure LogRateMs has a sensible value before using it
@@ -584,7 +581,7 @@ namespace RensaTo
                 // NumberOfLogs
                 try
                 {
-                    if (configurationValid && _controller.SendCommandAndWaitForResponse(SerialCommand.NumberOfLogs, true, ref buff, null) && buff[0] != (byte)RecordType.ERROR)
+                    if (configurationValid && _controller.SendCommandAndWaitForResponse(SerialCommand.NumberOfLogs, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                     {
                         ushort numLogs = BitConverter.ToUInt16(buff, 1);
                         Dispatcher.BeginInvoke(new Action(() =>
@@ -606,7 +603,7 @@ namespace RensaTo
                     {
                         if (_controller.SendCommandAndWaitForResponse(SerialCommand.CurrentTime, true, ref buff, null))
                         {
-                            if (buff[0] != (byte)RecordType.ERROR)
+                            if (buff[0] != (byte)SerialCommand.Error)
                             {
                                 byte[] timebuf = new byte[8];
                                 Buffer.BlockCopy(buff, 1, timebuf, 0, Math.Min(timebuf.Length, buff.Length - 1));
@@ -637,7 +634,7 @@ namespace RensaTo
                     byte[] altBuf = new byte[512];
                     if (_controller.SendCommandAndWaitForResponse(SerialCommand.AltitudeOffset, true, ref altBuf, null))
                     {
-                        if (altBuf[0] != (byte)RecordType.ERROR)
+                        if (altBuf[0] != (byte)SerialCommand.Error)
                         {
                             float offset = BitConverter.ToSingle(altBuf, 1);
                             Dispatcher.BeginInvoke(new Action(() =>

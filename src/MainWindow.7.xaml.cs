@@ -11,6 +11,47 @@ namespace RensaTo
         // Delegates for fast command message processing
         private delegate void UpdateOrientationDelegate(Quaternion quat);
 
+        // The window's controls, built by InitializeComponent.
+        private bool _contentLoaded;
+        private Menu MenuStrip;
+        private MenuItem ToolsMenu;
+        private MenuItem ToolMenu_DeviceSetup;
+        private MenuItem ToolMenu_ResetConfig;
+        private MenuItem ToolMenu_ShowTextBoxTerminal;
+        private MenuItem DiagnosticsMenu;
+        private Label LabelCurrentTime;
+        private Label LabelConfigName;
+        private Label LabelDeviceType;
+        private Label LabelSerialNumber;
+        private Label LabelHWVersion;
+        private Label LabelSWVersion;
+        private Label LabelRemainingLogSpace;
+        private Label LabelNumberOfLogs;
+        private Label LabelCalibrationStatus;
+        private Label LabelCalibrationLevelsLabel;
+        private Label LabelCalibrationLevels;
+        private Label LabelCurrentErrorsLabel;
+        private Label LabelCurrentErrors;
+        private Label LabelAltitudeOffsetLabel;
+        private Label LabelAltitudeOffset;
+        private DockPanel Panel;
+        private ComboBox ComboBoxState;
+        private ComboBox ListBoxAvailableSerialPorts;
+        private Grid TextBoxTerminalGroup;
+        private TextBox TextBoxTerminal;
+        private TextBox SysMessagesTextBox;
+        private TextBox TextBoxPrimaryX;
+        private TextBox TextBoxPrimaryY;
+        private TextBox TextBoxPrimaryZ;
+        private TextBox TextBoxOrientationX;
+        private TextBox TextBoxOrientationY;
+        private TextBox TextBoxOrientationZ;
+        private Button ButtonHistory;
+        private Button ButtonConnect;
+        private Rectangle ConnectionIndicator;
+        private CheckBox CheckBoxAutoConnect;
+        private OpenGL.GlControl _glControl;
+
         /// <summary>
         /// Runs once per window; the _contentLoaded guard makes repeat calls no-ops. Dock order
         /// matters, since glHost is added last and fills what remains.
@@ -43,7 +84,7 @@ namespace RensaTo
             ToolMenu_DeviceSetup.Click += OnMenuItemDeviceSetup_Click;
             ToolsMenu.Items.Add(ToolMenu_DeviceSetup);
 
-            var setCurrentTimeItem = new MenuItem { Header = "Set Current Time" };
+            var setCurrentTimeItem = new MenuItem { Header = SetDeviceTimeString };
             setCurrentTimeItem.Click += OnMenuItemSetCurrentTime_Click;
             ToolsMenu.Items.Add(setCurrentTimeItem);
 

@@ -184,9 +184,6 @@ namespace RensaTo
             this.LoadConfiguration();
             Logger.VerboseEnabled = false;
             this._diagnosticsVerbose = false;
-            // Framed summaries start suppressed here, but LoadConfiguration has already applied
-            // the configured value; this line replaces it until something sets it again.
-            RensaTo.Utils.BrokerDiagnosticsRecorder.SuppressFramedSummaries = true;
             this.InitializeComponent();
 
             try
@@ -206,10 +203,8 @@ namespace RensaTo
             ATSUtils.LicenseExists = this.CheckLicense();
             this.InitUI();
 
-            // Two control names are tried in turn; if neither is found, _sysMessages stays null
-            // and the line count falls back to zero.
-            this._sysMessages = this.FindName("SysMessagesTextBox") as System.Windows.Controls.TextBox
-                ?? this.FindName("SysMessages") as System.Windows.Controls.TextBox;
+            // The diagnostics panel built by InitializeComponent.
+            this._sysMessages = this.SysMessagesTextBox;
             try
             {
                 // Counts the lines already in the panel so trimming against MaxDiagnosticLines
@@ -242,7 +237,6 @@ namespace RensaTo
             this._controller = new SerialController { DebugMode = this.ShowDebug };
             this._controller.DeviceConnected += this.OnController_DeviceConnected;
             this._controller.DeviceDisconnected += this.OnController_DeviceDisconnected;
-            this._controller.Comm.LogDumpProgress += this.OnController_LogDumpProgress;
 
             this._renderer = new Renderer.Renderer();
 
@@ -330,6 +324,117 @@ namespace RensaTo
             }
 
             this.Dispatcher.BeginInvoke(new System.Action(() => this.AppendDiagnosticsLine(line)));
+        }
+
+        /// <summary>
+        /// Shows each logged line in the diagnostics panel; called on the logging thread.
+        /// </summary>
+        private void OnLogger_LogUpdated(object sender, LogLineEventArgs e)
+        {
+            this.AppendDiagnosticsPending(e.Line + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// Adds text for the diagnostics panel (safe to call from any thread); the flush timer
+        /// writes it out.
+        /// </summary>
+        private void AppendDiagnosticsPending(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return;
+            }
+
+            lock (this._diagFlushLock)
+            {
+                this._diagPendingBuilder.Append(text);
+            }
+        }
+
+        /// <summary>
+        /// Writes the pending text into the diagnostics panel on the UI thread, keeping the last
+        /// MaxDiagnosticLines lines.
+        /// </summary>
+        private void FlushDiagnosticsPending()
+        {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke(new System.Action(this.FlushDiagnosticsPending));
+                return;
+            }
+
+            string text;
+            lock (this._diagFlushLock)
+            {
+                if (this._diagPendingBuilder.Length == 0 || this._sysMessages == null)
+                {
+                    return;
+                }
+
+                text = this._diagPendingBuilder.ToString();
+                this._diagPendingBuilder.Clear();
+            }
+
+            this._sysMessages.AppendText(text);
+            this._diagCurrentLines += text.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Length - 1;
+            if (this._diagCurrentLines > MaxDiagnosticLines && !this._trimmingInProgress)
+            {
+                this._trimmingInProgress = true;
+                try
+                {
+                    var lines = this._sysMessages.Text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                    var kept = lines.Skip(Math.Max(0, lines.Length - MaxDiagnosticLines)).ToArray();
+                    this._sysMessages.Text = string.Join(Environment.NewLine, kept);
+                    this._diagCurrentLines = kept.Length;
+                }
+                finally
+                {
+                    this._trimmingInProgress = false;
+                }
+            }
+
+            this._sysMessages.ScrollToEnd();
+        }
+
+        /// <summary>
+        /// Queues a line for the diagnostics panel (safe to call from any thread). The same line,
+        /// or the same key when one is given, is dropped when it repeats within
+        /// UiDiagnosticDedupeMs.
+        /// </summary>
+        private void EnqueueUiDiagnostic(string line, string key)
+        {
+            if (string.IsNullOrEmpty(line))
+            {
+                return;
+            }
+
+            string compare = key ?? line;
+            DateTime now = DateTime.UtcNow;
+            lock (this._diagFlushLock)
+            {
+                if (compare == this._lastUiDiagnosticEnqueued && (now - this._lastUiDiagnosticEnqueuedTime).TotalMilliseconds < UiDiagnosticDedupeMs)
+                {
+                    return;
+                }
+
+                this._lastUiDiagnosticEnqueued = compare;
+                this._lastUiDiagnosticEnqueuedTime = now;
+            }
+
+            this._uiDiagnosticQueue.Enqueue(line);
+        }
+
+        /// <summary>
+        /// Moves up to UiDiagnosticFlushBatchSize queued lines into the diagnostics panel.
+        /// </summary>
+        private void DrainUiDiagnosticQueue()
+        {
+            for (int i = 0; i < UiDiagnosticFlushBatchSize && this._uiDiagnosticQueue.TryDequeue(out string line); i++)
+            {
+                this.AppendDiagnosticsPending(line + Environment.NewLine);
+            }
+
+            this.FlushDiagnosticsPending();
         }
 
         /// <summary>
@@ -714,6 +819,40 @@ namespace RensaTo
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Stops the timers, drops every subscription, stops the device's updates, disconnects it
+        /// and keeps the Auto Connect setting.
+        /// </summary>
+        private void OnWindow_OnClosed(object sender, EventArgs e)
+        {
+            this._renderTimer?.Stop();
+            this._diagFlushTimer?.Stop();
+            this._uiDiagnosticFlushTimer?.Stop();
+            this._sendUpdatesRetryTimer?.Stop();
+            this._flashDiagnosticsTimer?.Stop();
+            this.StopPostConnectInitialization();
+            this.StopDumpInactivityTimer();
+
+            SerialPortService.PortsChanged -= this.OnSerialPortService_PortsChanged;
+            SerialPortService.CleanUp();
+            Logger.LogUpdated -= this.OnLogger_LogUpdated;
+
+            foreach (var subscription in new[] { this._brokerFramedSub, this._brokerParseSub, this._brokerTraceSub, this._dumpFlashComprehensiveSub, this._dumpFlashSummarySub, this._factoryResetBrokerSub })
+            {
+                try { subscription?.Dispose(); } catch { }
+            }
+
+            BrokerDiagnosticsRecorder.Stop();
+
+            if (this._controller != null && this._controller.Connected)
+            {
+                this._controller.SendCommand(SerialCommand.SendUpdates, false, new byte[] { 0 });
+                this._controller.Disconnect();
+            }
+
+            try { this._config.WriteElement<bool>("AutoConnect", this.AutoConnect, true, this.GetType()); } catch { }
         }
 
         private void LoadConfiguration()

@@ -220,5 +220,46 @@ namespace RensaTo.Tests
                 Assert.Equal("log: 0 bytes, 0 logs", text.ToString().Trim());
             }
         }
+
+        [Fact]
+        public void EraseCompletionsReachTheBrokerAsFramedEvents()
+        {
+            using (var link = new DeviceLink())
+            {
+                var commands = new List<int>();
+                using (MessageBroker.Instance.Subscribe(evt => { lock (commands) commands.Add(Convert.ToInt32(evt.Data["Command"])); },
+                    evt => evt.Type == SystemEventType.InBand_Framed && evt.Data != null && evt.Data.ContainsKey("Command")))
+                {
+                    Assert.True(link.Connect());
+
+                    link.Controller.SendCommand(SerialCommand.EraseEEPROM, false, null);
+                    link.Controller.SendCommand(SerialCommand.EraseLog, false, null);
+
+                    WaitFor(() => { lock (commands) return commands.Contains((int)SerialCommand.EraseEEPROMComplete) && commands.Contains((int)SerialCommand.EraseComplete); });
+                }
+            }
+        }
+
+        [Fact]
+        public void DumpFlashFramesCarryTheFlashBytes()
+        {
+            using (var link = new DeviceLink())
+            {
+                byte[] log = new LogRecords().LogStart(3).Entry(100, 7f).Entry(200, 8f).ToArray();
+                link.Device.Log.AddRange(log);
+                var dumped = new List<byte>();
+                using (MessageBroker.Instance.Subscribe(evt => { lock (dumped) dumped.AddRange((byte[])evt.Data["PayloadBytes"]); },
+                    evt => evt.Type == SystemEventType.InBand_Framed && evt.Data != null && evt.Data.ContainsKey("PayloadBytes")
+                        && Convert.ToInt32(evt.Data["Command"]) == (int)SerialCommand.DumpFlash))
+                {
+                    Assert.True(link.Connect());
+
+                    link.Controller.SendCommand(SerialCommand.DumpFlash, true);
+
+                    WaitFor(() => { lock (dumped) return dumped.Count == log.Length; });
+                    Assert.Equal(log, dumped);
+                }
+            }
+        }
     }
 }

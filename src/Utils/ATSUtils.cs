@@ -286,11 +286,13 @@ namespace RensaTo.Utils
         }
 
         /// <summary>
-        /// The descriptions of every error flag set, one per line.
+        /// The descriptions of every error flag set, one per line; "No Errors" when none is.
         /// </summary>
         public static string BuildErrorString(ErrorTypeFlags errors)
         {
-            var set = Enum.GetValues(typeof(ErrorTypeFlags)).Cast<ErrorTypeFlags>().Where(f => f != 0 && (errors & f) == f);
+            var set = Enum.GetValues(typeof(ErrorTypeFlags)).Cast<ErrorTypeFlags>().Where(f => f != 0 && (errors & f) == f).ToList();
+            if (set.Count == 0)
+                return Enum<ErrorTypeFlags>.GetEnumDescription(ErrorTypeFlags.None);
             return string.Join(Environment.NewLine, set.Select(Enum<ErrorTypeFlags>.GetEnumDescription));
         }
     }

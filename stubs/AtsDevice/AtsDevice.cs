@@ -274,9 +274,6 @@ namespace RensaTo.Stubs
                     _servoPositions.TryGetValue(args[0], out uint position);
                     Reply(command, new[] { args[0] }.Concat(BitConverter.GetBytes(position)).ToArray());
                     break;
-                case SerialCommand.GetConfigSize:
-                    Reply(command, BitConverter.GetBytes((ushort)SystemConfigSize));
-                    break;
                 case SerialCommand.SendUpdates:
                     _updates?.Dispose();
                     _updates = args[0] == 1 ? new Timer(_ => SendOrientation(), null, 0, 20) : null;
@@ -315,8 +312,11 @@ namespace RensaTo.Stubs
                     Reply(command);
                     break;
                 case SerialCommand.FlashDiagnostic:
+                    // The test erases the log; its steps are reported as verbose text lines.
+                    lock (Log)
+                        Log.Clear();
                     foreach (string step in new[] { "Flash cleanup", "Flash erase start", "Flash erase complete", "Flash write", "Flash diagnostic result: PASS" })
-                        Reply(command, Encoding.ASCII.GetBytes(step));
+                        Write(Encoding.ASCII.GetBytes(":: " + step + "\r\n"));
                     break;
                 case SerialCommand.DumpFlash:
                     byte[] flash;
