@@ -390,9 +390,11 @@ public class SerialCommunication : SerialPort, ICommunication
         int memoryIn = 0;
         try
         {
-            // A single Read may return fewer than 4 bytes, so the header is read until complete.
-            while (memoryIn < 4)
-                memoryIn += Read(sizeMemory, memoryIn, 4 - memoryIn);
+            // A single Read may return fewer than 4 bytes, so the header is read until complete
+            // or the stream ends.
+            int headerRead;
+            while (memoryIn < 4 && (headerRead = Read(sizeMemory, memoryIn, 4 - memoryIn)) > 0)
+                memoryIn += headerRead;
         }
         catch (TimeoutException)
         {
