@@ -929,10 +929,6 @@ namespace RensaTo
         private void OnMenuItemAbout_Click(object sender, RoutedEventArgs e)
         {
             string text = "RensaTo " + GuiUtils.GetApplicationVersion();
-            if (_controller != null && _controller.Connected && _vitalConfig != null)
-            {
-                text += $"\nDevice firmware {_vitalConfig.SwVersionMajor}.{_vitalConfig.SwVersionMinor}.{_vitalConfig.SwVersionBuildNumber}, hardware {_vitalConfig.HwVersionMajor}.{_vitalConfig.HwVersionMinor}";
-            }
             _ = MessageBox.Show(this, text, "About", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -940,6 +936,7 @@ namespace RensaTo
         {
             if (_controller.Connected)
             {
+                _controller.SendCommand(SerialCommand.SendUpdates, false, new byte[] { 0 });
                 _controller.Disconnect();
                 return;
             }
@@ -957,12 +954,6 @@ namespace RensaTo
         {
             AutoConnect = CheckBoxAutoConnect.IsChecked == true;
             try { _config.WriteElement<bool>("AutoConnect", AutoConnect, true, GetType()); } catch { }
-
-            // Turned on while disconnected: scan the present ports as at start-up.
-            if (AutoConnect && _controller != null && !_controller.Connected)
-            {
-                OnSerialPortService_PortsChanged(null, new PortsChangedArgs(EventType.Insertion, SerialPortService.GetAvailableSerialPorts()));
-            }
         }
 
         private void OnComboBoxState_SelectionChanged(object sender, SelectionChangedEventArgs e)

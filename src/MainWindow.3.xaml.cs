@@ -1074,7 +1074,7 @@ namespace RensaTo
                         {
                             try
                             {
-                                await StartConnectAsync(s).ConfigureAwait(false);
+                                await StartConnectAsync(s, timeoutMs: System.Threading.Timeout.Infinite).ConfigureAwait(false);
                                 // stop once a connection has been established
                                 if (_controller != null && _controller.Connected)
                                 {

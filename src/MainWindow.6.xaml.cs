@@ -282,7 +282,9 @@ namespace RensaTo
                                         byte stateValue = buff[1];
                                         Dispatcher.BeginInvoke(new Action(() =>
                                         {
-                                            ComboBoxState.SelectedItem = Utils.Enum<SystemState>.GetEnumDescription((SystemState)stateValue);
+                                            _ignoreUI = true;
+                                            try { ComboBoxState.SelectedItem = Utils.Enum<SystemState>.GetEnumDescription((SystemState)stateValue); }
+                                            finally { _ignoreUI = false; }
                                         }));
                                     }
                                     anySuccess = true;

@@ -232,8 +232,8 @@ namespace RensaTo
             this._renderTimer = new System.Timers.Timer(1000.0 / 60.0);
             this._renderTimer.Elapsed += this.OnRenderTimer_Elapsed;
 
-            // The controller's events and the Comm progress event are hooked before any port scan,
-            // so a connection started by the scan below is not missed.
+            // The controller's events are hooked before any port scan, so a connection started by
+            // the scan below is not missed; the Comm progress event is hooked on connect.
             this._controller = new SerialController { DebugMode = this.ShowDebug };
             this._controller.DeviceConnected += this.OnController_DeviceConnected;
             this._controller.DeviceDisconnected += this.OnController_DeviceDisconnected;

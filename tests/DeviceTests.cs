@@ -45,6 +45,17 @@ namespace RensaTo.Tests
                 Assert.True(link.Controller.Connected);
                 Assert.True(link.Device.Connected);
 
+                // Updates on as after connect, then off and Disconnect as the Connect button does.
+                for (int i = 0; i < 2; i++)
+                {
+                    link.Controller.SendCommand(SerialCommand.SendUpdates, false, new byte[] { 1 });
+                    Thread.Sleep(200);
+                    link.Controller.SendCommand(SerialCommand.SendUpdates, false, new byte[] { 0 });
+                    link.Controller.Disconnect();
+                    Assert.True(link.Connect());
+                }
+
+                disconnected.Reset();
                 link.Unplug();
                 Assert.True(disconnected.Wait(5000));
                 Assert.False(link.Controller.Connected);
@@ -143,6 +154,21 @@ namespace RensaTo.Tests
                 reply = Ask(link, SerialCommand.State, false, new byte[] { 3 });
                 Assert.Equal(Constants.ErrorChar, (char)reply[0]);
                 Assert.Equal(ErrorCode.IllegalStateChange, (ErrorCode)reply[2]);
+
+                // The same reply twice, further apart than the adapter's dedupe window, shows twice.
+                BrokerParseAdapter.Initialize();
+                var shown = new List<string>();
+                using (MessageBroker.Instance.Subscribe(evt =>
+                {
+                    if (evt.Type == SystemEventType.InBand_ParseMessage && evt.Data != null && evt.Data.TryGetValue("Command", out var c) && Convert.ToInt32(c) == (int)SerialCommand.State)
+                        lock (shown) shown.Add(evt.RawText);
+                }, filter: null))
+                {
+                    Ask(link, SerialCommand.State);
+                    Thread.Sleep(200);
+                    Ask(link, SerialCommand.State);
+                    WaitFor(() => { lock (shown) return shown.Count == 2; });
+                }
             }
         }
 

@@ -218,7 +218,8 @@ namespace RensaTo.Utils
                 {
                     lock (_dedupeLock)
                     {
-                        if (!string.IsNullOrEmpty(fingerprint) && _recentFingerprintTimestamps.ContainsKey(fingerprint))
+                        if (!string.IsNullOrEmpty(fingerprint) && _recentFingerprintTimestamps.TryGetValue(fingerprint, out var seen)
+                            && (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond - seen) <= DedupeTtlMs)
                         {
                             return; // skip duplicates for worker echoes
                         }

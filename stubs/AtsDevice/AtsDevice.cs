@@ -67,11 +67,6 @@ namespace RensaTo.Stubs
         /// </summary>
         public bool Connected { get; private set; }
 
-        public int Restarts { get; private set; }
-        public int Shutdowns { get; private set; }
-        public bool InBootloader { get; private set; }
-        public int ZeroTimeCount { get; private set; }
-
         public AtsDevice(string portName)
         {
             _port = new SerialPort(portName, 115200) { ReadTimeout = -1 };
@@ -206,9 +201,12 @@ namespace RensaTo.Stubs
             switch (command)
             {
                 case SerialCommand.WhoAmI:
-                    _token = new byte[4];
-                    for (int i = 0; i < 4; i++)
-                        _token[i] = (byte)_random.Next(0x60, 0x80);
+                    if (_token == null)
+                    {
+                        _token = new byte[4];
+                        for (int i = 0; i < 4; i++)
+                            _token[i] = (byte)_random.Next(0x60, 0x80);
+                    }
                     Connected = false;
                     Reply(command, _token);
                     break;
@@ -293,22 +291,18 @@ namespace RensaTo.Stubs
                     Reply(SerialCommand.EraseEEPROMComplete);
                     break;
                 case SerialCommand.Restart:
-                    Restarts++;
                     Reply(SerialCommand.Information, Encoding.ASCII.GetBytes(InfoCode.Restarting.ToString()));
                     break;
                 case SerialCommand.Shutdown:
-                    Shutdowns++;
                     Reply(command);
                     break;
                 case SerialCommand.Bootloader:
-                    InBootloader = Encoding.ASCII.GetString(args) == "BOOT";
-                    if (InBootloader)
+                    if (Encoding.ASCII.GetString(args) == "BOOT")
                         Reply(command);
                     else
                         ReplyError(command, ErrorCode.InvalidArgument);
                     break;
                 case SerialCommand.UISetZeroTime:
-                    ZeroTimeCount++;
                     Reply(command);
                     break;
                 case SerialCommand.FlashDiagnostic:
