@@ -51,6 +51,7 @@ namespace RensaTo.Tests
 
             Assert.Equal(12, config.SafetyAltitude);
             Assert.Equal(250, config.IOChannels[4].TriggerDelay);
+            Assert.Equal((byte)SystemState.Armed, config.IOChannels[4].TriggerState);
             Assert.Equal("Default Configuration", GuiUtils.GetSanitizedCharArrayValue(config.FriendlyName));
             File.Delete(path);
         }

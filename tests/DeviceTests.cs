@@ -141,6 +141,31 @@ namespace RensaTo.Tests
         }
 
         [Fact]
+        public void DeviceSetupOpeningReadsTheConfiguration()
+        {
+            using (var link = new DeviceLink())
+            {
+                SystemConfiguration config = ATSUtils.GetDefaultSystemConfiguration();
+                config.SafetyAltitude = 17;
+                link.Device.Config = ATSUtils.ConfigurationAsByteArray(config);
+                Assert.True(link.Connect());
+                int size = Marshal.SizeOf(typeof(SystemConfiguration));
+
+                // As CalibrationWizard.PrepareController: State 6 unanswered, then the Config query.
+                for (int i = 0; i < 3; i++)
+                {
+                    link.Controller.SendCommand(SerialCommand.State, false, new byte[] { 6 });
+                    byte[] reply = new byte[512];
+                    Assert.True(link.Controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.Config, Query = true, Timeout = 500 }, ref reply));
+                    Assert.Equal((byte)SerialCommand.Config, reply[0]);
+                    byte[] record = reply.Skip(5).Take(size).ToArray();
+                    Assert.Equal(BitConverter.ToUInt32(reply, 1), ATSUtils.CRC32(record, size));
+                    Assert.Equal(17, ATSUtils.ByteArrayAsConfiguration(record).SafetyAltitude);
+                }
+            }
+        }
+
+        [Fact]
         public void StateIsChangedAndAnIllegalOneRefused()
         {
             using (var link = new DeviceLink())

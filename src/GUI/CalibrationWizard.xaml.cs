@@ -109,6 +109,17 @@ namespace RensaTo.GUI
                 MessageBox.Show(this, "Please fix errors before continuing.", "Errors in Page", MessageBoxButton.OK);
                 return false;
             }
+
+            // A configuration loaded on this page is shown by the pages that read it when built.
+            var general = (GeneralSettingsPage)CurrentPage;
+            if (general.ConfigurationLoaded)
+            {
+                ChannelSettingsGroup[] channels = ((ChannelSettingsPage)_pages[1]).ChannelSettings;
+                for (int i = 0; i < channels.Length; i++)
+                    channels[i].InitUI(_sysConfig.IOChannels[i]);
+                ((FailureSettingsPage)_pages[2]).InitUI();
+                general.ConfigurationLoaded = false;
+            }
             return true;
         }
 

@@ -43,6 +43,26 @@ namespace RensaTo.GUI
             // This keeps the same wrapper instance the wizard and other pages hold, so edits here
             // are seen by the finish page.
             _sysConfig = config;
+            _controls = new List<Control>()
+            {
+                TextBoxPitchRollRate,
+                TextBoxPitchRollRotation,
+                TextBoxYawRate,
+                TextBoxYawRotation,
+                TextBoxEstimationTolerance,
+                TextBoxFreeFallThreshold,
+                TextBoxFreeFallTime,
+                TextBoxFreeFallReset,
+                TextBoxYawTolerance
+            };
+            InitUI();
+        }
+
+        /// <summary>
+        /// Shows the shared configuration's failure settings, as the page does when it is built.
+        /// </summary>
+        public void InitUI()
+        {
             // Load initial values from system configuration, if provided
             if (_sysConfig.HasInitialValues)
             {
@@ -59,18 +79,6 @@ namespace RensaTo.GUI
                 TextBoxYawTolerance.Text = _sysConfig.TriggerConfig[0].yawAxisTolerance.ToString("F1");
             }
 
-            _controls = new List<Control>()
-            {
-                TextBoxPitchRollRate,
-                TextBoxPitchRollRotation,
-                TextBoxYawRate,
-                TextBoxYawRotation,
-                TextBoxEstimationTolerance,
-                TextBoxFreeFallThreshold,
-                TextBoxFreeFallTime,
-                TextBoxFreeFallReset,
-                TextBoxYawTolerance
-            };
             // If we started with good values, set them as "True" for valid checks
             foreach (var control in _controls)
                 control.Tag = _sysConfig.HasInitialValues;

@@ -53,6 +53,17 @@ namespace RensaTo.GUI
                 TextBoxPrimaryZ,
                 TextBoxSafetyAltitude
             };
+            InitUI();
+        }
+
+        /// <summary>
+        /// True once Load Configuration has put a file's settings into the shared configuration;
+        /// the wizard then refreshes the pages that read it when they were built.
+        /// </summary>
+        public bool ConfigurationLoaded { get; set; }
+
+        private void InitUI()
+        {
             // A control's Tag holds true once its field has a value, and Controls exposes those
             // tags. With initial values every box is filled from config and marked set.
             if (_sysConfig.HasInitialValues)
@@ -353,9 +364,20 @@ namespace RensaTo.GUI
             _sysConfig.LatchAltitudeSafety = (bool)CheckBoxLatchArmed.IsChecked;
         }
 
+        /// <summary>
+        /// Opens a file written by the finish page's Save to File into the shared configuration
+        /// and shows it. A cancelled dialog or a file that does not load changes nothing.
+        /// </summary>
         private void ButtonLoadConfiguration_Click(object sender, RoutedEventArgs e)
         {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "XML Files|*.xml" };
+            SystemConfigWrapper loaded = dlg.ShowDialog() == true ? SystemConfigWrapper.Load(dlg.FileName) : null;
+            if (loaded == null)
+                return;
 
+            _sysConfig.MergeConfiguration(loaded);
+            InitUI();
+            ConfigurationLoaded = true;
         }
     }
 }

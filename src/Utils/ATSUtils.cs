@@ -140,8 +140,7 @@ namespace RensaTo.Utils
                     TriggerState = (byte)SystemState.Armed,
                     PWMHold = 1000,
                     PWMTrigger = 2000,
-                    PWMTolerance = 20,
-                    Channel = (byte)(i + 1)
+                    PWMTolerance = 20
                 };
             }
             for (int i = 0; i < config.TriggerConfig.Length; i++)

@@ -220,7 +220,9 @@ namespace RensaTo.Stubs
                 case SerialCommand.State:
                     if (!query)
                     {
-                        if (!Enum.IsDefined(typeof(SystemState), (int)args[0]))
+                        // 6 (Safety and Armed) is the state the Device Setup wizard sets before it
+                        // reads the configuration.
+                        if (!Enum.IsDefined(typeof(SystemState), (int)args[0]) && args[0] != (byte)(SystemState.Safety | SystemState.Armed))
                         {
                             ReplyError(command, ErrorCode.IllegalStateChange);
                             break;

@@ -376,6 +376,7 @@ namespace RensaTo.Interface.ATS
                 IOChannels[i].TriggerDelay = other.IOChannels[i].TriggerDelay;
                 IOChannels[i].TriggerLevelHigh = other.IOChannels[i].TriggerLevelHigh;
                 IOChannels[i].TriggerType = other.IOChannels[i].TriggerType;
+                IOChannels[i].TriggerState = other.IOChannels[i].TriggerState;
 		IOChannels[i].TriggerMode = other.IOChannels[i].TriggerMode;
             }
 
