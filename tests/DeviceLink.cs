@@ -45,9 +45,11 @@ namespace RensaTo.Tests
 
         public void Dispose()
         {
+            // Unplugged first, so both ends' read threads end on the hang-up while their ports
+            // are still open.
+            Unplug();
             try { Controller.Disconnect(); } catch { }
             Device.Dispose();
-            Unplug();
             try { Directory.Delete(_folder, true); } catch { }
         }
     }
