@@ -84,6 +84,15 @@ namespace RensaTo
                 return;
             }
 
+            // The last event comes once the payload is read, before the controller has written it
+            // to the .log and closed the file; the hand-off below waits for that off this thread.
+            if (e.ProgressPercent >= UiDiagnosticFlushIntervalMs && _controller.IsWritingToFile)
+            {
+                Task.Run(async () => { while (_controller.IsWritingToFile) await Task.Delay(50); })
+                    .ContinueWith(t => OnController_LogDumpProgress(sender, e));
+                return;
+            }
+
             if(_logDumpProgress != null) 
             {
                 if (_logDumpProgress.Visibility != Visibility.Visible)

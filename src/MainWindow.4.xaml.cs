@@ -261,7 +261,15 @@ namespace RensaTo
             if (dialog.ShowDialog(this) != true)
                 return;
 
-            // The raw dump goes to the chosen .log; the progress handler parses it at 100%.
+            // A .log being replaced takes the .csv parsed from it along, so the new dump is parsed
+            // rather than the old .csv offered.
+            if (File.Exists(dialog.FileName))
+            {
+                try { File.Delete(Path.ChangeExtension(dialog.FileName, ".csv")); }
+                catch (Exception ex) { Utils.Logger.LogHigh($"Failed to remove the old parsed CSV: {ex.Message}"); }
+            }
+
+            // The raw dump goes to the chosen .log; the progress handler parses it once it is written.
             _controller.SetLogFileName(dialog.FileName);
             _pendingDumpLogFile = dialog.FileName;
             _controller.SendCommand(SerialCommand.LogData, false, null);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using RensaTo.Interface.ATS;
 using RensaTo.Utils;
 using Xunit;
 
@@ -45,18 +46,25 @@ namespace RensaTo.Tests
         }
 
         [Fact]
-        public void EntrySizeFromOneFileDoesNotCarryIntoTheNext()
+        public void EntrySizeAndConfigurationFromOneFileDoNotCarryIntoTheNext()
         {
             var parser = new LogParser();
-            byte[] wide = new LogRecords().LogStart(1).Tag("LZ", 77).Entry(100, 1f, 77).Entry(200, 2f, 77).ToArray();
-            byte[] standard = new LogRecords().LogStart(2).Entry(100, 1f).Entry(200, 2f).Entry(300, 3f).ToArray();
+            SystemConfiguration config = ATSUtils.GetDefaultSystemConfiguration();
+            config.TriggerConfig[0].tumbleEnable = false;
+            config.TriggerConfig[0].absoluteAngleEnable = true;
+            config.TriggerConfig[0].altFallTime = 2.5f;
+            byte[] wide = new LogRecords().LogStart(1).Tag("CC", ATSUtils.ConfigurationAsByteArray(config)).Tag("LZ", 77)
+                .Entry(100, 1f, 77).Entry(200, 2f, 77).Tag("FM", 0).ToArray();
+            byte[] standard = new LogRecords().LogStart(2).Entry(100, 1f).Entry(200, 2f).Entry(300, 3f).Tag("FM", 0).ToArray();
 
             string[] first = ParseToCsv(parser, wide);
             string[] second = ParseToCsv(parser, standard);
 
-            Assert.Equal(2, first.Count(l => l.Contains("Ext. Voltage,3.30,V")));
-            Assert.Equal(3, second.Count(l => l.Contains(",State,")));
+            Assert.Equal(2, first.Count(l => l.Contains("Ext. Voltage,3.30,V") && l.Contains("Altitude Change over 2.5sec")));
+            Assert.Contains(first, l => l.EndsWith("Enabled Motion Algorithm,Absolute Angle Detection"));
+            Assert.Equal(3, second.Count(l => l.Contains(",State,") && l.Contains("Altitude Change over 0.0sec")));
             Assert.DoesNotContain(second, l => l.Contains("Ext. Voltage"));
+            Assert.Contains(second, l => l.EndsWith("Enabled Motion Algorithm,None"));
         }
     }
 }

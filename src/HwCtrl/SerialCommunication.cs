@@ -472,8 +472,9 @@ public class SerialCommunication : SerialPort, ICommunication
                 int remaining = logDataSize - totalBytesRead;
                 int toRead = Math.Min(remaining, MaxLogReadSize);
                 // Limiting the read to BytesToRead keeps Read from waiting for bytes that have not
-                // arrived; when nothing is available the loop spins without sleeping.
-                if (BytesToRead < toRead) toRead = BytesToRead;
+                // arrived; when nothing is available the loop spins without sleeping. It is read
+                // once, so bytes arriving meanwhile never stretch the read past the log.
+                toRead = Math.Min(toRead, BytesToRead);
 
                 // Attempt read and translate TimeoutException into benign retry
                 // behavior unless the download has stalled for too long.

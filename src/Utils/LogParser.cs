@@ -64,8 +64,10 @@ namespace RensaTo.Utils
         {
             // Clear replaces the builder instead of emptying it, so a string already handed out by
             // ToString is unaffected. The entry size, flight-mode flag and primary axis go back to
-            // their defaults, so a new file does not inherit them from the last parse.
+            // their defaults and the configuration is emptied, so a new file does not inherit them
+            // from the last parse.
             _logBuilder = new StringBuilder();
+            _currentConfiguration = new SystemConfigWrapper();
             _logBuffer = null;
             _standardLogEntrySize = Constants.DefaultStandardLogEntrySize;
             _writeFlightMode = false;
