@@ -870,53 +870,41 @@ namespace RensaTo
 
         private void OnMenuItemRestartSATS_Click(object sender, RoutedEventArgs e)
         {
-            // Commands are refused while there is no connected controller.
-            if (_controller == null || !_controller.Connected)
-            {
-                _ = MessageBox.Show(this, "Device not connected.", "Restart SATS", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            // Only an explicit Yes sends the restart.
-            var result = MessageBox.Show(this, "This will restart the SATS device. Be sure to save your configuration before continuing. Continue?", "Restart SATS", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-            if (result == MessageBoxResult.Yes)
-            {
-                try
-                {
-                    // Fire-and-forget: device will drop connection during restart.
-                    _controller.SendCommand(SerialCommand.Restart, false);
-                    // No response is awaited, because the device drops the link while restarting.
-                    Logger.LogMedium("Sent Restart command to device.");
-                }
-                catch (Exception ex)
-                {
-                    Logger.LogError($"Failed to send Restart command: {ex.Message}");
-                    _ = MessageBox.Show(this, "Failed to send Restart command.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-            }
+            SendPowerCommand(SerialCommand.Restart, "Restart SATS", "restart the SATS device");
         }
 
         private void OnMenuItemShutdownSATS_Click(object sender, RoutedEventArgs e)
         {
+            SendPowerCommand(SerialCommand.Shutdown, "Shutdown SATS", "shut the SATS device down");
+        }
+
+        /// <summary>
+        /// Restart and Shutdown: asks first, then sends the command without awaiting a reply.
+        /// </summary>
+        private void SendPowerCommand(SerialCommand command, string title, string action)
+        {
+            // Commands are refused while there is no connected controller.
             if (_controller == null || !_controller.Connected)
             {
-                _ = MessageBox.Show(this, "Device not connected.", "Shutdown SATS", MessageBoxButton.OK, MessageBoxImage.Warning);
+                _ = MessageBox.Show(this, "Device not connected.", title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            var result = MessageBox.Show(this, "This will shut the SATS device down. Be sure to save your configuration before continuing. Continue?", "Shutdown SATS", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            // Only an explicit Yes sends the command.
+            var result = MessageBox.Show(this, $"This will {action}. Be sure to save your configuration before continuing. Continue?", title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (result == MessageBoxResult.Yes)
             {
                 try
                 {
-                    // Fire-and-forget: the device drops the link while shutting down.
-                    _controller.SendCommand(SerialCommand.Shutdown, false);
-                    Logger.LogMedium("Sent Shutdown command to device.");
+                    // Fire-and-forget: device will drop connection during restart or shutdown.
+                    _controller.SendCommand(command, false);
+                    // No response is awaited, because the device drops the link.
+                    Logger.LogMedium($"Sent {command} command to device.");
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogError($"Failed to send Shutdown command: {ex.Message}");
-                    _ = MessageBox.Show(this, "Failed to send Shutdown command.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Logger.LogError($"Failed to send {command} command: {ex.Message}");
+                    _ = MessageBox.Show(this, $"Failed to send {command} command.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
