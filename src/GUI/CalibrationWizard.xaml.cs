@@ -114,9 +114,7 @@ namespace RensaTo.GUI
             var general = (GeneralSettingsPage)CurrentPage;
             if (general.ConfigurationLoaded)
             {
-                ChannelSettingsGroup[] channels = ((ChannelSettingsPage)_pages[1]).ChannelSettings;
-                for (int i = 0; i < channels.Length; i++)
-                    channels[i].InitUI(_sysConfig.IOChannels[i]);
+                ((ChannelSettingsPage)_pages[1]).InitUI();
                 ((FailureSettingsPage)_pages[2]).InitUI();
                 general.ConfigurationLoaded = false;
             }

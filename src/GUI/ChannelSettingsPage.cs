@@ -17,6 +17,20 @@ namespace RensaTo.GUI {
             // Every group needs the controller for Acquire and the servo-position writes.
             foreach (ChannelSettingsGroup settings in ChannelSettings)
                 settings.Controller = controller;
+            InitUI();
+
+            //Get all the controls of each channel group
+            this._controls = new List<Control>();
+            for (int i = 0; i < ChannelSettings.Length; i++) {
+                // Controls are gathered group by group, in the same order as ChannelSettings.
+                this._controls.AddRange(ChannelSettings[i].Controls);
+            }
+        }
+
+        /// <summary>
+        /// Shows the shared configuration's channels, as the page does when it is built.
+        /// </summary>
+        public void InitUI() {
             if (_sysConfig.HasInitialValues) { //Populate fields from the initial values of the settings
                 //Initialize each setting page
                 for (int i = 0; i < ChannelSettings.Length; i++) {
@@ -29,13 +43,6 @@ namespace RensaTo.GUI {
                 foreach (ChannelSettingsGroup settings in ChannelSettings) {
                     settings.ValidateAll();
                 }
-            }
-
-            //Get all the controls of each channel group
-            this._controls = new List<Control>();
-            for (int i = 0; i < ChannelSettings.Length; i++) {
-                // Controls are gathered group by group, in the same order as ChannelSettings.
-                this._controls.AddRange(ChannelSettings[i].Controls);
             }
         }
 
