@@ -311,6 +311,7 @@ namespace RensaTo.GUI
             TriggerLevelHigh = TriggerLevelHigh,
             Channel = Channel,
             TriggerDelay = TriggerDelay,
+            TriggerState = (byte)TriggerState,
             TriggerMode = (byte)TriggerMode
         };
 
@@ -549,7 +550,8 @@ namespace RensaTo.GUI
 
         private void UpdateChannelUI()
         {
-            UpdateUIOnChannelType(ChannelType, ComboBoxChannelType.SelectedItem != null);
+            // Item 0 is "Not Assigned"; no selection (-1) is unassigned too.
+            UpdateUIOnChannelType(ChannelType, ComboBoxChannelType.SelectedIndex > 0);
             UpdateValidationStatusInUI();
         }
 

@@ -62,6 +62,12 @@ namespace RensaTo.GUI
             InitializeComponent();
             _timeoutTracker = new System.Timers.Timer();
             _timeoutTracker.Elapsed += TimeoutTracker_Elapsed;
+            // Closing or hiding the window ends the operation it tracks, so its timeout stops too.
+            IsVisibleChanged += (sender, e) =>
+            {
+                if (!IsVisible)
+                    _timeoutTracker.Enabled = false;
+            };
         }
 
         public void Show(string title, string progressMessage, Point location, 

@@ -15,7 +15,7 @@ namespace RensaTo.GUI.Converters
             CultureInfo culture)
         {
             //Returns visible if value is same as parameter
-            return value.Equals(parameter) ? Visibility.Visible : Visibility.Hidden;
+            return Equals(value, parameter) ? Visibility.Visible : Visibility.Hidden;
         }
 
         /// <summary>
