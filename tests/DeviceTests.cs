@@ -26,9 +26,9 @@ namespace RensaTo.Tests
             return response;
         }
 
-        private static void WaitFor(Func<bool> condition)
+        private static void WaitFor(Func<bool> condition, int tries = 100)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < tries && !condition(); i++)
                 Thread.Sleep(50);
             Assert.True(condition());
         }
@@ -60,6 +60,82 @@ namespace RensaTo.Tests
                 Assert.True(disconnected.Wait(5000));
                 Assert.False(link.Controller.Connected);
             }
+        }
+
+        [Fact]
+        public void ConnectToAnotherPortMovesTheOpenLink()
+        {
+            using (var first = new DeviceLink())
+            using (var second = new DeviceLink())
+            {
+                Assert.True(first.Connect());
+
+                // The same transport, still open on the first port, opens the second.
+                Assert.True(first.Controller.Connect(second.AppPort));
+                Assert.True(first.Controller.Connected);
+                Assert.True(second.Device.Connected);
+                Ask(first, SerialCommand.State);
+            }
+        }
+
+        [Fact]
+        public void RetriedHandshakeTakesTheFreshToken()
+        {
+            var link = new ScriptedLink();
+            var controller = new ScriptedController(link);
+            byte[] token = { 1, 2, 3, 4 };
+            bool acknowledges = false;
+            link.Answer = frame =>
+            {
+                if (frame[1] == (byte)SerialCommand.WhoAmI)
+                    return new byte[] { (byte)SerialCommand.WhoAmI }.Concat(token).ToArray();
+                if (frame[1] == (byte)SerialCommand.InitiateConnection && acknowledges && frame.Skip(2).Take(4).SequenceEqual(token))
+                    return new byte[] { (byte)SerialCommand.InitiateConnection, 1 };
+                return null;
+            };
+
+            // The first handshake gets its WhoAmI reply but no acknowledgement.
+            Assert.False(controller.Connect("scripted"));
+
+            // The device restarted meanwhile and hands out a new token.
+            token = new byte[] { 5, 6, 7, 8 };
+            acknowledges = true;
+            Assert.True(controller.Connect("scripted"));
+        }
+
+        /// <summary>
+        /// A transport answered by the test: each written frame gets the reply Answer gives, a few
+        /// milliseconds later from another thread, as the serial reader delivers it.
+        /// </summary>
+        private sealed class ScriptedLink : ICommunication
+        {
+            public Func<byte[], byte[]> Answer;
+            public int DeviceMaxReadSize => 256;
+            public string PortName { get; private set; }
+            public bool Connect(string portName) { PortName = portName; return true; }
+            public void Disconnect() { }
+            public void Write(string text) { }
+
+            public void Write(byte[] buffer, int offset, int count)
+            {
+                byte[] reply = Answer(buffer.Skip(offset).Take(count).ToArray());
+                if (reply != null)
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        Thread.Sleep(10);
+                        MessageReceived?.Invoke(this, new SerialMessageEventArgs(reply, reply.Length));
+                    });
+            }
+
+            public event EventHandler<SerialMessageEventArgs> MessageReceived;
+            public event EventHandler<LogProgressEventArgs> LogDumpProgress;
+            public event EventHandler<RawSerialDataEventArgs> RawDataReceived;
+            public event EventHandler ConnectionLost;
+        }
+
+        private sealed class ScriptedController : RensaTo.HwCtrl.BaseController
+        {
+            public ScriptedController(ICommunication link) { Comm = link; }
         }
 
         [Fact]
@@ -236,6 +312,24 @@ namespace RensaTo.Tests
                 string[] csv = File.ReadAllLines(parser.SaveToFile(Path.ChangeExtension(path, ".csv")));
                 Assert.Equal("Log Start,Log #,7", csv[0]);
                 Assert.Equal(2, csv.Count(l => l.Contains(",State,")));
+            }
+        }
+
+        [Fact]
+        public void StalledDumpEndsTheLogRead()
+        {
+            using (var link = new DeviceLink())
+            {
+                link.Device.Log.AddRange(new byte[1000]);
+                link.Device.DumpStallsAfter = 500;
+                Assert.True(link.Connect());
+                var progress = new List<int>();
+                link.Controller.Comm.LogDumpProgress += (s, e) => { lock (progress) progress.Add(e.ProgressPercent); };
+
+                link.Controller.SendCommand(SerialCommand.LogData, false);
+
+                // The read gives up once nothing comes: its last report repeats the 50% reached.
+                WaitFor(() => { lock (progress) return progress.Count(p => p == 50) == 2; }, 200);
             }
         }
 

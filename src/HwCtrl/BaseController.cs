@@ -239,6 +239,7 @@ namespace RensaTo.HwCtrl
                         if (!BrokerOnlyMode)
                         {
                             Comm.RawDataReceived += OnComm_RawDataReceived;
+                            _rawSubscribed = true;
                         }
                     }
                     catch (Exception ex)
@@ -278,6 +279,7 @@ namespace RensaTo.HwCtrl
                     }
                     catch { }
                     _messageHandlerAttached = false;
+                    _rawSubscribed = false;
                     // Only the transport is closed here. The controller's Disconnect is not
                     // called, so DeviceDisconnected is not raised for a failed handshake and Comm
                     // stays allocated for the next attempt.
@@ -304,6 +306,7 @@ namespace RensaTo.HwCtrl
                         try { Comm.ConnectionLost -= OnComm_ConnectionLost; } catch { }
                         try { Comm.RawDataReceived -= OnComm_RawDataReceived; } catch { }
                         _messageHandlerAttached = false;
+                        _rawSubscribed = false;
                     }
                     Comm?.Disconnect();
                 }
@@ -369,6 +372,9 @@ namespace RensaTo.HwCtrl
 
                     case ConnectionState.Unconnected:
                         attempts = 0;
+                        // A frame cached before this handshake, such as a failed attempt's WhoAmI
+                        // reply, must not pass as this handshake's reply.
+                        lock (_latestFramedLock) { _latestFramedLength = 0; }
                         Logger.LogMedium(tid + "Unconnected -> sending WhoAmI");
                         state = ConnectionState.WhoAmI;
                         break;
@@ -625,6 +631,7 @@ namespace RensaTo.HwCtrl
 
                     // detach the connection-lost handler and dispose any IDisposable implementation
                     try { Comm.ConnectionLost -= OnComm_ConnectionLost; } catch { }
+                    try { Comm.RawDataReceived -= OnComm_RawDataReceived; } catch { }
                     try { Comm.Disconnect(); } catch { }
                     try { (Comm as IDisposable)?.Dispose(); } catch { }
                     // Note: do NOT set Comm = null here — the DeviceDisconnected event has not
@@ -644,6 +651,8 @@ namespace RensaTo.HwCtrl
                 // their own subscriptions referencing Controller.Comm.
                 Comm = null;
                 _messageHandlerAttached = false;
+                // The next transport starts without the raw handler.
+                _rawSubscribed = false;
                 try { lock (_latestFramedLock) { _latestFramedLength = 0; } } catch { }
                 // Feeds the reconnect debounce in ConnectInternal.
                 _lastDisconnectTime = DateTime.UtcNow;

@@ -74,8 +74,9 @@ public class SerialCommunication : SerialPort, ICommunication
                 else
                 {
                     // A different port name needs the current port closed first, because PortName
-                    // cannot be changed while the port is open.
-                    try { Close(); } catch { }
+                    // cannot be changed while the port is open. Its read thread is ended with it,
+                    // so that thread cannot close the new port or report it lost.
+                    Disconnect();
                 }
             }
 
@@ -226,7 +227,9 @@ public class SerialCommunication : SerialPort, ICommunication
                     // raised when the port was closed/disposed underneath us
                     Logger.LogMedium($"ReadFromSerial: port closed (InvalidOperationException) — exiting read thread. ({inv.Message})");
                     Logger.LogHigh("Serial Communication : USB Closed");
-                    // Ensure we mark shutdown and attempt to close native stream/port to unblock peer
+                    // Ensure we mark shutdown and attempt to close native stream/port to unblock peer.
+                    // A thread already told to stop was closed by Disconnect: the link is not lost.
+                    bool lost = _runBackgroundThread;
                     _runBackgroundThread = false;
                     try
                     {
@@ -237,7 +240,7 @@ public class SerialCommunication : SerialPort, ICommunication
                         if (IsOpen) { try { Close(); } catch { } }
                     }
                     catch { }
-                    try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { }
+                    if (lost) { try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { } }
                     break;
                 }
                 catch (System.IO.IOException ioRead)
@@ -245,7 +248,9 @@ public class SerialCommunication : SerialPort, ICommunication
                     // I/O problems reading the byte: treat this as an unexpected disconnect and exit cleanly
                     Logger.LogMedium($"ReadFromSerial: I/O closed while reading byte — exiting read thread. ({ioRead.Message})");
                     Logger.LogHigh("Serial Communication : USB Closed");
-                    // Ensure we mark shutdown and attempt to close native stream/port to unblock peer
+                    // Ensure we mark shutdown and attempt to close native stream/port to unblock peer.
+                    // A thread already told to stop was closed by Disconnect: the link is not lost.
+                    bool lost = _runBackgroundThread;
                     _runBackgroundThread = false;
                     try
                     {
@@ -256,7 +261,7 @@ public class SerialCommunication : SerialPort, ICommunication
                         if (IsOpen) { try { Close(); } catch { } }
                     }
                     catch { }
-                    try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { }
+                    if (lost) { try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { } }
                     break;
                 }
                 // Counts every byte read; the value is never read here.
@@ -348,7 +353,9 @@ public class SerialCommunication : SerialPort, ICommunication
         {
             Logger.LogMedium($"ReadFromSerial: I/O closed — exiting read thread. ({ioEx.Message})");
             Logger.LogHigh("Serial Communication : USB Closed");
-            // Ensure we mark shutdown and attempt to close native stream/port to unblock peer
+            // Ensure we mark shutdown and attempt to close native stream/port to unblock peer.
+            // A thread already told to stop was closed by Disconnect: the link is not lost.
+            bool lost = _runBackgroundThread;
             _runBackgroundThread = false;
             try
             {
@@ -359,7 +366,7 @@ public class SerialCommunication : SerialPort, ICommunication
                 if (IsOpen) { try { Close(); } catch { } }
             }
             catch { }
-            try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { }
+            if (lost) { try { ConnectionLost?.Invoke(this, EventArgs.Empty); } catch { } }
             return; // Exit the read thread cleanly for IO-closed conditions
         }
         catch (TimeoutException te)
@@ -461,7 +468,7 @@ public class SerialCommunication : SerialPort, ICommunication
                 // Throttle: only raise update when the integer percent changes
                 if (percent != lastReportedPercent)
                 {
-                    LogDumpProgress?.Invoke(this, new LogProgressEventArgs(percent));
+                    try { LogDumpProgress?.Invoke(this, new LogProgressEventArgs(percent)); } catch { }
                 }
 
                 // Decide how many bytes to attempt to read this loop. Read the
@@ -494,18 +501,18 @@ public class SerialCommunication : SerialPort, ICommunication
                 }
                 catch (TimeoutException)
                 {
-                    // Treat a single short timeout as benign: if overall
-                    // download has stalled for opReadTimeoutMs then abort.
-                    if (sw.ElapsedMilliseconds >= opReadTimeoutMs)
-                    {
-                        Logger.LogHigh($"ReceiveLogData: no progress for {opReadTimeoutMs}ms, aborting read (read {totalBytesRead}/{logDataSize}).");
-                        break;
-                    }
+                    // Treat a single short timeout as benign, as a pass with no bytes available.
                     bytesRead = 0;
                 }
                 if (bytesRead > 0)
                 {
                     sw.Restart();
+                }
+                else if (sw.ElapsedMilliseconds >= opReadTimeoutMs)
+                {
+                    // The overall download has stalled for opReadTimeoutMs: abort.
+                    Logger.LogHigh($"ReceiveLogData: no progress for {opReadTimeoutMs}ms, aborting read (read {totalBytesRead}/{logDataSize}).");
+                    break;
                 }
 
                 // readLen moves the write position forward so each chunk lands right after the

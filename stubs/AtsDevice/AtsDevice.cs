@@ -63,6 +63,12 @@ namespace RensaTo.Stubs
         public List<byte> Log { get; } = new List<byte>();
 
         /// <summary>
+        /// When set, a log dump stops after this many log bytes, as a device that stalls
+        /// mid-transfer: the rest and the dump's end never come.
+        /// </summary>
+        public int? DumpStallsAfter { get; set; }
+
+        /// <summary>
         /// True once a connection was initiated with the token this device handed out.
         /// </summary>
         public bool Connected { get; private set; }
@@ -373,6 +379,12 @@ namespace RensaTo.Stubs
                 log = Log.ToArray();
             var frame = new List<byte> { (byte)Constants.InCommandChar, (byte)SerialCommand.LogData };
             frame.AddRange(BitConverter.GetBytes(log.Length));
+            if (DumpStallsAfter is int sent)
+            {
+                frame.AddRange(log.Take(sent));
+                Write(frame.ToArray());
+                return;
+            }
             frame.AddRange(log);
             frame.AddRange(Encoding.ASCII.GetBytes(Constants.SERIAL_COMMAND_TERMINATOR));
             Write(frame.ToArray());
