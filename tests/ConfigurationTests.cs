@@ -43,7 +43,8 @@ namespace RensaTo.Tests
             wrapper.IOChannels[4].TriggerDelay = 250;
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
 
-            wrapper.Save(path);
+            Assert.True(wrapper.Save(path));
+            Assert.False(wrapper.Save(Path.Combine(path + ".missing", "config.xml")));
             SystemConfigWrapper loaded = SystemConfigWrapper.Load(path);
             var merged = new SystemConfigWrapper();
             merged.MergeConfiguration(loaded);

@@ -89,7 +89,8 @@ namespace RensaTo.GUI
                 if (!filename.Contains(".xml"))
                     filename += ".xml";
 
-                _sysConfig.Save(filename);
+                if (!_sysConfig.Save(filename))
+                    MessageBox.Show("Failed to save the configuration to " + filename + ".", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -685,7 +685,7 @@ namespace RensaTo.Interface.ATS
         /// <summary>
         /// Six channel records are stored inline, one after another.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.LPStruct)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.Struct)]
         public IoChannel[] IOChannels;
         /// <summary>
         /// Four floats, read here as a quaternion-style primary axis.

@@ -458,10 +458,10 @@ namespace RensaTo.Interface.ATS
         }
 
         /// <summary>
-        /// Writes this wrapper as XML to the given path, overwriting any existing file. Every
-        /// exception is swallowed, so callers get no signal that the save failed.
+        /// Writes this wrapper as XML to the given path, overwriting any existing file. Returns
+        /// false when the file could not be written.
         /// </summary>
-        public void Save(string path)
+        public bool Save(string path)
         {
             StreamWriter writer = null;
             try
@@ -477,7 +477,7 @@ namespace RensaTo.Interface.ATS
             }
             catch (Exception)
             {
-                return;
+                return false;
             }
             finally
             {
@@ -485,6 +485,8 @@ namespace RensaTo.Interface.ATS
                 // after a serialization error.
                 writer?.Close();
             }
+
+            return true;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace RensaTo.Interface.ATS
         /// </summary>
         public VitalConfiguration ToStruct()
         {
-            // Copies the offsets field by field, but SerialNumber is shared by reference.
+            // Copies the offsets field by field and SerialNumber into a new array.
             return new VitalConfiguration
             {
                 ConfigVersion = this.ConfigVersion,
@@ -55,7 +55,7 @@ namespace RensaTo.Interface.ATS
                 SwVersionMinor = this.SwVersionMinor,
                 SwVersionBuildNumber = this.SwVersionBuildNumber,
                 DeviceType = this.DeviceType,
-                SerialNumber = this.SerialNumber,
+                SerialNumber = (char[])this.SerialNumber?.Clone(),
                 HwVersionMajor = this.HwVersionMajor,
                 HwVersionMinor = this.HwVersionMinor,
                 IMUConfig = new Adafruit_BNO055_Offsets
