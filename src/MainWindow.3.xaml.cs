@@ -435,9 +435,9 @@ namespace RensaTo
                 {
                     try
                     {
-                        // Takes the text after the first "Changed to". For "State Changed to
-                        // Idle", parts[1] is " Idle", which becomes "Idle".
-                        var parts = text.Split(new[] { "Changed to" }, StringSplitOptions.RemoveEmptyEntries);
+                        // Takes the text after the first "Changed to", in any letter case. For
+                        // "State Changed to Idle", parts[1] is " Idle", which becomes "Idle".
+                        var parts = System.Text.RegularExpressions.Regex.Split(text, "Changed to", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Where(p => p.Length > 0).ToArray();
                         if (parts.Length >= 2)
                         {
                             var stateName = parts[1].Trim();

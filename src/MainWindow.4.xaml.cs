@@ -151,8 +151,9 @@ namespace RensaTo
                     Logger.LogError("TIMEOUT ERASING EEPROM...", "FactoryResetWorker", null, 0);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.LogError($"Factory reset failed: {ex.Message}", "FactoryResetWorker", null, 0);
             }
             finally
             {

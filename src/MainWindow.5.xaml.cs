@@ -269,6 +269,9 @@ namespace RensaTo
                         {
                             Logger.LogHigh($"Firmware update aborted: device state '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(curState)}' prohibits entering bootloader.");
                             Dispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show(this, $"Cannot start firmware update while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(curState)}' state. Set device to Disarmed (or another allowed state) and try again.", "Update Firmware - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning)));
+                            // The device does not reset, so the raw data handler detached above is
+                            // attached again.
+                            Dispatcher.BeginInvoke(new Action(() => EnsureCommSubscriptions(_controller?.Comm)));
                             return;
                         }
 
