@@ -105,7 +105,7 @@ namespace RensaTo.Renderer
         public uint GenTexture(String path)
         {
             uint textureNumer = Gl.GenTexture();
-            Image image;
+            Image image = null;
             Bitmap bitmap = null;
             BitmapData data = null;
 
@@ -139,6 +139,9 @@ namespace RensaTo.Renderer
                 // came earlier.
                 if (data != null)
                     bitmap.UnlockBits(data);
+                // The pixels are uploaded, so the bitmaps and the file are released.
+                bitmap?.Dispose();
+                image?.Dispose();
             }
 
             return textureNumer;
@@ -275,9 +278,9 @@ namespace RensaTo.Renderer
 
             for (int i = 0; i < model.Components.Count; i++)
             {
-                // Distance from the negated camera position to the component position, used as the
-                // sort key.
-                vec3 distVec = Camera.Position * -1 - model.Components[i].Position;
+                // Distance from the camera position to the component position, used as the sort
+                // key.
+                vec3 distVec = Camera.Position - model.Components[i].Position;
                 var len = (float)Math.Sqrt(distVec.x * distVec.x + distVec.y * distVec.y + distVec.z * distVec.z);
                 // Components at the same distance each keep their own entry, so all are drawn.
                 dist.Add(new KeyValuePair<float, int>(len, i));

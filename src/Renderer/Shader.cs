@@ -118,6 +118,8 @@ namespace RensaTo.Renderer
             // attached to the program.
             Gl.DeleteShader(vertexID);
             Gl.DeleteShader(fragmentID);
+            if (geometryFilePath != null)
+                Gl.DeleteShader(geoID);
 
             Logger.LogMedium("Successfully Compiled Shader");
         }
@@ -128,11 +130,11 @@ namespace RensaTo.Renderer
         }
 
         /// <summary>
-        /// The bool is inverted here, so true uploads 0 and false uploads 1.
+        /// True uploads 1 and false uploads 0.
         /// </summary>
         public void SetBool(string name, bool value)
         {
-            Gl.Uniform1(Gl.GetUniformLocation(ID, name), !value ? 1 : 0);
+            Gl.Uniform1(Gl.GetUniformLocation(ID, name), value ? 1 : 0);
         }
 
         /// <summary>
@@ -140,7 +142,8 @@ namespace RensaTo.Renderer
         /// </summary>
         public void SetInt(string name, UInt32 value)
         {
-            Gl.Uniform1(Gl.GetUniformLocation(ID, name), value);
+            // An int or sampler uniform takes the signed upload.
+            Gl.Uniform1(Gl.GetUniformLocation(ID, name), (int)value);
         }
 
         public void SetFloat(string name, float value)
