@@ -109,6 +109,9 @@ namespace RensaTo.Utils
             _logBuilder.AppendLine(string.Format("Terse Logging,{0}", config.EventLoggingOnly));
             _logBuilder.AppendLine(string.Format("Auto-Erase Log,{0}", config.AutoEraseLog));
 
+            // Set again below only when this configuration has a mode-select channel.
+            _writeFlightMode = false;
+
             // The loop always reads six channels, so config.IOChannels must hold at least six
             // entries or the indexer throws. That exception is caught per record in
             // ParseLogBuffer.

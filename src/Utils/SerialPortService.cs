@@ -71,24 +71,26 @@ namespace RensaTo.Utils
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Name, Description, DeviceID FROM Win32_SerialPort"))
                 {
-                    var ports = searcher.Get();
+                    using var ports = searcher.Get();
                    
                     var portList = ports.Count == 0 ? new string[0] : new string[ports.Count];
                     int index = 0;
 
                     foreach (var obj in ports)
                     {
-                        portList[index++] = obj["DeviceID"]?.ToString();
+                        using (obj)
+                            portList[index++] = obj["DeviceID"]?.ToString();
                     }
 
-                    // Direction comes only from the count. When the count is unchanged, the event
-                    // is treated as a removal, and a same-count swap reports only the ports that
-                    // vanished.
+                    // Direction comes from the count. When the count is unchanged, the event is
+                    // treated as a removal, and a same-count swap reports the ports that vanished,
+                    // then the ports that appeared.
                     var eventType = ports.Count > _serialPorts.Length ? EventType.Insertion : EventType.Removal;
 
                     // Set difference between the old and new snapshots. An event from an unrelated
                     // device gives an empty result, and no event is raised.
                     var devices = eventType == EventType.Insertion ? portList.Except(_serialPorts) : _serialPorts.Except(portList);
+                    var swappedIn = eventType == EventType.Removal ? portList.Except(_serialPorts).ToArray() : new string[0];
                     // The snapshot is updated even when nothing is raised, so the next event is
                     // compared with the current state.
                     _serialPorts = portList;
@@ -99,6 +101,8 @@ namespace RensaTo.Utils
                         PortsChanged.Raise(null, new PortsChangedArgs(eventType, device));
 
                     }
+                    if (swappedIn.Length > 0)
+                        PortsChanged.Raise(null, new PortsChangedArgs(EventType.Insertion, swappedIn));
                 }
             }
         }
@@ -111,7 +115,7 @@ namespace RensaTo.Utils
         {
             using (var searcher = new ManagementObjectSearcher("SELECT Name, Description, DeviceID FROM Win32_SerialPort"))
             {
-                var ports = searcher.Get();
+                using var ports = searcher.Get();
                 if (ports.Count == 0) return new string[0];
 
                 var portList = new string[ports.Count];
@@ -119,7 +123,8 @@ namespace RensaTo.Utils
 
                 foreach (var obj in ports)
                 {
-                    portList[index++] = obj["DeviceID"]?.ToString();
+                    using (obj)
+                        portList[index++] = obj["DeviceID"]?.ToString();
                 }
 
                 return portList;
