@@ -544,6 +544,13 @@ namespace RensaTo.GUI
                         control.Tag = true;
                 }
             }
+            else
+            {
+                // "Not Assigned" keeps the previous ChannelType, which the mode handler has just
+                // validated against; an unassigned channel has nothing to fill in.
+                foreach (var control in _controls)
+                    control.Tag = true;
+            }
 
             UpdateValidationStatusInUI();
         }
