@@ -32,7 +32,7 @@ namespace RensaTo
         /// </summary>
         public Key CameraZoomIn     = Key.Add;
         public Key CameraZoomOut    = Key.Subtract;
-        public Key CameraRotateCC   = Key.J;
+        public Key CameraRotateCW   = Key.J;
         public Key CameraRotateCCW  = Key.L;
         public Key CameraZoomReset  = Key.Multiply;
         public Key MoveNorth        = Key.NumPad8;

@@ -41,7 +41,7 @@ namespace RensaTo
     public partial class MainWindow : Window
     {
         // First response byte that signals the device rejected a command
-        private const byte ResponseErrorCode = 69;
+        private const byte ResponseErrorCode = (byte)Constants.ErrorChar;
 
          private void InitUI()
         {
@@ -53,10 +53,9 @@ namespace RensaTo
             // Bind system states for UI
             ComboBoxState.ItemsSource = _systemStates;
 
-            var autoConnectTopCheckbox = CheckBoxAutoConnect;
-            if (autoConnectTopCheckbox != null)
+            if (CheckBoxAutoConnect != null)
             {
-                autoConnectTopCheckbox.IsChecked = AutoConnect;
+                CheckBoxAutoConnect.IsChecked = AutoConnect;
             }
 
             // Create the "Factory" menu only when a license exists.
@@ -243,8 +242,6 @@ namespace RensaTo
             {
                 // ignore UI setup errors
             }
-
-            var CommChannel = _controller?.Comm;
         }
 
         private void SetUIOnDeviceConnection(bool connected)
@@ -312,7 +309,7 @@ namespace RensaTo
                     // Avoid a division by zero when no log rate is set
                     if (_sysConfig.LogRateMs == 0)
                     {
-                        _sysConfig.LogRateMs = UiDiagnosticFlushIntervalMs;
+                        _sysConfig.LogRateMs = 100;
                     }
                     // LogRateMs is non-zero here, so the second argument is log records per second
                     // using integer division. For example, 250 ms gives 4 and 100 ms gives 10.
@@ -564,7 +561,7 @@ namespace RensaTo
             // Keeps the 1000 / LogRateMs division in QueryDeviceProperties from dividing by zero.
             if (_sysConfig.LogRateMs == 0)
             {
-                _sysConfig.LogRateMs = UiDiagnosticFlushIntervalMs;
+                _sysConfig.LogRateMs = 100;
             }
         }
 
@@ -610,10 +607,9 @@ namespace RensaTo
 
         private void DetermineHardwareVersion(ref VitalConfiguration config)
         {
-            if (_controller.SendCommandAndWaitForResponse(new Command() { SerialCommand = SerialCommand.HardwareVersion, Query = true, Timeout = DumpFlashInactivityMs }, ref _responseBuffer))
+            if (_controller.SendCommandAndWaitForResponse(new Command() { SerialCommand = SerialCommand.HardwareVersion, Query = true, Timeout = 500 }, ref _responseBuffer))
             {
-                // Bytes 1 and 2 hold major and minor. The long dump-flash inactivity timeout is
-                // used for this query.
+                // Bytes 1 and 2 hold major and minor.
                 config.HwVersionMajor = _responseBuffer[1];
                 config.HwVersionMinor = _responseBuffer[2];
             }

@@ -86,7 +86,7 @@ namespace RensaTo
 
             // The last event comes once the payload is read, before the controller has written it
             // to the .log and closed the file; the hand-off below waits for that off this thread.
-            if (e.ProgressPercent >= UiDiagnosticFlushIntervalMs && _controller.IsWritingToFile)
+            if (e.ProgressPercent >= 100 && _controller.IsWritingToFile)
             {
                 Task.Run(async () => { while (_controller.IsWritingToFile) await Task.Delay(50); })
                     .ContinueWith(t => OnController_LogDumpProgress(sender, e));
@@ -106,7 +106,7 @@ namespace RensaTo
             }
             // Everything below runs only once this threshold is reached, and it closes the
             // progress window before any prompt or parse.
-            if (e.ProgressPercent >= UiDiagnosticFlushIntervalMs)
+            if (e.ProgressPercent >= 100)
             {
                 if(_logDumpProgress != null) 
                     _logDumpProgress.Close();
@@ -872,7 +872,7 @@ namespace RensaTo
                 _logErasePerformed = false;
 
                 // Schedule post-connect initialization to allow device startup housekeeping to complete
-                _ = Task.Delay(UiDiagnosticFlushIntervalMs).ContinueWith(_ => Dispatcher.BeginInvoke(new System.Action(StartPostConnectInitialization)));
+                _ = Task.Delay(100).ContinueWith(_ => Dispatcher.BeginInvoke(new System.Action(StartPostConnectInitialization)));
             }
             catch (Exception ex)
             {
@@ -1050,9 +1050,8 @@ namespace RensaTo
                                 }
 
                                 // Backoff and retry
-                                Utils.Logger.LogMedium($"TryReconnect attempt {attempt + 1} failed for {_lastConnectedPortName}; retrying in {DumpFlashInactivityMs}ms");
-                                // The wait between attempts reuses the dump inactivity interval.
-                                await Task.Delay(DumpFlashInactivityMs).ConfigureAwait(false);
+                                Utils.Logger.LogMedium($"TryReconnect attempt {attempt + 1} failed for {_lastConnectedPortName}; retrying in 500ms");
+                                await Task.Delay(500).ConfigureAwait(false);
                             }
                         }
                         finally

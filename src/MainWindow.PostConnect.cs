@@ -49,7 +49,7 @@ namespace RensaTo
             if (_sendUpdatesRetryTimer == null)
             {
                 _sendUpdatesRetryTimer = new DispatcherTimer();
-                _sendUpdatesRetryTimer.Interval = TimeSpan.FromMilliseconds(200);
+                _sendUpdatesRetryTimer.Interval = TimeSpan.FromMilliseconds(SendUpdatesRetryMs);
                 _sendUpdatesRetryTimer.Tick += (s, e) => { TrySendUpdatesOnce(); };
             }
             try
@@ -68,7 +68,6 @@ namespace RensaTo
         private void TrySendUpdatesOnce()
         {
             // At a 200 ms interval, 6 attempts span about 1.2 s from the first tick.
-            const int maxAttempts = 6; // ~1.2s total attempts
             _sendUpdatesRetryAttempts++;
             bool ok = false;
             try
@@ -93,7 +92,7 @@ namespace RensaTo
                 return;
             }
 
-            if (_sendUpdatesRetryAttempts >= maxAttempts)
+            if (_sendUpdatesRetryAttempts >= SendUpdatesMaxAttempts)
             {
                 try { _sendUpdatesRetryTimer?.Stop(); } catch { }
                 Logger.LogHigh($"SendUpdates failed after {_sendUpdatesRetryAttempts} attempts; giving up.", "TrySendUpdatesOnce");
@@ -141,7 +140,7 @@ namespace RensaTo
 
                 // Wait a short moment after acceptance before beginning diagnostics
                 _postConnectInitTimer = new DispatcherTimer();
-                _postConnectInitTimer.Interval = TimeSpan.FromMilliseconds(250);
+                _postConnectInitTimer.Interval = TimeSpan.FromMilliseconds(PostConnectInitIntervalMs);
                 _postConnectInitTimer.Tick += (s, evt) =>
                 {
                     // Stop this timer so it runs once; we'll restart for retries if needed
@@ -167,25 +166,25 @@ namespace RensaTo
                                 // leaves the current configuration alone.
                                 if (_controller.SendCommandAndWaitForResponse(SerialCommand.VitalConfig, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                 {
-                                    byte[] clc = new byte[4];
-                                    byte[] tmpBuffer = new byte[Marshal.SizeOf(typeof(VitalConfiguration))];
+                                    byte[] crcBuffer = new byte[4];
+                                    byte[] configBuffer = new byte[Marshal.SizeOf(typeof(VitalConfiguration))];
 
-                                    Buffer.BlockCopy(buff, 1, clc, 0, 4);
-                                    Buffer.BlockCopy(buff, 5, tmpBuffer, 0, tmpBuffer.Length);
+                                    Buffer.BlockCopy(buff, 1, crcBuffer, 0, 4);
+                                    Buffer.BlockCopy(buff, 5, configBuffer, 0, configBuffer.Length);
 
-                                    uint calcClc = ATSUtils.CRC32(tmpBuffer, tmpBuffer.Length);
-                                    uint msgClc = BitConverter.ToUInt32(clc, 0);
+                                    uint crc = ATSUtils.CRC32(configBuffer, configBuffer.Length);
+                                    uint configCrc = BitConverter.ToUInt32(crcBuffer, 0);
 
-                                    if (msgClc == calcClc)
+                                    if (configCrc == crc)
                                     {
-                                        var sysConfig = ATSUtils.ByteArrayAsVitalConfiguration(tmpBuffer);
+                                        var vitalConfig = ATSUtils.ByteArrayAsVitalConfiguration(configBuffer);
                                         Dispatcher.BeginInvoke(new Action(() =>
                                         {
-                                            _vitalConfig.MergeConfiguration(sysConfig);
+                                            _vitalConfig.MergeConfiguration(vitalConfig);
                                             LabelDeviceType.Content = Utils.Enum<DeviceHardwareType>.GetEnumDescription((DeviceHardwareType)_vitalConfig.DeviceType);
                                             LabelSerialNumber.Content = GuiUtils.GetSanitizedCharArrayValue(_vitalConfig.SerialNumber);
                                             LabelHWVersion.Content = $"{_vitalConfig.HwVersionMajor}.{_vitalConfig.HwVersionMinor}";
-                                            _deviceVersionMismatch = ValidateFirmwareVersion(ref sysConfig);
+                                            _deviceVersionMismatch = ValidateFirmwareVersion(ref vitalConfig);
                                             // A version of 0.0.0 is shown as the development-build
                                             // string rather than as a number.
                                             LabelSWVersion.Content = (_vitalConfig.SwVersionMajor == 0 && _vitalConfig.SwVersionMinor == 0 && _vitalConfig.SwVersionBuildNumber == 0) ? DevelopmentSoftwareString : $"{_vitalConfig.SwVersionMajor}.{_vitalConfig.SwVersionMinor}.{_vitalConfig.SwVersionBuildNumber}";
@@ -210,18 +209,18 @@ namespace RensaTo
                             {
                                 if (_controller.SendCommandAndWaitForResponse(SerialCommand.Config, true, ref buff, null) && buff[0] != (byte)SerialCommand.Error)
                                 {
-                                    byte[] clc = new byte[4];
-                                    byte[] tmpBuffer = new byte[Marshal.SizeOf(typeof(SystemConfiguration))];
+                                    byte[] crcBuffer = new byte[4];
+                                    byte[] configBuffer = new byte[Marshal.SizeOf(typeof(SystemConfiguration))];
 
-                                    Buffer.BlockCopy(buff, 1, clc, 0, 4);
-                                    Buffer.BlockCopy(buff, 5, tmpBuffer, 0, tmpBuffer.Length);
+                                    Buffer.BlockCopy(buff, 1, crcBuffer, 0, 4);
+                                    Buffer.BlockCopy(buff, 5, configBuffer, 0, configBuffer.Length);
 
-                                    uint calcClc = ATSUtils.CRC32(tmpBuffer, tmpBuffer.Length);
-                                    uint msgClc = BitConverter.ToUInt32(clc, 0);
+                                    uint crc = ATSUtils.CRC32(configBuffer, configBuffer.Length);
+                                    uint configCrc = BitConverter.ToUInt32(crcBuffer, 0);
 
-                                    if (msgClc == calcClc)
+                                    if (configCrc == crc)
                                     {
-                                        var sysConf = ATSUtils.ByteArrayAsConfiguration(tmpBuffer);
+                                        var sysConf = ATSUtils.ByteArrayAsConfiguration(configBuffer);
                                         Dispatcher.BeginInvoke(new Action(() =>
                                         {
                                             _sysConfig.MergeConfiguration(sysConf, false);
@@ -310,7 +309,7 @@ namespace RensaTo
                                         // Ensure LogRateMs has a sensible value before using it
                                         if (_sysConfig.LogRateMs == 0)
                                         {
-                                            _sysConfig.LogRateMs = UiDiagnosticFlushIntervalMs;
+                                            _sysConfig.LogRateMs = 100;
                                         }
                                         // The log rate in milliseconds is turned into samples per
                                         // second. For example, 100 ms gives 1000/100 = 10 per
@@ -483,11 +482,11 @@ namespace RensaTo
                             // last run. Lifting it earlier would let the central parser call UI
                             // handlers from the worker while a query is still reading its
                             // response.
-                            if (anySuccess || _postConnectInitAttempts >= 8)
+                            if (anySuccess || _postConnectInitAttempts >= PostConnectInitMaxAttempts)
                             {
                                 Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    if (_postConnectInitAttempts >= 8 && !anySuccess)
+                                    if (_postConnectInitAttempts >= PostConnectInitMaxAttempts && !anySuccess)
                                     {
                                         Logger.LogHigh("Post-connect initialization reached max attempts without full success.", "StartPostConnectInitialization");
                                     }
@@ -544,7 +543,7 @@ namespace RensaTo
                         {
                             // This has the same divide-by-zero guard as the post-connect path, and
                             // it also changes _sysConfig for good.
-                            _sysConfig.LogRateMs = UiDiagnosticFlushIntervalMs; // fallback default
+                            _sysConfig.LogRateMs = 100; // fallback default
                         }
                         string remainingLabel = ATSUtils.ConvertLogSpaceToTime(remaining, (uint)(1000.0f / _sysConfig.LogRateMs));
 

@@ -87,7 +87,7 @@ namespace RensaTo
                 _controller.SendCommand(SerialCommand.EraseEEPROM, false, null);
 
                 // Wait for a sucessfull response
-                if (_eepromEraseEvent.WaitOne(EraseEEEPROMTimeout))//temp, maybe have an option for faster.
+                if (_eepromEraseEvent.WaitOne(EraseEEPROMTimeout))//temp, maybe have an option for faster.
                 {
                         // Log Erase Next
                         UpdateFactoryResetProgress(25, "Erasing Log Data...");
@@ -108,11 +108,11 @@ namespace RensaTo
                             DetermineHardwareVersion(ref defaultVitalConfig);
                             byte[] cfgBuffer = ATSUtils.VitalConfigurationAsByteArray(defaultVitalConfig);
 
-                            if (_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.VitalConfig, Args = cfgBuffer, Query = false, Timeout = DumpFlashInactivityMs }, ref response))
+                            if (_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.VitalConfig, Args = cfgBuffer, Query = false, Timeout = 500 }, ref response))
                             {
-                                // A 69 in the first byte of the reply means the device rejected
-                                // the configuration.
-                                if (response[0] == 69)
+                                // ResponseErrorCode in the first byte of the reply means the
+                                // device rejected the configuration.
+                                if (response[0] == ResponseErrorCode)
                                 {
                                     Logger.LogError("FAILED TO UPDATE CONFIGURATION...", "FactoryResetWorker", null, 0);
                                     return;
@@ -124,9 +124,9 @@ namespace RensaTo
                                 // Send master system configuration
                                 cfgBuffer = ATSUtils.ConfigurationAsByteArray(ATSUtils.GetDefaultSystemConfiguration());
 
-                                if (_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.Config, Args = cfgBuffer, Query = false, Timeout = DumpFlashInactivityMs }, ref response))
+                                if (_controller.SendCommandAndWaitForResponse(new Command { SerialCommand = SerialCommand.Config, Args = cfgBuffer, Query = false, Timeout = 500 }, ref response))
                                 {
-                                    if (response[0] == 69)
+                                    if (response[0] == ResponseErrorCode)
                                     {
                                         Logger.LogError("FAILED TO UPDATE CONFIGURATION...", "FactoryResetWorker", null, 0);
                                         return;
@@ -425,7 +425,7 @@ namespace RensaTo
             _flashDiagnosticsCleanupFallbackTimer = new DispatcherTimer();
             // If no cleanup or erase sequence is seen within 35 s, this timer forces completion so
             // the verbose and logger state does not stay switched on.
-            _flashDiagnosticsCleanupFallbackTimer.Interval = TimeSpan.FromMilliseconds(35000);
+            _flashDiagnosticsCleanupFallbackTimer.Interval = TimeSpan.FromMilliseconds(FlashDiagnosticsCleanupFallbackMs);
             _flashDiagnosticsCleanupFallbackTimer.Tick += (ts, te) =>
             {
                 try
@@ -521,7 +521,7 @@ namespace RensaTo
                     double elapsedMs = (DateTime.UtcNow - _flashDiagnosticsStart).TotalMilliseconds;
                     // Show elapsed time while waiting for device
                     // Cap progress at 99 until device responds or timeout elapses
-                    int estimatedPct = Math.Min(99, (int)((elapsedMs * 100.0) / 280000.0));
+                    int estimatedPct = Math.Min(99, (int)((elapsedMs * 100.0) / FlashDiagnosticsTotalMs));
                     if (_logDumpProgress != null) _logDumpProgress.Progress = estimatedPct;
                     if (string.IsNullOrEmpty(_flashDiagnosticsDeviceMessage) && _logDumpProgress != null)
                         _logDumpProgress.ProgressMessage = $"Elapsed: {TimeSpan.FromMilliseconds(elapsedMs):mm\\:ss}";
@@ -529,7 +529,7 @@ namespace RensaTo
                     // At 280 s the tick ends the run itself: it sets the event, so the wait
                     // thread wakes and goes through CompleteFlashDiagnostics, which clears the
                     // in-progress flag, restores verbose logging and shows the result.
-                    if (elapsedMs >= 280000.0 && !_flashDiagnosticsClosingScheduled)
+                    if (elapsedMs >= FlashDiagnosticsTotalMs && !_flashDiagnosticsClosingScheduled)
                     {
                         // Timed out while device didn't complete
                         _flashDiagnosticsEvent.Set();
@@ -721,7 +721,7 @@ namespace RensaTo
                                     var now = DateTime.UtcNow;
                                     // UISetZeroTime is sent at most once every 2 s, and only while
                                     // connected. The timestamp only moves on a successful send.
-                                    if ((now - _lastUISetZeroSent).TotalMilliseconds > 2000)
+                                    if ((now - _lastUISetZeroSent).TotalMilliseconds > UISetZeroDedupeMs)
                                     {
                                         try
                                         {

@@ -48,7 +48,7 @@ namespace RensaTo
         private string NotCalibratedString = "Not Calibrated";
         private string SetDeviceTimeString = "Set Current Device Time";
         private string DevelopmentSoftwareString = "Dev. Build";
-        private int EraseEEEPROMTimeout = 10000;  // in milliseconds
+        private int EraseEEPROMTimeout = 10000;  // in milliseconds
         private int FlashEraseTimeout = 35000;  // in milliseconds
         private ManualResetEvent _eepromEraseEvent = new ManualResetEvent(false);
         private ManualResetEvent _logEraseEvent = new ManualResetEvent(false);
