@@ -320,16 +320,16 @@ namespace RensaTo
                         // The percentage is taken against 16 MiB (16,777,216 bytes), and only for
                         // hardware major version 2 and up. For example, 8,388,608 bytes remaining
                         // shows as "... - 50.00%".
-                        LabelRemainingLogSpace.Content = String.Format("{0} - {1}%", LabelRemainingLogSpace.Content, (((float)remainingLogSpace / (float)(16u * 1024u * 1024u)) * 100.0f).ToString("F2"));
+                        LabelRemainingLogSpace.Content = String.Format("{0} - {1}%", LabelRemainingLogSpace.Content, (((float)remainingLogSpace / Constants.FlashTotalSize) * 100.0f).ToString("F2"));
                     }
 
                     // The thresholds are below 100,000 for critical and 100,000 to 1,349,999 for
                     // low. Because of the else-if, at most one warning is shown per query.
-                    if (remainingLogSpace < (100 * 1000u))
+                    if (remainingLogSpace < Constants.Flash100KRemaining)
                     {
                         _ = MessageBox.Show("Warning : Log space remaining critical. All logging will be disabled. Please dump and erase the current log data.", "Critical Log Space", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
-                    else if (remainingLogSpace < (1350 * 1000u))
+                    else if (remainingLogSpace < Constants.Flash30MRemaining)
                     {
                         _ = MessageBox.Show("Warning : There is very low log space remaining. Please dump and erase the current log data.", "Low Log Space", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }

@@ -84,8 +84,8 @@ namespace RensaTo
                 return;
             }
 
-                string result = "Warning - upgrading the firmware could require a factory reset and you may lose your SATS configuration.\n\nBefore you proceed, be sure to save your current configuration to your computer.\n\nContinue?";
-            if (System.Windows.MessageBox.Show(this, result, "Update Firmware", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+            string warning = "Warning - upgrading the firmware could require a factory reset and you may lose your SATS configuration.\n\nBefore you proceed, be sure to save your current configuration to your computer.\n\nContinue?";
+            if (System.Windows.MessageBox.Show(this, warning, "Update Firmware", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
 
             // Pick UF2 file

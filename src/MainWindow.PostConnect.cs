@@ -320,10 +320,10 @@ namespace RensaTo
                                         // For HW version >= 2, append percentage
                                         if (_vitalConfig != null && _vitalConfig.HwVersionMajor >= 2)
                                         {
-                                            // The percentage uses 16777216 (2^24) as the full
-                                            // size. For example, 8388608 remaining shows as
+                                            // The percentage uses Constants.FlashTotalSize (2^24)
+                                            // as the full size. For example, 8388608 remaining shows as
                                             // 50.00%.
-                                            remainingLabel += " - " + ((float)remaining / 16777216.0f * 100.0f).ToString("F2") + "%";
+                                            remainingLabel += " - " + ((float)remaining / Constants.FlashTotalSize * 100.0f).ToString("F2") + "%";
                                         }
 
                                         Dispatcher.BeginInvoke(new Action(() =>
@@ -334,14 +334,14 @@ namespace RensaTo
                                         // Below 100000 the critical warning is shown; from 100000
                                         // to 1349999 the low-space warning is shown. Each
                                         // completed query can show its box again.
-                                        if (remaining < 100000u)
+                                        if (remaining < Constants.Flash100KRemaining)
                                         {
                                             Dispatcher.BeginInvoke(new Action(() =>
                                             {
                                                 MessageBox.Show("Warning : Log space remaining critical. All logging will be disabled. Please dump and erase the current log data.", "Critical Log Space", MessageBoxButton.OK, MessageBoxImage.Warning);
                                             }));
                                         }
-                                        else if (remaining < 1350000u)
+                                        else if (remaining < Constants.Flash30MRemaining)
                                         {
                                             Dispatcher.BeginInvoke(new Action(() =>
                                             {
@@ -550,7 +550,7 @@ namespace RensaTo
                         // For HW version >= 2, append percentage
                         if (_vitalConfig != null && _vitalConfig.HwVersionMajor >= 2)
                         {
-                            remainingLabel += " - " + ((float)remaining / 16777216.0f * 100.0f).ToString("F2") + "%";
+                            remainingLabel += " - " + ((float)remaining / Constants.FlashTotalSize * 100.0f).ToString("F2") + "%";
                         }
 
                         Dispatcher.BeginInvoke(new Action(() =>
@@ -558,14 +558,14 @@ namespace RensaTo
                             LabelRemainingLogSpace.Content = remainingLabel;
                         }));
 
-                        if (remaining < 100000u)
+                        if (remaining < Constants.Flash100KRemaining)
                         {
                             Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 MessageBox.Show("Warning : Log space remaining critical. All logging will be disabled. Please dump and erase the current log data.", "Critical Log Space", MessageBoxButton.OK, MessageBoxImage.Warning);
                             }));
                         }
-                        else if (remaining < 1350000u)
+                        else if (remaining < Constants.Flash30MRemaining)
                         {
                             Dispatcher.BeginInvoke(new Action(() =>
                             {
