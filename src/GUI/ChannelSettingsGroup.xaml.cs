@@ -116,10 +116,10 @@ namespace RensaTo.GUI
                 // would be reset. A type value not listed here leaves the selection unchanged.
                 switch (channel.ChannelType)
                 {
-                    case 0:
+                    case (byte) ChannelType.Input:
                         ComboBoxChannelType.SelectedIndex = 1;
                         break;
-                    case 1:
+                    case (byte) ChannelType.Output:
                         ComboBoxChannelType.SelectedIndex = 2;
                         break;
                     case (byte) ChannelType.InputExtSafety:
@@ -157,20 +157,20 @@ namespace RensaTo.GUI
 
                 ChannelMode = (TriggerType)channel.TriggerType;
 
-                // Only raw values 4, 2, 1 and 32 have their own index. Any other value selects
-                // index 2.
+                // Only Armed, Safety, Disarmed and Error have their own index. Any other value
+                // selects index 2.
                 switch (channel.TriggerState)
                 {
-                    case 4:
+                    case (byte)SystemState.Armed:
                         ComboBoxTriggerState.SelectedIndex = 0;
                         break;
-                    case 2:
+                    case (byte)SystemState.Safety:
                         ComboBoxTriggerState.SelectedIndex = 1;
                         break;
-                    case 1:
+                    case (byte)SystemState.Disarmed:
                         ComboBoxTriggerState.SelectedIndex = 3;
                         break;
-                    case 32:
+                    case (byte)SystemState.Error:
                         ComboBoxTriggerState.SelectedIndex = 4;
                         break;
                     default:

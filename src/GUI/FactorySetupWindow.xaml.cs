@@ -16,7 +16,7 @@ namespace RensaTo.GUI
 {
     public partial class FactorySetupWindow : Window
     {
-        private const int MaxSerialNumberLength = 10;
+        private const int MaxSerialNumberLength = Constants.ConfigSerialNumberLength;
 
         private VitalConfigWrapper _config;
         private IController _controller;
@@ -124,7 +124,7 @@ namespace RensaTo.GUI
                 return;
 
             // Lets not prevent non numeric values first.
-            if (e.Key != Key.Delete && e.Key != Key.Back && e.Key != Key.Return && e.Key != Key.Return && e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Tab)
+            if (e.Key != Key.Delete && e.Key != Key.Back && e.Key != Key.Return && e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Tab)
             {
 
                 // Once the text holds MaxSerialNumberLength chars, other keys are swallowed.

@@ -58,7 +58,7 @@ namespace RensaTo.GUI
             // once the window is loaded.
             Loaded += OnLoaded;
 
-            // Boilerplace XAML requirements
+            // Boilerplate XAML requirements
             InitializeComponent();
             DataContext = this;
 

@@ -25,7 +25,7 @@ namespace RensaTo.GUI.Converters
         public object ConvertBack(object value, Type targetType, object parameter,
             CultureInfo culture)
         {
-            return value.Equals(Visibility.Visible) ? true : false;
+            return value.Equals(Visibility.Visible);
         }
     }
 }
