@@ -45,7 +45,7 @@ namespace RensaTo.GUI
 
             _pages[0].Title = "General Settings Page";
             _pages[0].Description = "General Settings";
-            _pages[0].PageNext = GenSettingsNext;
+            _pages[0].PageNext = GeneralSettingsNext;
 
             _pages[1].Title = "IO Channel Settings Page";
             _pages[1].Description = "IO Channels";
@@ -77,10 +77,10 @@ namespace RensaTo.GUI
                 SerialCommand   = Interface.ATS.SerialCommand.Config,
                 Query           = true,
                 Timeout         = 500
-            }, ref _respBuffer) && _respBuffer[0] != 'E')
+            }, ref _respBuffer) && _respBuffer[0] != (byte)Interface.ATS.SerialCommand.Error)
             {
                 // Reply layout: one status byte, then a 4-byte CRC at offset 1, then the
-                // configuration struct at offset 5. A reply starting with 'E' is skipped.
+                // configuration struct at offset 5. An error reply is skipped.
                 byte[] crcBytes = new byte[4];
                 // The struct size comes from its marshalled layout, so the 512-byte response
                 // buffer must hold 5 bytes plus that size.
@@ -99,7 +99,7 @@ namespace RensaTo.GUI
             }
         }
 
-        private bool GenSettingsNext()
+        private bool GeneralSettingsNext()
         {
             var controls = CurrentPage.Controls;
             // Each validated control keeps a bool in Tag, and one false entry blocks moving

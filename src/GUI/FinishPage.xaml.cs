@@ -51,7 +51,7 @@ namespace RensaTo.GUI
             // false, which writes the configuration.
             var configAsBytes = ATSUtils.ConfigurationAsByteArray(_sysConfig.ToStruct());
             TextBlockStatus.Text = "Sending...";
-            // A false result is shown as a timeout, while a reply starting with 'E' is shown as a
+            // A false result is shown as a timeout, while an error reply is shown as a
             // device error.
             if (_controller.SendCommandAndWaitForResponse(new Command()
             {
@@ -62,7 +62,7 @@ namespace RensaTo.GUI
             }, 
             ref _responseBuffer))
             {
-                if (_responseBuffer[0] == 'E')
+                if (_responseBuffer[0] == (byte)Interface.ATS.SerialCommand.Error)
                     TextBlockStatus.Text = "ERROR";
                 else
                     TextBlockStatus.Text = "Success!";
