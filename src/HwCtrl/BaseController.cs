@@ -680,8 +680,8 @@ namespace RensaTo.HwCtrl
                 {
                     if (!query)
                     {
-                        var crcTest = BitConverter.GetBytes(Utils.ATSUtils.CRC32(args, args.Length));
-                        list.AddRange(crcTest);
+                        var crcBytes = BitConverter.GetBytes(Utils.ATSUtils.CRC32(args, args.Length));
+                        list.AddRange(crcBytes);
                     }
                 }
 

@@ -270,7 +270,7 @@ public class SerialCommunication : SerialPort, ICommunication
                 tempByte = (byte)next;
 
                 // Wait for the '>' start marker before the command bytes
-                if ((tempByte == (byte)'>') && !inMessage)
+                if ((tempByte == (byte)Constants.InCommandChar) && !inMessage)
                 {
                     inMessage = true;
                     continue;
@@ -320,23 +320,23 @@ public class SerialCommunication : SerialPort, ICommunication
 
                 // On a mismatch the byte is tested again as the start of "ENDL", so a payload
                 // ending in 'E' ("EENDL") still closes the frame.
-                if (tempByte == (byte)"ENDL"[endlIndex])
+                if (tempByte == (byte)Constants.SERIAL_COMMAND_TERMINATOR[endlIndex])
                 {
                     endlIndex++;
                 }
                 else
                 {
-                    endlIndex = tempByte == (byte)'E' ? 1 : 0;
+                    endlIndex = tempByte == (byte)Constants.SERIAL_COMMAND_TERMINATOR[0] ? 1 : 0;
                 }
 
-                if (endlIndex == "ENDL".Length)
+                if (endlIndex == Constants.SERIAL_COMMAND_TERMINATOR.Length)
                 {
                     // Message is complete, do things
                     try
                     {
                         // The reported length leaves out "ENDL" but includes the command byte.
                         // Example: ">ABENDL" gives a length of 2 with buffer holding 'A','B'.
-                        MessageReceived?.Invoke(this, new SerialMessageEventArgs(_readBuffer, readByteCount - "ENDL".Length));
+                        MessageReceived?.Invoke(this, new SerialMessageEventArgs(_readBuffer, readByteCount - Constants.SERIAL_COMMAND_TERMINATOR.Length));
                     }
                     catch (Exception inner)
                     {
@@ -393,15 +393,15 @@ public class SerialCommunication : SerialPort, ICommunication
     private int ReceiveLogData()
     {
         // Get the amount of memory needed to read the log data
-        var sizeMemory = new byte[4];
-        int memoryIn = 0;
+        var sizeHeader = new byte[4];
+        int sizeBytesRead = 0;
         try
         {
             // A single Read may return fewer than 4 bytes, so the header is read until complete
             // or the stream ends.
             int headerRead;
-            while (memoryIn < 4 && (headerRead = Read(sizeMemory, memoryIn, 4 - memoryIn)) > 0)
-                memoryIn += headerRead;
+            while (sizeBytesRead < 4 && (headerRead = Read(sizeHeader, sizeBytesRead, 4 - sizeBytesRead)) > 0)
+                sizeBytesRead += headerRead;
         }
         catch (TimeoutException)
         {
@@ -410,11 +410,11 @@ public class SerialCommunication : SerialPort, ICommunication
         }
 
         var logDataSize = 0;
-        if (memoryIn == 4)
+        if (sizeBytesRead == 4)
         {
             // BitConverter uses the host byte order, which is little-endian on the Windows targets
             // this runs on.
-            logDataSize = BitConverter.ToInt32(sizeMemory, 0);
+            logDataSize = BitConverter.ToInt32(sizeHeader, 0);
         }
         else
         {

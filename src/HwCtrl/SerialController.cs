@@ -293,8 +293,8 @@ public class SerialController : BaseController
                 {
                     // Interlocked keeps the sequence unique and increasing across threads.
                     // Consumers can sort by it when asynchronous delivery reorders events.
-                    long fev = System.Threading.Interlocked.Increment(ref s_framedPublishSeq);
-                    framedData["FramedSeq"] = fev;
+                    long framedSeq = System.Threading.Interlocked.Increment(ref s_framedPublishSeq);
+                    framedData["FramedSeq"] = framedSeq;
                     framedData["Publisher"] = "SerialController.Framed";
                     MessageBroker.Instance.Publish(new SystemEvent(SystemEventType.InBand_Framed, "SerialController", null, framedData));
                 }
@@ -389,9 +389,9 @@ public class SerialController : BaseController
                     try
                     {
                         // Allocate a sequence for this parse publish so subscribers can observe ordering
-                        long pev = System.Threading.Interlocked.Increment(ref s_parsePublishSeq);
-                        var evParse = new SystemEvent(SystemEventType.InBand_ParseMessage, "SerialController", sb.ToString(), new Dictionary<string, object?> { { "Command", (RensaTo.Interface.ATS.SerialCommand)buffer[0] }, { "Length", responseLength }, { "ParseSeq", pev }, { "Publisher", "SerialController.Parse" } });
-                        if (!PublishFramedEvents) MessageBroker.Instance.Publish(evParse); else Logger.LogLowest($"SerialController: skipped legacy parse publish for cmd={buffer[0]} because PublishFramedEvents=true (ParseSeq={pev})");
+                        long parseSeq = System.Threading.Interlocked.Increment(ref s_parsePublishSeq);
+                        var evParse = new SystemEvent(SystemEventType.InBand_ParseMessage, "SerialController", sb.ToString(), new Dictionary<string, object?> { { "Command", (RensaTo.Interface.ATS.SerialCommand)buffer[0] }, { "Length", responseLength }, { "ParseSeq", parseSeq }, { "Publisher", "SerialController.Parse" } });
+                        if (!PublishFramedEvents) MessageBroker.Instance.Publish(evParse); else Logger.LogLowest($"SerialController: skipped legacy parse publish for cmd={buffer[0]} because PublishFramedEvents=true (ParseSeq={parseSeq})");
                     }
                     catch { }
                 }
