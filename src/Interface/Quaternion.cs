@@ -124,8 +124,7 @@ namespace RensaTo.Interface
             float X33 = 2 * _elements[0] * _elements[0] - 1 + 2 * _elements[3] * _elements[3];
             #endregion
 
-            float[] matrix = { X11, X12, X13, X21, X22, X23, X31, X32, X33 };
-            return matrix;
+            return new float[] { X11, X12, X13, X21, X22, X23, X31, X32, X33 };
         }
 
         public GlmNet.mat4 ToMat4()

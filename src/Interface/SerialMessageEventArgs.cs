@@ -10,10 +10,10 @@ namespace RensaTo.Interface
         /// <summary>
         /// Copies the first length bytes, so the caller may reuse its receive buffer afterwards.
         /// </summary>
-        public SerialMessageEventArgs(byte[] inBuff, int length)
+        public SerialMessageEventArgs(byte[] buffer, int length)
         {
             Buffer = new byte[length];
-            Array.Copy(inBuff, Buffer, length);
+            Array.Copy(buffer, Buffer, length);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace RensaTo.Interface.ATS
         }
 
         /// <summary>
-        /// Returns the officially stored defintion of this object
+        /// Returns the officially stored definition of this object
         /// with clone values
         /// </summary>
         public VitalConfiguration ToStruct()
