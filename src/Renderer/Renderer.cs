@@ -17,7 +17,7 @@ namespace RensaTo.Renderer
     /// </summary>
     public class Renderer
     {
-        private Shader normalVisShader;
+        private Shader _normalVisShader;
         
         public Model SystemModel => _systemModel;
 
@@ -104,7 +104,7 @@ namespace RensaTo.Renderer
         /// </summary>
         public uint GenTexture(String path)
         {
-            uint textureNumer = Gl.GenTexture();
+            uint textureName = Gl.GenTexture();
             Image image = null;
             Bitmap bitmap = null;
             BitmapData data = null;
@@ -118,17 +118,17 @@ namespace RensaTo.Renderer
                 data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                        ImageLockMode.ReadOnly, bitmap.PixelFormat);
 
-                Gl.BindTexture(TextureTarget.Texture2d, textureNumer);
+                Gl.BindTexture(TextureTarget.Texture2d, textureName);
                 Gl.TexImage2D(TextureTarget.Texture2d, 0, InternalFormat.Rgba,
                     image.Width, image.Height, 0, OpenGL.PixelFormat.Bgra,
                     PixelType.UnsignedByte, data.Scan0);
                 // Mipmaps must be generated after TexImage2D, because the LinearMipmapLinear min
                 // filter needs the full mip chain.
                 Gl.GenerateMipmap(TextureTarget.Texture2d);
-                Gl.TextureParameter(textureNumer, TextureParameterName.TextureWrapS, (int)TextureWrapMode.Repeat);
-                Gl.TextureParameter(textureNumer, TextureParameterName.TextureWrapT, (int)TextureWrapMode.Repeat);
-                Gl.TextureParameter(textureNumer, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
-                Gl.TextureParameter(textureNumer, TextureParameterName.TextureMagFilter, (int)TextureMinFilter.Linear);
+                Gl.TextureParameter(textureName, TextureParameterName.TextureWrapS, (int)TextureWrapMode.Repeat);
+                Gl.TextureParameter(textureName, TextureParameterName.TextureWrapT, (int)TextureWrapMode.Repeat);
+                Gl.TextureParameter(textureName, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
+                Gl.TextureParameter(textureName, TextureParameterName.TextureMagFilter, (int)TextureMinFilter.Linear);
             }
             catch (Exception)
             {
@@ -144,7 +144,7 @@ namespace RensaTo.Renderer
                 image?.Dispose();
             }
 
-            return textureNumer;
+            return textureName;
         }
 
         private float[] vertices2 =
@@ -164,7 +164,7 @@ namespace RensaTo.Renderer
             ObjModel drone = ObjLoader.Load(@"./Renderer/Models/drone2.obj");
 
             Shader phongShader = new Shader(@"./Renderer/Shaders/vertexPhong.glsl", @"./Renderer/Shaders/fragmentPhong.glsl");
-            normalVisShader = new Shader(@"./Renderer/Shaders/vertexNormalVis.glsl", @"./Renderer/Shaders/fragmentNormalVis.glsl", @"./Renderer/Shaders/geoNormalVis.glsl");
+            _normalVisShader = new Shader(@"./Renderer/Shaders/vertexNormalVis.glsl", @"./Renderer/Shaders/fragmentNormalVis.glsl", @"./Renderer/Shaders/geoNormalVis.glsl");
 
             // Each OBJ component becomes one ModelComponent in the same order, so indices in both
             // lists match.
@@ -205,7 +205,7 @@ namespace RensaTo.Renderer
         public void DebugPrepareRender()
         {
             Shader phongShader = new Shader(@"./Renderer/Shaders/vertex.glsl", @"./Renderer/Shaders/fragment.glsl");
-            normalVisShader = new Shader(@"./Renderer/Shaders/vertexNormalVis.glsl", @"./Renderer/Shaders/fragmentNormalVis.glsl", @"./Renderer/Shaders/geoNormalVis.glsl");
+            _normalVisShader = new Shader(@"./Renderer/Shaders/vertexNormalVis.glsl", @"./Renderer/Shaders/fragmentNormalVis.glsl", @"./Renderer/Shaders/geoNormalVis.glsl");
 
             
             _debugModel.Components.Add(new ModelComponent());
@@ -265,7 +265,7 @@ namespace RensaTo.Renderer
             Gl.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
 
             DrawModel(context, _debugModel, 1, _debugModel.Components[0].Shader);
-            DrawModel(context, _debugModel, 1, normalVisShader);
+            DrawModel(context, _debugModel, 1, _normalVisShader);
         }
 
         /// <summary>

@@ -24,9 +24,9 @@ namespace RensaTo.Renderer
                          readerFragment = null,
                          readerGeo = null;
 
-            List<string> sLinesVertex = null,
-                       sLinesFragment = null,
-                       sLinesGeo = null;
+            List<string> vertexLines = null,
+                       fragmentLines = null,
+                       geometryLines = null;
 
             try
             {
@@ -40,28 +40,28 @@ namespace RensaTo.Renderer
                     readerGeo = new StreamReader(new FileStream(geometryFilePath, FileMode.Open));
                 }
 
-                sLinesVertex = new List<string>();
-                sLinesFragment = new List<string>();
+                vertexLines = new List<string>();
+                fragmentLines = new List<string>();
 
                 while (!readerVertex.EndOfStream)
                 {
                     // ReadLine strips the newline, so it is added back to keep each source line
                     // separate when the strings are concatenated.
-                    sLinesVertex.Add(readerVertex.ReadLine() + '\n');
+                    vertexLines.Add(readerVertex.ReadLine() + '\n');
                 }
 
                 while (!readerFragment.EndOfStream)
                 {
-                    sLinesFragment.Add(readerFragment.ReadLine() + '\n');
+                    fragmentLines.Add(readerFragment.ReadLine() + '\n');
                 }
 
                 if (geometryFilePath != null)
                 {
-                    sLinesGeo = new List<string>();
+                    geometryLines = new List<string>();
 
                     while (!readerGeo.EndOfStream)
                     {
-                        sLinesGeo.Add(readerGeo.ReadLine() + '\n');
+                        geometryLines.Add(readerGeo.ReadLine() + '\n');
                     }
                 }
             }
@@ -83,19 +83,19 @@ namespace RensaTo.Renderer
             UInt32 geoID = 0;
 
             vertexID = Gl.CreateShader(ShaderType.VertexShader);
-            Gl.ShaderSource(vertexID, sLinesVertex.ToArray());
+            Gl.ShaderSource(vertexID, vertexLines.ToArray());
             Gl.CompileShader(vertexID);
             CheckShaderCompileStatus(vertexID, CompileType.Vertex);
 
             fragmentID = Gl.CreateShader(ShaderType.FragmentShader);
-            Gl.ShaderSource(fragmentID, sLinesFragment.ToArray());
+            Gl.ShaderSource(fragmentID, fragmentLines.ToArray());
             Gl.CompileShader(fragmentID);
             CheckShaderCompileStatus(fragmentID, CompileType.Fragment);
 
-            if (geometryFilePath != null && sLinesGeo != null)
+            if (geometryFilePath != null && geometryLines != null)
             {
                 geoID = Gl.CreateShader(ShaderType.GeometryShader);
-                Gl.ShaderSource(geoID, sLinesGeo.ToArray());
+                Gl.ShaderSource(geoID, geometryLines.ToArray());
                 Gl.CompileShader(geoID);
                 CheckShaderCompileStatus(geoID, CompileType.Geometry);
             }
