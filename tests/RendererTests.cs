@@ -19,7 +19,7 @@ namespace RensaTo.Tests
 
             var components = renderer.SystemModel.Components;
             Assert.Equal(5, components.Count);
-            Assert.All(components, c => Assert.Equal(36, c.Triangles));
+            Assert.All(components, c => Assert.Equal(36, c.VertexCount));
             Assert.Equal(5, components.Select(c => c.VAO).Distinct().Count());
             Assert.Equal(5, components.Select(c => (c.Position.x, c.Position.y)).Distinct().Count());
             Assert.Equal(1f, components[1].ObjectColor.x);

@@ -26,7 +26,7 @@ namespace RensaTo.Renderer
         /// <summary>
         /// The number of vertices DrawArrays draws.
         /// </summary>
-        public int Triangles { get; private set; }
+        public int VertexCount { get; private set; }
 
         /// <summary>
         /// Uploads the vertices into a new vertex array. Attribute 0 is the position, 1 the normal
@@ -40,7 +40,7 @@ namespace RensaTo.Renderer
             foreach (int size in sizes)
                 stride += size;
 
-            Triangles = data.Length / stride;
+            VertexCount = data.Length / stride;
             float x = 0, y = 0, z = 0;
             for (int i = 0; i + 2 < data.Length; i += stride)
             {
@@ -48,8 +48,8 @@ namespace RensaTo.Renderer
                 y += data[i + 1];
                 z += data[i + 2];
             }
-            if (Triangles > 0)
-                Position = new vec3(x / Triangles, y / Triangles, z / Triangles);
+            if (VertexCount > 0)
+                Position = new vec3(x / VertexCount, y / VertexCount, z / VertexCount);
 
             VAO = Gl.GenVertexArray();
             uint vbo = Gl.GenBuffer();

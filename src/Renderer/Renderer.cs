@@ -316,7 +316,7 @@ namespace RensaTo.Renderer
                 Gl.BindVertexArray(component.VAO);
 
                 // Render vertices
-                Gl.DrawArrays(PrimitiveType.Triangles, 0, component.Triangles);
+                Gl.DrawArrays(PrimitiveType.Triangles, 0, component.VertexCount);
 
                 Gl.BindVertexArray(0);
             }
