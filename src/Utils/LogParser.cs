@@ -38,7 +38,7 @@ namespace RensaTo.Utils
         private bool _writeFlightMode;
 
         /// <summary>
-        /// Quarternion representing device primary axis
+        /// Quaternion representing device primary axis
         /// </summary>
         private Quaternion _primaryAxis = new Quaternion(1, 0, 0, 0);
 
@@ -115,19 +115,19 @@ namespace RensaTo.Utils
             // The loop always reads six channels, so config.IOChannels must hold at least six
             // entries or the indexer throws. That exception is caught per record in
             // ParseLogBuffer.
-            for (int currentExpansion = 0; currentExpansion < 6; currentExpansion++)
+            for (int channelIndex = 0; channelIndex < 6; channelIndex++)
             {
-                string friendlyNameExapnsion = GuiUtils.GetSanitizedCharArrayValue(config.IOChannels[currentExpansion].FriendlyName);
-                _logBuilder.AppendLine(string.Format("Channel,{0},{1}", currentExpansion + 1 , friendlyNameExapnsion));
+                string channelName = GuiUtils.GetSanitizedCharArrayValue(config.IOChannels[channelIndex].FriendlyName);
+                _logBuilder.AppendLine(string.Format("Channel,{0},{1}", channelIndex + 1 , channelName));
 
                 // NULL configurations don't have a type.
-                if (config.IOChannels[currentExpansion].Channel == 0) {
+                if (config.IOChannels[channelIndex].Channel == 0) {
                     _logBuilder.AppendLine("NOT CONFIGURED");
                     continue;
                 }
 
              
-                ChannelType channelType = (ChannelType)config.IOChannels[currentExpansion].ChannelType;
+                ChannelType channelType = (ChannelType)config.IOChannels[channelIndex].ChannelType;
 
                 // If we have an external flight mode switch enabled, we're going to dump the current flight mode to the logs -
                 // up until this point we haven't needed to log this information into the logger.
@@ -136,40 +136,40 @@ namespace RensaTo.Utils
 
                 // Write general info for each configured IO line:
                 _logBuilder.AppendLine("Channel Type," + Enum<ChannelType>.GetEnumDescription(channelType));
-                _logBuilder.AppendLine("Signal Type," + Enum<TriggerType>.GetEnumDescription((TriggerType)config.IOChannels[currentExpansion].TriggerType));
+                _logBuilder.AppendLine("Signal Type," + Enum<TriggerType>.GetEnumDescription((TriggerType)config.IOChannels[channelIndex].TriggerType));
 
 
-                if (config.IOChannels[currentExpansion].ChannelType == (int)ChannelType.Output)
+                if (config.IOChannels[channelIndex].ChannelType == (int)ChannelType.Output)
                 {
-                    _logBuilder.AppendLine("Output State," + GetStateString((SystemState)config.IOChannels[currentExpansion].TriggerState));
+                    _logBuilder.AppendLine("Output State," + GetStateString((SystemState)config.IOChannels[channelIndex].TriggerState));
                 }
 
                 // Write configuration for all PWM lines:
-                if (config.IOChannels[currentExpansion].TriggerType == (short)TriggerType.PWM)
+                if (config.IOChannels[channelIndex].TriggerType == (short)TriggerType.PWM)
                 {
                     // For PWM, output channels report hold and trigger values in degrees and
                     // inputs in microseconds. The unit follows only from the channel type.
-                    _logBuilder.AppendLine(string.Format("Hold PWM,{0},{1}",config.IOChannels[currentExpansion].PWMHold,
+                    _logBuilder.AppendLine(string.Format("Hold PWM,{0},{1}",config.IOChannels[channelIndex].PWMHold,
                         (channelType == ChannelType.Output ? "deg" : "us")));
-                    _logBuilder.AppendLine(string.Format("Trigger PWM,{0},{1}",config.IOChannels[currentExpansion].PWMTrigger,
+                    _logBuilder.AppendLine(string.Format("Trigger PWM,{0},{1}",config.IOChannels[channelIndex].PWMTrigger,
                         (channelType == ChannelType.Output ? "deg" : "us")));
                     if (channelType == ChannelType.Input || channelType == ChannelType.InputExtSafety)
                     {
-                        _logBuilder.AppendLine(string.Format("Input Tolerance,{0},%",config.IOChannels[currentExpansion].PWMTolerance));
+                        _logBuilder.AppendLine(string.Format("Input Tolerance,{0},%",config.IOChannels[channelIndex].PWMTolerance));
                     }
                     if (channelType == ChannelType.Output)
-                        _logBuilder.AppendLine("Always On," + config.IOChannels[currentExpansion].AlwaysOn.ToString());
+                        _logBuilder.AppendLine("Always On," + config.IOChannels[channelIndex].AlwaysOn.ToString());
                 }
                 else
                 {
-                    _logBuilder.AppendLine("Trigger Level," + (config.IOChannels[currentExpansion].TriggerLevelHigh ? "High" : "Low"));
+                    _logBuilder.AppendLine("Trigger Level," + (config.IOChannels[channelIndex].TriggerLevelHigh ? "High" : "Low"));
                 }
                 if (channelType == ChannelType.Output || channelType == ChannelType.Input)
-                    _logBuilder.AppendLine(string.Format("Trigger Delay,{0},ms",config.IOChannels[currentExpansion].TriggerDelay));
+                    _logBuilder.AppendLine(string.Format("Trigger Delay,{0},ms",config.IOChannels[channelIndex].TriggerDelay));
 
                 // writing out flight mode when it's triggered
                 if (channelType == ChannelType.InputExtModeSelect)
-                    _logBuilder.AppendLine("Trigger Mode," + Enum<FlightMode>.GetEnumDescription((FlightMode)config.IOChannels[currentExpansion].TriggerMode));
+                    _logBuilder.AppendLine("Trigger Mode," + Enum<FlightMode>.GetEnumDescription((FlightMode)config.IOChannels[channelIndex].TriggerMode));
             }
 
             // Without a mode-select input only TriggerConfig[0] is printed. With one, every mode
@@ -295,7 +295,7 @@ namespace RensaTo.Utils
                         string entryType = new string(new char[] { (char)buffer[logPosition], (char)buffer[logPosition + 1] });
                         switch (entryType)
                         {
-                            case "LS":
+                            case Constants.LOGCMD_LOGSTART:
                                 {
                                     if (!HasBytes(3))
                                     {
@@ -361,8 +361,8 @@ namespace RensaTo.Utils
                                     formattedTime = ConvertTimeToSeconds(lastTimeStampMs);
                                     break;
                                 }
-                            case "CH":
-                            case "VH":
+                            case Constants.LOGCMD_CONFIGHASH:
+                            case Constants.LOGCMD_VITALHASH:
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -374,7 +374,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "CC":
+                            case Constants.LOGCMD_CONFIG:
                                 {
                                     // The payload size comes from the marshalled size of the
                                     // default structure. Changing that struct's layout changes how
@@ -394,7 +394,7 @@ namespace RensaTo.Utils
                                     logPosition += 2 + sysConfSize;
                                     break;
                                 }
-                            case "CV":
+                            case Constants.LOGCMD_VITALCONFIG:
                                 {
                                     int vitalConfSize = System.Runtime.InteropServices.Marshal.SizeOf(ATSUtils.GetDefaultVitalConfiguration());
                                     if (!HasBytes(1 + vitalConfSize))
@@ -408,7 +408,7 @@ namespace RensaTo.Utils
                                     logPosition += 2 + vitalConfSize;
                                     break;
                                 }
-                            case "TS":
+                            case Constants.LOGCMD_TIMESTAMP:
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -436,7 +436,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "TR": //Manual trigger event
+                            case Constants.LOGCMD_TRIGGER: //Manual trigger event
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -450,7 +450,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "RX": //Rotation X component
+                            case Constants.LOGCMD_ROTX: //Rotation X component
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -461,7 +461,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "RY":  //Rotation Y component
+                            case Constants.LOGCMD_ROTY:  //Rotation Y component
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -472,7 +472,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "RZ":  //Rotation Z component
+                            case Constants.LOGCMD_ROTZ:  //Rotation Z component
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -483,7 +483,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "RM":  //Rotation magnitude
+                            case Constants.LOGCMD_ROTMAG:  //Rotation magnitude
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -494,7 +494,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "PW": 
+                            case Constants.LOGCMD_PULSEWIDTH: 
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -505,7 +505,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "TC":
+                            case Constants.LOGCMD_TRIGCHANNEL:
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -519,7 +519,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "TL":
+                            case Constants.LOGCMD_TRIGLEVEL:
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -530,22 +530,22 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "AX":
-                            case "AY":
-                            case "AZ":
-                            case "AM":
+                            case Constants.LOGCMD_ACCX:
+                            case Constants.LOGCMD_ACCY:
+                            case Constants.LOGCMD_ACCZ:
+                            case Constants.LOGCMD_ACCMAG:
                                 {
                                     if (!HasBytes(5))
                                     {
                                         logPosition = Math.Min(buffer.Length, logLength);
                                         break;
                                     }
-                                    string accType = entryType == "AX" ? "X Acceleration" : entryType == "AY" ? "Y Acceleration" : entryType == "AZ" ? "Z Acceleration" : "Acceleration Magnitude";
+                                    string accType = entryType == Constants.LOGCMD_ACCX ? "X Acceleration" : entryType == Constants.LOGCMD_ACCY ? "Y Acceleration" : entryType == Constants.LOGCMD_ACCZ ? "Z Acceleration" : "Acceleration Magnitude";
                                     addLine(string.Format("Log #,{0},{1},{2},{3},g", currentLogNumber, formattedTime, accType, BitConverter.ToSingle(buffer, logPosition + 2).ToString("F2")));
                                     logPosition += 6;
                                     break;
                                 }
-                            case "LE":
+                            case Constants.LOGCMD_STDENTRY:
                                 {
                                     // "LE" is a tag plus _standardLogEntrySize payload bytes, so
                                     // its last byte is at offset size + 1. With the default 73
@@ -616,7 +616,7 @@ namespace RensaTo.Utils
                                     logPosition += _standardLogEntrySize + 2;
                                     break;
                                 }
-                            case "AT": 
+                            case Constants.LOGCMD_ALTITUDE: 
                                 {
                                     if (!HasBytes(5))
                                     {
@@ -627,7 +627,7 @@ namespace RensaTo.Utils
                                     logPosition += 6;
                                     break;
                                 }
-                            case "ST":
+                            case Constants.LOGCMD_SHUTDOWN:
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -641,7 +641,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "LP": 
+                            case Constants.LOGCMD_LOWPOWER: 
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -655,7 +655,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "LC":
+                            case Constants.LOGCMD_LOGEND:
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -669,7 +669,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "LZ":
+                            case Constants.LOGCMD_STDENTRYSIZE:
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -683,7 +683,7 @@ namespace RensaTo.Utils
                                     logPosition += 3;
                                     break;
                                 }
-                            case "LT":
+                            case Constants.LOGCMD_LOGTIMESTAMP:
                                 {
                                     if (!HasBytes(9))
                                     {
@@ -704,7 +704,7 @@ namespace RensaTo.Utils
                                     logPosition += 10;
                                     break;
                                 }
-                            case "FM":
+                            case Constants.LOGCMD_FLIGHTMODE:
                                 {
                                     if (!HasBytes(2))
                                     {
@@ -771,7 +771,7 @@ namespace RensaTo.Utils
             StreamWriter logWriter = null;
             // The writers are kept outside the loop so finally can close them even if a using
             // block is left by an exception.
-            BinaryWriter i2cWriter = null;
+            BinaryWriter rawWriter = null;
             try
             {
                 const int maxAttempts = 3;
@@ -797,10 +797,10 @@ namespace RensaTo.Utils
                             // written on every attempt, and an IOException on either file restarts
                             // both.
                             using (FileStream fsRaw = new FileStream(Path.ChangeExtension(fileName, ".log"), FileMode.Create, FileAccess.Write, FileShare.Read))
-                            using (i2cWriter = new BinaryWriter(fsRaw))
+                            using (rawWriter = new BinaryWriter(fsRaw))
                             {
                                 if (_logBuffer != null && _logBuffer.Length > 0)
-                                    i2cWriter.Write(_logBuffer, 0, _logBuffer.Length);
+                                    rawWriter.Write(_logBuffer, 0, _logBuffer.Length);
                             }
                         }
 
@@ -833,10 +833,10 @@ namespace RensaTo.Utils
                             if (saveRaw)
                             {
                                 using (FileStream fsRaw = new FileStream(Path.ChangeExtension(alternate, ".log"), FileMode.Create, FileAccess.Write, FileShare.Read))
-                                using (BinaryWriter i2cFallback = new BinaryWriter(fsRaw))
+                                using (BinaryWriter rawFallbackWriter = new BinaryWriter(fsRaw))
                                 {
                                     if (_logBuffer != null && _logBuffer.Length > 0)
-                                        i2cFallback.Write(_logBuffer, 0, _logBuffer.Length);
+                                        rawFallbackWriter.Write(_logBuffer, 0, _logBuffer.Length);
                                 }
                             }
 
@@ -866,8 +866,8 @@ namespace RensaTo.Utils
                 catch { }
                 try
                 {
-                    if (i2cWriter != null)
-                        i2cWriter.Close();
+                    if (rawWriter != null)
+                        rawWriter.Close();
                 }
                 catch { }
             }
@@ -941,10 +941,10 @@ namespace RensaTo.Utils
                 return "None";
         }
         /// <summary>
-        /// Converts millisecond representation of time to string minnutes & seconds format
+        /// Converts millisecond representation of time to string minutes & seconds format
         /// </summary>
         /// <param name="timeMs">millisecond representation of time</param>
-        /// <returns>string minnutes & seconds format</returns>
+        /// <returns>string minutes & seconds format</returns>
         private string ConvertTimeToMinutesSeconds(UInt32 timeMs)
         { 
             int minutes = 0;

@@ -30,7 +30,7 @@ namespace RensaTo.Utils
         private static string[] _serialPorts;
         private static readonly object _sync;
 
-        private static ManagementEventWatcher watcher;
+        private static ManagementEventWatcher _watcher;
 
         /// <summary>
         /// Stops WMI notifications. After this, PortsChanged never fires again, because nothing
@@ -38,9 +38,9 @@ namespace RensaTo.Utils
         /// </summary>
         public static void CleanUp()
         {
-            watcher?.Stop();
-            watcher?.Dispose();
-            watcher = null;
+            _watcher?.Stop();
+            _watcher?.Dispose();
+            _watcher = null;
         }
 
         private static void MonitorDeviceChanges()
@@ -50,9 +50,9 @@ namespace RensaTo.Utils
                 // EventType 2 is device arrival and 3 is device removal in
                 // Win32_DeviceChangeEvent. This fires for any device, not only serial ports, so
                 // the handler checks for real port changes.
-                watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 or EventType = 3"));
-                watcher.EventArrived += RaisePortsChangedIfNecessary;
-                watcher.Start();
+                _watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 or EventType = 3"));
+                _watcher.EventArrived += RaisePortsChangedIfNecessary;
+                _watcher.Start();
             }
             catch (ManagementException)
             {

@@ -1,13 +1,11 @@
 using System;
 
-using RensaTo.Renderer;
-
 namespace RensaTo.Utils {
 
     #region Enums
 
     /// <summary>
-    /// Speficy the insertion/removal event type in 
+    /// Specify the insertion/removal event type in 
     /// the system monitor event system
     /// </summary>
     public enum EventType {
