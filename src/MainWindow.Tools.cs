@@ -98,7 +98,7 @@ namespace RensaTo
                         {
                             // Log Erased off to config.
                             UpdateFactoryResetProgress(75, "Sending default configuration...");
-                            _controller.SendCommand(SerialCommand.State, false, new byte[] { 64 });
+                            _controller.SendCommand(SerialCommand.State, false, new byte[] { (byte)SystemState.Configuration });
                             // The configuration fails if it is sent too soon after the state
                             // change, so this delay must stay between the two commands.
                             Thread.Sleep(200); // Hack, It will fail the configuration if it's sent too soon after a state change, Issue with queuing in the firmware, needs inspection.
@@ -343,7 +343,7 @@ namespace RensaTo
                 Utils.Logger.VerboseEnabled = _diagnosticsVerbose;
                 // Subscriptions are re-evaluated after the verbose flag changes, so verbose device
                 // output starts or stops at the same time.
-                try { try { EnsureCommSubscriptions(_controller?.Comm); } catch { } } catch { }
+                try { EnsureCommSubscriptions(_controller?.Comm); } catch { }
                 try
                 {
                     if (!Dispatcher.CheckAccess())
@@ -402,7 +402,7 @@ namespace RensaTo
             {
                 _diagnosticsVerbose = true;
                 Utils.Logger.VerboseEnabled = true;
-                try { try { EnsureCommSubscriptions(_controller?.Comm); } catch { } } catch { }
+                try { EnsureCommSubscriptions(_controller?.Comm); } catch { }
                 if (_diagVerboseToggleMenuItem != null)
                     _diagVerboseToggleMenuItem.Header = "Disable Verbose";
             }
@@ -472,8 +472,8 @@ namespace RensaTo
             }
 
             // Wait for event in a background thread; ensure IsEnabled gets reset on UI thread after completion
-            // the filnal Answer line of the test is about 10s later than the real actual flash test, so the event wait must be that much longer
-            // just to set a timeout on the case command is lost in ether & doesnt respons at all.
+            // the final Answer line of the test is about 10s later than the real actual flash test, so the event wait must be that much longer
+            // just to set a timeout on the case command is lost in ether & doesn't respond at all.
             var t = new Thread(() =>
             {
                 // The wait runs 290 s, 10 s past the 280 s progress estimate, because the device
@@ -709,7 +709,7 @@ namespace RensaTo
                             try { DrainUiDiagnosticQueue(); FlushDiagnosticsPending(); } catch { }
 
 
-                            // queue + flush diag text created during paring phase
+                            // queue + flush diag text created during parsing phase
                             try { EnqueueUiDiagnostic(fileSummary, null); } catch { }
 
 
@@ -745,11 +745,11 @@ namespace RensaTo
                                 // case, so parsing the same file again does not ask again.
                                 if (string.IsNullOrEmpty(_postDumpPromptedFor) || !string.Equals(_postDumpPromptedFor, openPath, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var shell = MessageBox.Show(this, $"Parsing complete.\nCSV saved to:\n{openPath}\n\nOpen CSV now?", "Parse Complete", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.Yes);
+                                    var answer = MessageBox.Show(this, $"Parsing complete.\nCSV saved to:\n{openPath}\n\nOpen CSV now?", "Parse Complete", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.Yes);
                                     // The path is recorded before the answer is acted on, so No
                                     // also stops repeat prompts for this file.
                                     _postDumpPromptedFor = openPath;
-                                    if (shell == MessageBoxResult.Yes)
+                                    if (answer == MessageBoxResult.Yes)
                                     {
                                         try { var psi = new ProcessStartInfo(openPath) { UseShellExecute = true }; Process.Start(psi); }
                                         catch (Exception ex) { Utils.Logger.LogHigh($"Failed to open CSV '{openPath}': {ex.Message}", "ParseLogFileAndShowDiagnostics", null, 0); try { MessageBox.Show(this, $"Failed to open CSV:\n{ex.Message}", "Open CSV Failed", MessageBoxButton.OK, MessageBoxImage.Error); } catch { } }
@@ -789,7 +789,7 @@ namespace RensaTo
             {
                 _diagnosticsVerbose = true;
                 Utils.Logger.VerboseEnabled = true;
-                try { try { EnsureCommSubscriptions(_controller?.Comm); } catch { } } catch { }
+                try { EnsureCommSubscriptions(_controller?.Comm); } catch { }
                 if (_diagVerboseToggleMenuItem != null)
                     _diagVerboseToggleMenuItem.Header = "Disable Verbose";
             }
@@ -814,7 +814,7 @@ namespace RensaTo
                             {
                                 _diagnosticsVerbose = prevDiagnosticsVerbose;
                                 Utils.Logger.VerboseEnabled = prevLoggerVerbose;
-                                try { try { EnsureCommSubscriptions(_controller?.Comm); } catch { } } catch { }
+                                try { EnsureCommSubscriptions(_controller?.Comm); } catch { }
                                 if (_diagVerboseToggleMenuItem != null)
                                     _diagVerboseToggleMenuItem.Header = _diagnosticsVerbose ? "Disable Verbose" : "Enable Verbose";
                             }
@@ -864,7 +864,7 @@ namespace RensaTo
             Utils.Logger.VerboseEnabled = _diagnosticsVerbose;
 
             // Immediately start listening for ATS verbose when UI toggles on
-            try { try { EnsureCommSubscriptions(_controller?.Comm); } catch { } } catch { }
+            try { EnsureCommSubscriptions(_controller?.Comm); } catch { }
 
             // update menu header if present
             if (_diagVerboseToggleMenuItem != null)
