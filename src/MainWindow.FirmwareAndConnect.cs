@@ -78,9 +78,9 @@ namespace RensaTo
             }
 
             // Prevent firmware updates from entering bootloader while device is logging
-            if (IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState cur))
+            if (IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState currentState))
             {
-                System.Windows.MessageBox.Show(this, $"Firmware update is not allowed while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(cur)}' state. Please set the device to Disarmed (or another allowed state) and try again.", "Update Firmware - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                System.Windows.MessageBox.Show(this, $"Firmware update is not allowed while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(currentState)}' state. Please set the device to Disarmed (or another allowed state) and try again.", "Update Firmware - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -180,9 +180,9 @@ namespace RensaTo
                 return;
             }
 
-            if (IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState cur))
+            if (IsInProhibitedBootloaderState(out RensaTo.Interface.ATS.SystemState currentState))
             {
-                System.Windows.MessageBox.Show(this, $"Entering the bootloader is not allowed while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(cur)}' state. Please set the device to Disarmed (or another allowed state) and try again.", "Enter Bootloader - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                System.Windows.MessageBox.Show(this, $"Entering the bootloader is not allowed while device is in '{RensaTo.Utils.Enum<RensaTo.Interface.ATS.SystemState>.GetEnumDescription(currentState)}' state. Please set the device to Disarmed (or another allowed state) and try again.", "Enter Bootloader - Not Allowed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
