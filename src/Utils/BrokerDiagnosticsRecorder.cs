@@ -55,8 +55,8 @@ namespace RensaTo.Utils
                 string tag = $"[Broker:{evt.Type}]";
                 // The source prefix carries its own trailing space, so it vanishes cleanly from
                 // the line when annotation is off.
-                string annotateSrc = (Logger.AnnotateEnabled && !string.IsNullOrWhiteSpace(evt.Source)) ? $"[{evt.Source}] " : string.Empty;
-                string rawSafe = string.IsNullOrWhiteSpace(evt.RawText) ? string.Empty : evt.RawText;
+                string sourcePrefix = (Logger.AnnotateEnabled && !string.IsNullOrWhiteSpace(evt.Source)) ? $"[{evt.Source}] " : string.Empty;
+                string rawText = string.IsNullOrWhiteSpace(evt.RawText) ? string.Empty : evt.RawText;
 
                 // Parse events are not recorded.
                 if (evt.Type == SystemEventType.InBand_ParseMessage)
@@ -117,20 +117,20 @@ namespace RensaTo.Utils
                         if (evt.Data.TryGetValue("Length", out var l)) len = l;
                         if (evt.Data.TryGetValue("Command", out var c)) cmd = c;
                     }
-                    Utils.Logger.LogMedium($"{tag} {annotateSrc}len={len} cmd={cmd}");
+                    Utils.Logger.LogMedium($"{tag} {sourcePrefix}len={len} cmd={cmd}");
                     return;
                 }
 
                 if (evt.Type == SystemEventType.OutOfBand_Text)
                 {
-                    Utils.Logger.LogInfo($"{tag} {annotateSrc}{rawSafe}");
+                    Utils.Logger.LogInfo($"{tag} {sourcePrefix}{rawText}");
                     return;
                 }
 
                 // Explicitly handle FlashDiagnostic events
                 if (evt.Type == SystemEventType.FlashDiagnostic)
                 {
-                    Utils.Logger.LogHigh($"{tag} {annotateSrc}{rawSafe}");
+                    Utils.Logger.LogHigh($"{tag} {sourcePrefix}{rawText}");
                     return;
                 }
 
@@ -154,24 +154,24 @@ namespace RensaTo.Utils
                         object pct = null;
                         if (evt.Data != null && evt.Data.TryGetValue("Percent", out pct))
                         {
-                            Utils.Logger.LogMedium($"{tag} {annotateSrc}Progress: {pct}% {rawSafe}");
+                            Utils.Logger.LogMedium($"{tag} {sourcePrefix}Progress: {pct}% {rawText}");
                         }
                         else
                         {
-                            Utils.Logger.LogMedium($"{tag} {annotateSrc}Progress: {rawSafe}");
+                            Utils.Logger.LogMedium($"{tag} {sourcePrefix}Progress: {rawText}");
                         }
                         break;
 
                     case SystemEventType.ConnectionEvent:
-                        Utils.Logger.LogHigh($"{tag} {annotateSrc}{rawSafe}");
+                        Utils.Logger.LogHigh($"{tag} {sourcePrefix}{rawText}");
                         break;
 
                     case SystemEventType.Error:
-                        Utils.Logger.LogError($"{tag} {annotateSrc}{rawSafe}");
+                        Utils.Logger.LogError($"{tag} {sourcePrefix}{rawText}");
                         break;
 
                     default:
-                        Utils.Logger.LogInfo($"{tag} {annotateSrc}{rawSafe}");
+                        Utils.Logger.LogInfo($"{tag} {sourcePrefix}{rawText}");
                         break;
                 }
             }
@@ -191,10 +191,10 @@ namespace RensaTo.Utils
             try
             {
                 string tag = $"[Broker:{evt.Type}]";
-                string annotateSrc = (Logger.AnnotateEnabled && !string.IsNullOrWhiteSpace(evt.Source)) ? $"[{evt.Source}] " : string.Empty;
-                string rawSafe = string.IsNullOrWhiteSpace(evt.RawText) ? string.Empty : evt.RawText;
+                string sourcePrefix = (Logger.AnnotateEnabled && !string.IsNullOrWhiteSpace(evt.Source)) ? $"[{evt.Source}] " : string.Empty;
+                string rawText = string.IsNullOrWhiteSpace(evt.RawText) ? string.Empty : evt.RawText;
 
-                Utils.Logger.LogInfo($"{tag} {annotateSrc}{rawSafe}");
+                Utils.Logger.LogInfo($"{tag} {sourcePrefix}{rawText}");
             }
             catch { }
         }
