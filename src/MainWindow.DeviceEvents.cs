@@ -104,7 +104,7 @@ namespace RensaTo
 
                 _logDumpProgress.Progress = e.ProgressPercent;
             }
-            // Everything below runs only once this threshold is reached, and it closes the
+            // Everything below runs only once the dump reaches 100 percent, and it closes the
             // progress window before any prompt or parse.
             if (e.ProgressPercent >= 100)
             {
